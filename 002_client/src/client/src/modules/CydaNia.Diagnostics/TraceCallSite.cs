@@ -57,7 +57,7 @@ namespace CydaNia.Diagnostics
             // Compute call site information
             bool err = false;
             System.Reflection.MethodBase thisMeth = null;
-            StackTrace stackTrace = new StackTrace();
+            StackTrace stackTrace = new StackTrace(1); // frame 0 is _Init's caller
             if (stackTrace != null)
             {
                 StackFrame stackFrame = stackTrace.GetFrame(whereInCallStack);

@@ -1,0 +1,12 @@
+namespace CydaNia.Data.ClientTypes.Communications
+{
+	/// <summary>
+	/// The outcome that the Policy Server returns for a request
+	/// </summary>
+	public enum ResponseCode
+	{
+		Success = 0,
+		Warning = 1,
+		Error = 2
+	}
+}

@@ -1,0 +1,12 @@
+namespace CydaNia.Data.ClientTypes
+{
+	/// <summary>
+	/// How a service or an application pool logs on (values as IIS AppPoolIdentityType takes them)
+	/// </summary>
+	public enum WindowsLogonType
+	{
+		System = 0,
+		Service = 3,
+		NewCredentials = 9
+	}
+}
