@@ -43,7 +43,32 @@ namespace CydaNia.Diagnostics
         /// <summary >
         /// Logging is turned off.
         /// </summary >
-        NoLogging
+        NoLogging,
+
+        /// <summary >
+        /// Indicates that the logged records are setup progress notifications, at information level.
+        /// </summary >
+        Notify = Information,
+
+        /// <summary >
+        /// Indicates that the logged records are low importance traces, at trace level.
+        /// </summary >
+        Low = Trace,
+
+        /// <summary >
+        /// Indicates that the logged records are noncritical problems, at warning level.
+        /// </summary >
+        Noncritical = Warning,
+
+        /// <summary >
+        /// Indicates that the logged records are errors, at exception level.
+        /// </summary >
+        Error = Exception,
+
+        /// <summary >
+        /// Indicates that the logged records are general setup errors, at exception level.
+        /// </summary >
+        A = Exception
 
 
     }

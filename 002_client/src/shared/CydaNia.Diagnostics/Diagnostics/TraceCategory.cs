@@ -120,6 +120,76 @@ namespace CydaNia.Diagnostics
         /// <summary >
         /// Category PurgeSchedule
         /// </summary >
-        PurgeSchedule
+        PurgeSchedule,
+
+        /// <summary >
+        /// Category is application.
+        /// </summary >
+        Application,
+
+        /// <summary >
+        /// Category is installation.
+        /// </summary >
+        CAT_INSTALLATION,
+
+        /// <summary >
+        /// Category is configuration.
+        /// </summary >
+        Configuration,
+
+        /// <summary >
+        /// Category is setup.
+        /// </summary >
+        CydaNiaSetup,
+
+        /// <summary >
+        /// Category is error.
+        /// </summary >
+        Error,
+
+        /// <summary >
+        /// Category is exception.
+        /// </summary >
+        Exception,
+
+        /// <summary >
+        /// Category is general.
+        /// </summary >
+        General,
+
+        /// <summary >
+        /// Category is Policy Server installation.
+        /// </summary >
+        InstallPs,
+
+        /// <summary >
+        /// Category is the last SQL status messages.
+        /// </summary >
+        LastSqlStatusMessages,
+
+        /// <summary >
+        /// Category is Policy Server database.
+        /// </summary >
+        PS_DATABASE,
+
+        /// <summary >
+        /// Category is Policy Server.
+        /// </summary >
+        PolicyServer,
+
+        /// <summary >
+        /// Category is program.
+        /// </summary >
+        Program,
+
+        /// <summary >
+        /// Category is server administration.
+        /// </summary >
+        ServerAdmin,
+
+        /// <summary >
+        /// Category is warning.
+        /// </summary >
+        Warning
     }
 }
