@@ -230,13 +230,12 @@ namespace SqlServerStandIn
             if (at(0, "CREATE") && at(1, "USER"))
             {
                 string login = at(3, "FOR") || at(3, "FROM") ? name(5) : name(2);
-                ExecuteMaster("INSERT OR IGNORE INTO standin_users SELECT $db, $n, loginname FROM syslogins WHERE loginname = $l",
-                    "'" + login + "' is not a valid login, or the user '" + name(2) + "' already exists.", ("$db", Database), ("$n", name(2)), ("$l", login));
+                AddUser(Database, name(2), login);
                 return "executed";
             }
             if (at(0, "ALTER") && at(1, "ROLE") && at(3, "ADD") && at(4, "MEMBER"))
             {
-                AddRoleMember(name(2), name(5));
+                AddRoleMember(Database, name(2), name(5));
                 return "executed";
             }
             if (at(0, "ALTER") && at(1, "SERVER") && at(2, "ROLE") && at(5, "MEMBER"))
@@ -355,10 +354,17 @@ namespace SqlServerStandIn
             }
         }
 
-        private void AddRoleMember(string role, string member)
+        private void AddRoleMember(string database, string role, string member)
         {
             ExecuteMaster("INSERT OR IGNORE INTO standin_rolemembers SELECT $db, $r, name FROM standin_users WHERE dbname = $db AND name = $m",
-                "User or role '" + member + "' does not exist in this database.", ("$db", Database), ("$r", role), ("$m", member));
+                "User or role '" + member + "' does not exist in this database.", ("$db", database), ("$r", role), ("$m", member));
+        }
+
+        /// <summary>A user for a login in a database (CREATE USER, sp_grantdbaccess).</summary>
+        private void AddUser(string database, string user, string login)
+        {
+            ExecuteMaster("INSERT OR IGNORE INTO standin_users SELECT $db, $n, loginname FROM syslogins WHERE loginname = $l",
+                "'" + login + "' is not a valid login, or the user '" + user + "' already exists.", ("$db", database), ("$n", user), ("$l", login));
         }
 
         private void AddServerRoleMember(string login, string role)
@@ -399,7 +405,10 @@ namespace SqlServerStandIn
                     results.Add(files);
                     return "executed";
                 case "sp_addrolemember":
-                    AddRoleMember(argument(0), argument(1));
+                    AddRoleMember(database, argument(0), argument(1));
+                    return "executed";
+                case "sp_grantdbaccess":
+                    AddUser(database, argument(1) ?? argument(0), argument(0));
                     return "executed";
                 case "sp_addsrvrolemember":
                     AddServerRoleMember(argument(0), argument(1));

@@ -16,7 +16,6 @@ namespace CydaNia.PS.Database.Install
     /// </summary>
     public partial class PolicyInstaller
     {
-        private SerializationHelper _serializationHelper;
 
         private void InsertMobileFirewallPolicies()
         {

@@ -7,7 +7,6 @@ namespace CydaNia.PS.Database.Install
 {
     public partial class PolicyInstaller
     {
-        SerializationHelper _serializationHelper;
 
         /// <summary>
         /// Inserts the File Armor policies into the data base

@@ -7,7 +7,6 @@ namespace CydaNia.PS.Database.Install
 {
     public partial class PolicyInstaller
     {
-        private SerializationHelper _serializationHelper;
         private void InsertKeyArmorPolicies()
         {
             PolicyIndex antivirusIndex = PolicyIndex.AvScanAlertPolicy;

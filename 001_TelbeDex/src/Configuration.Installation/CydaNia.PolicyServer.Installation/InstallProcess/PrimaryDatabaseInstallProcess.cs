@@ -13,7 +13,6 @@ using CydaNia.Diagnostics;
 using CydaNia.DatabaseInstall.DatabaseUpgrade;
 using CydaNia.PS.Database.Install;
 using CydaNia.PS.Database.Upgrade;
-using CydaNia.Util;
 using System.Reflection;
 using System.Text;
 

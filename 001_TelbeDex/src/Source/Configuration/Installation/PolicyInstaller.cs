@@ -8,7 +8,6 @@ namespace CydaNia.PS.Database.Install
 {
     public partial class PolicyInstaller
     {
-        private SerializationHelper _serializationHelper = new SerializationHelper();
 
         private void InsertPolicyServerPolicies()
         {

@@ -15,8 +15,6 @@ namespace CydaNia.PS.Database.Install
 {
     public partial class PolicyInstaller
     {
-        private PolicyUpgradeUtil _policyUtil;
-        private SerializationHelper _serializationHelper;
 
         private void InsertFDEAZPolicies()
         {
@@ -31,7 +29,7 @@ namespace CydaNia.PS.Database.Install
             InsertPolicy(PolicyIndex.AgentFdeHxEncryptionMedia, "EncryptDevice", CydaNiaApplication.Agent, PolicyDataType.UPT_Checkbox, PolicyEnforcer.FDEFwDriver, _serializationHelper.SerializeToXml(new List<bool> { true }), true.ToString(), PolicyIndex.AgentFdeHxEnable, false);
         }
 
-        private void InsertPolicy(PolicyIndex policyIndex, string legacyPolicyName, CydaNiaApplication application, PolicyDataType policyDataType, PolicyEnforcer policyEnforcer, string policyRange, string policyDefaultValue, PolicyIndex? policyParentId, bool policyMultipleValue)
+        private void InsertPolicy(PolicyIndex policyIndex, string legacyPolicyName, CydaNiaApplication application, PolicyDataType policyDataType, PolicyEnforcer policyEnforcer, string policyRange, string policyDefaultValue, PolicyIndex? policyParentId = null, bool policyMultipleValue = false)
         {
             _policyUtil.InsertPolicy(policyIndex, legacyPolicyName, application, policyDataType, policyEnforcer, policyRange, policyDefaultValue, policyParentId, policyMultipleValue);
         }

@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Linq;
 
-using CydaNia.Sql;
-using CydaNia.SecurityServer;
+using Policy = CydaNia.Data.ClientTypes.Policy;
 using CydaNia.DirectoryServices.ActiveDirectory;
-using CydaNia.SecurityBase;
 using System.Windows.Forms;
 using CydaNia.Data.AdminTypes;
 using CydaNia.Data.ClientTypes;
@@ -23,7 +21,7 @@ namespace CydaNia.PS.Database.Install
 
 			InsertPolicy(Policy.PolicyIndex.Description, nameof(Policy.PolicyIndex.Description), CydaNiaApplication.Firewall, Policy.PolicyDataType.CollectionString, Policy.PolicyEnforcer.User, "255", "");
 
-			InsertPolicy(Policy.PolicyIndex.DNS, nameof(Policy.PolicyIndex.DNS), CydaNiaApplication.Firewall, Policy.PolicyDataType.CollectionString, Policy.PolicyEnforcer.User, "1024", _serializationHelper.SerializeToXml(new List<string>())/*No valid values*/, enforcer: true);
+			InsertPolicy(Policy.PolicyIndex.DNS, nameof(Policy.PolicyIndex.DNS), CydaNiaApplication.Firewall, Policy.PolicyDataType.CollectionString, Policy.PolicyEnforcer.User, "1024", _serializationHelper.SerializeToXml(new List<string>())/*No valid values*/, policyMultipleValue: true);
 
 			InsertPolicy(Policy.PolicyIndex.DNSFlag, nameof(Policy.PolicyIndex.DNSFlag), CydaNiaApplication.Firewall, Policy.PolicyDataType.Boolean, Policy.PolicyEnforcer.User, _serializationHelper.SerializeToXml(new List<bool>() { true, false }), false.ToString());
 			InsertPolicy(Policy.PolicyIndex.GWAuth, nameof(Policy.PolicyIndex.GWAuth), CydaNiaApplication.Firewall, Policy.PolicyDataType.CollectionEnum, Policy.PolicyEnforcer.User, _serializationHelper.SerializeToXml(new List<Policy.PolicyValueEnum>() { Policy.PolicyValueEnum.PSK, Policy.PolicyValueEnum.XAUTH }), ((int)Policy.PolicyValueEnum.PSK).ToString());
@@ -39,7 +37,7 @@ namespace CydaNia.PS.Database.Install
 			InsertPolicy(Policy.PolicyIndex.Timeout, nameof(Policy.PolicyIndex.Timeout), CydaNiaApplication.Firewall, Policy.PolicyDataType.Integer, Policy.PolicyEnforcer.User, _serializationHelper.SerializeToXml(new List<int>() { 1, 65535 }), "1");
 
 			InsertPolicy(Policy.PolicyIndex.VirtualIP, "Timeout", CydaNiaApplication.Firewall, Policy.PolicyDataType.CollectionString, Policy.PolicyEnforcer.User, "1024", "");
-			InsertPolicy(Policy.PolicyIndex.WINS, nameof(Policy.PolicyIndex.WINS), CydaNiaApplication.Firewall, Policy.PolicyDataType.CollectionString, Policy.PolicyEnforcer.User, "1024", _serializationHelper.SerializeToXml(new List<string>())/*No valid values*/, enforcer: true);
+			InsertPolicy(Policy.PolicyIndex.WINS, nameof(Policy.PolicyIndex.WINS), CydaNiaApplication.Firewall, Policy.PolicyDataType.CollectionString, Policy.PolicyEnforcer.User, "1024", _serializationHelper.SerializeToXml(new List<string>())/*No valid values*/, policyMultipleValue: true);
 
 			//Identity
 			InsertPolicy(Policy.PolicyIndex.Identity, nameof(Policy.PolicyIndex.Identity), CydaNiaApplication.Firewall, Policy.PolicyDataType.Section, Policy.PolicyEnforcer.All, _serializationHelper.SerializeToXml(new List<bool>() { true }), true.ToString());
@@ -63,7 +61,7 @@ namespace CydaNia.PS.Database.Install
 			InsertPolicy(Policy.PolicyIndex.IPSECLT, nameof(Policy.PolicyIndex.IPSECLT), CydaNiaApplication.Firewall, Policy.PolicyDataType.Integer, Policy.PolicyEnforcer.User, _serializationHelper.SerializeToXml(new List<int>() { 1, 131070 }), "1", Policy.PolicyIndex.IPSEC);
 
 			//Subnet
-			InsertPolicy(Policy.PolicyIndex.Subnet, nameof(Policy.PolicyIndex.Subnet), CydaNiaApplication.Firewall, Policy.PolicyDataType.Section, Policy.PolicyEnforcer.All, _serializationHelper.SerializeToXml(new List<bool>() { true }), true.ToString(), enforcer: true);
+			InsertPolicy(Policy.PolicyIndex.Subnet, nameof(Policy.PolicyIndex.Subnet), CydaNiaApplication.Firewall, Policy.PolicyDataType.Section, Policy.PolicyEnforcer.All, _serializationHelper.SerializeToXml(new List<bool>() { true }), true.ToString(), policyMultipleValue: true);
 			InsertPolicy(Policy.PolicyIndex.SubnetAddress, nameof(Policy.PolicyIndex.SubnetAddress), CydaNiaApplication.Firewall, Policy.PolicyDataType.CollectionString, Policy.PolicyEnforcer.User, "255", "", Policy.PolicyIndex.Subnet);
 			InsertPolicy(Policy.PolicyIndex.SubnetMask, nameof(Policy.PolicyIndex.SubnetMask), CydaNiaApplication.Firewall, Policy.PolicyDataType.CollectionString, Policy.PolicyEnforcer.User, "255", "", Policy.PolicyIndex.Subnet);
 

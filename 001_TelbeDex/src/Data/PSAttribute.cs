@@ -1,0 +1,26 @@
+using CydaNia.Data.ClientTypes;
+using CydaNia.Data.ClientTypes.Attribute;
+
+namespace CydaNia.Data.AdminTypes.Attribute
+{
+    /// <summary>
+    /// A device attribute: its id, its name (the ServerSharedResources text "AttributeId" + member) and its value.
+    /// </summary>
+    public class PSAttribute
+    {
+        public PSAttribute(AttributeId attributeId, string attributeValue)
+        {
+            AttributeId = attributeId;
+            AttributeValue = attributeValue;
+        }
+
+        public AttributeId AttributeId { get; private set; }
+
+        public string AttributeValue { get; private set; }
+
+        public string AttributeName
+        {
+            get { return MaFormat.FormatEnum(ServerSharedResources.ResourceManager, AttributeId); }
+        }
+    }
+}
