@@ -74,7 +74,7 @@ namespace SqlServerStandIn
                             Emit(output, "GETDATE()", token.Space);
                             continue;
                         case "SCOPE_IDENTITY":
-                            Emit(output, "last_insert_rowid", token.Space);
+                            Emit(output, "STANDIN_IDENTITY", token.Space);
                             continue;
                         case "TOP":
                             // TOP n / TOP (n): LIMIT n at the end of this (sub)query
@@ -113,7 +113,7 @@ namespace SqlServerStandIn
                     switch (token.Text.ToUpperInvariant())
                     {
                         case "@@IDENTITY":
-                            Emit(output, "last_insert_rowid()", token.Space);
+                            Emit(output, "STANDIN_IDENTITY()", token.Space);
                             continue;
                         case "@@ROWCOUNT":
                             Emit(output, "changes()", token.Space);
@@ -190,7 +190,7 @@ namespace SqlServerStandIn
                 case "sys.objects":
                 case "sys.tables":
                     return "(SELECT name AS name, rowid AS object_id, CASE type WHEN 'table' THEN 'U' WHEN 'view' THEN 'V' WHEN 'trigger' THEN 'TR' ELSE 'UQ' END AS type " +
-                        "FROM " + schema + ".sqlite_master WHERE name NOT LIKE 'sqlite%'" + (view.EndsWith("tables", StringComparison.OrdinalIgnoreCase) ? " AND type = 'table'" : "") + ")";
+                        "FROM " + schema + ".sqlite_master WHERE name NOT LIKE 'sqlite%' AND name NOT LIKE 'standin%'" + (view.EndsWith("tables", StringComparison.OrdinalIgnoreCase) ? " AND type = 'table'" : "") + ")";
                 case "information_schema.columns":
                     return "(SELECT '" + database + "' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, m.name AS TABLE_NAME, p.name AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION, " +
                         "p.dflt_value AS COLUMN_DEFAULT, CASE p.\"notnull\" WHEN 1 THEN 'NO' ELSE 'YES' END AS IS_NULLABLE, lower(p.type) AS DATA_TYPE " +

@@ -21,6 +21,7 @@ namespace SqlServerStandIn
         private long _transaction;
         private Dictionary<string, object> _parameters;
         private string _sql;
+        private object _lastIdentity;
 
         public Session(Server server, int id, string login)
         {
@@ -64,6 +65,7 @@ namespace SqlServerStandIn
             _connection?.Dispose();
             _catalogVersion = _server.CatalogVersion;
             _connection = _server.Open(Database);
+            _connection.CreateFunction("STANDIN_IDENTITY", () => _lastIdentity, false);
             foreach (string other in _server.Databases().Where(d => !d.Equals(Database, StringComparison.OrdinalIgnoreCase)))
             {
                 Server.Run(_connection, "ATTACH DATABASE $file AS " + Quote(other), ("$file", _server.FilePath(other)));
@@ -212,7 +214,7 @@ namespace SqlServerStandIn
             }
             if (at(0, "CREATE") && at(1, "LOGIN"))
             {
-                CreateLogin(name(2), Option(t, "PASSWORD"), Option(t, "DEFAULT_DATABASE") ?? "master");
+                CreateLogin(name(2), Option(t, "PASSWORD"), Option(t, "DEFAULT_DATABASE") ?? "master", !"OFF".Equals(Option(t, "CHECK_POLICY"), StringComparison.OrdinalIgnoreCase));
                 return "executed";
             }
             if (at(0, "ALTER") && at(1, "LOGIN"))
@@ -310,6 +312,10 @@ namespace SqlServerStandIn
 
             bool changes = at(0, "INSERT") || at(0, "UPDATE") || at(0, "DELETE");
             Command(Rewrite(t), results, changes);
+            if (at(0, "INSERT"))
+            {
+                RememberIdentity(t);
+            }
             return "executed";
         }
 
@@ -337,11 +343,15 @@ namespace SqlServerStandIn
             return i >= 0 && i + 2 < t.Count && t[i + 1].Is("=") ? t[i + 2].Text : null;
         }
 
-        private void CreateLogin(string login, string password, string defaultDatabase)
+        private void CreateLogin(string login, string password, string defaultDatabase, bool checkPolicy)
         {
             if (password == null)
             {
                 throw new SqlFailure(15021, "Windows logins are not supported by this server: only SQL logins WITH PASSWORD.");
+            }
+            if (checkPolicy)
+            {
+                CheckPasswordPolicy(login, password);
             }
             using (SqliteConnection master = _server.Open("master"))
             {
@@ -351,6 +361,22 @@ namespace SqlServerStandIn
                 }
                 Server.Run(master, "INSERT INTO syslogins (loginname, password, sysadmin, dbname, createdate) VALUES ($n, $p, 0, $db, GETUTCDATE())",
                     ("$n", login), ("$p", password), ("$db", defaultDatabase));
+            }
+        }
+
+        /// <summary>The Windows password policy SQL Server applies under CHECK_POLICY: 8 characters or more, three of
+        /// upper case, lower case, digits and symbols, and not the login's name.</summary>
+        private static void CheckPasswordPolicy(string login, string password)
+        {
+            string start = "Password validation failed. The password does not meet the operating system policy requirements because it ";
+            if (password.Length < 8)
+            {
+                throw new SqlFailure(15116, start + "is too short.");
+            }
+            int kinds = new Func<char, bool>[] { char.IsUpper, char.IsLower, char.IsDigit, c => !char.IsLetterOrDigit(c) }.Count(kind => password.Any(kind));
+            if (kinds < 3 || password.IndexOf(login, StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                throw new SqlFailure(15118, start + "is not complex enough.");
             }
         }
 
@@ -478,60 +504,85 @@ namespace SqlServerStandIn
         private static readonly HashSet<string> CharacterTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             { "char", "varchar", "nchar", "nvarchar", "text", "ntext", "sysname" };
 
+        /// <summary>CREATE TABLE. An IDENTITY column that is the table's key becomes SQLite's INTEGER PRIMARY KEY; any other
+        /// IDENTITY column is filled by a trigger, so that explicit values (IDENTITY_INSERT) may repeat as SQL Server lets them.</summary>
         private void CreateTable(List<Token> t)
         {
             int open = t.FindIndex(x => x.Is("("));
             int close = TSql.Close(t, open);
-            List<List<Token>> elements = TSql.SplitCommas(t, open + 1, close);
-            string identity = null;
-            long seed = 1;
-            var columns = new List<string>();
-            var constraints = new List<List<Token>>();
-            foreach (List<Token> element in elements)
+            List<List<Token>> elements = TSql.SplitCommas(t, open + 1, close).Where(e => e.Count > 0).ToList();
+            string[] constraintWords = { "CONSTRAINT", "PRIMARY", "UNIQUE", "FOREIGN", "CHECK", "INDEX" };
+            List<Token> identityColumn = elements.FirstOrDefault(e => !constraintWords.Any(e[0].Is) && e.Any(x => x.Is("IDENTITY")));
+            string identity = identityColumn?[0].Text;
+            long seed = 1, increment = 1;
+            if (identityColumn != null)
             {
-                if (element.Count == 0) continue;
-                if (new[] { "CONSTRAINT", "PRIMARY", "UNIQUE", "FOREIGN", "CHECK", "INDEX" }.Any(w => element[0].Is(w)))
+                int at = identityColumn.FindIndex(x => x.Is("IDENTITY"));
+                if (at + 4 < identityColumn.Count && identityColumn[at + 1].Is("("))
                 {
-                    constraints.Add(element);
-                    continue;
+                    seed = long.Parse(identityColumn[at + 2].Text, CultureInfo.InvariantCulture);
+                    increment = long.Parse(identityColumn[at + 4].Text, CultureInfo.InvariantCulture);
                 }
-                int identityAt = element.FindIndex(x => x.Is("IDENTITY"));
-                if (identityAt > 0)
-                {
-                    identity = element[0].Text;
-                    if (identityAt + 2 < element.Count && element[identityAt + 1].Is("("))
-                    {
-                        seed = long.Parse(element[identityAt + 2].Text, CultureInfo.InvariantCulture);
-                    }
-                    columns.Add(Quote(identity) + " INTEGER PRIMARY KEY AUTOINCREMENT");
-                    continue;
-                }
-                columns.Add(ColumnDefinition(element));
             }
-            foreach (List<Token> constraint in constraints)
+            Func<List<Token>, bool> identityKey = constraint =>
             {
                 int primary = constraint.FindIndex(x => x.Is("PRIMARY"));
-                if (primary >= 0 && identity != null)
+                List<Token> keyColumns = constraint.Skip(constraint.FindIndex(x => x.Is("(")) + 1).TakeWhile(x => !x.Is(")"))
+                    .Where(x => x.IsName && !x.Is("ASC") && !x.Is("DESC")).ToList();
+                return primary >= 0 && keyColumns.Count == 1 && keyColumns[0].Text.Equals(identity, StringComparison.OrdinalIgnoreCase);
+            };
+            bool keyed = identityColumn != null && (identityColumn.Any(x => x.Is("PRIMARY")) || elements.Any(e => constraintWords.Any(e[0].Is) && identityKey(e)));
+
+            var definitions = new List<string>();
+            foreach (List<Token> element in elements)
+            {
+                if (element == identityColumn)
                 {
-                    int open2 = constraint.FindIndex(x => x.Is("("));
-                    List<Token> keyColumns = constraint.Skip(open2 + 1).TakeWhile(x => !x.Is(")")).Where(x => x.IsName && !x.Is("ASC") && !x.Is("DESC")).ToList();
-                    if (keyColumns.Count == 1 && keyColumns[0].Text.Equals(identity, StringComparison.OrdinalIgnoreCase))
-                    {
-                        continue;
-                    }
-                    constraint[primary] = new Token(TokenKind.Word, "UNIQUE");
-                    constraint.RemoveAt(primary + 1);
+                    definitions.Add(Quote(identity) + (keyed ? " INTEGER PRIMARY KEY AUTOINCREMENT" : " INTEGER"));
                 }
-                columns.Add(Rewrite(constraint));
+                else if (!constraintWords.Any(element[0].Is))
+                {
+                    definitions.Add(ColumnDefinition(element));
+                }
+                else if (!(keyed && identityKey(element)))
+                {
+                    definitions.Add(Rewrite(element));
+                }
             }
             string table = Rewrite(t.Skip(2).Take(open - 2).ToList());
-            Command("CREATE TABLE " + table + " (" + string.Join(", ", columns) + ")", null, false);
-            if (identity != null && seed != 1)
+            string schema = SchemaOf(table), bare = Quote(t[open - 1].Text);
+            Command("CREATE TABLE " + table + " (" + string.Join(", ", definitions) + ")", null, false);
+            if (keyed && seed != 1)
             {
-                string schema = table.Contains('.') ? table.Substring(0, table.IndexOf('.') + 1) : "";
-                string bare = t[open - 1].Text;
-                Server.Run(_connection, "INSERT INTO " + schema + "sqlite_sequence (name, seq) VALUES ($name, $seq)", ("$name", bare), ("$seq", seed - 1));
+                Server.Run(_connection, "INSERT INTO " + schema + "sqlite_sequence (name, seq) VALUES ($name, $seq)", ("$name", t[open - 1].Text), ("$seq", seed - 1));
             }
+            else if (identity != null && !keyed)
+            {
+                Server.Run(_connection, "CREATE TRIGGER " + schema + Quote("standin_identity_" + t[open - 1].Text) + " AFTER INSERT ON " + bare +
+                    " WHEN NEW." + Quote(identity) + " IS NULL BEGIN UPDATE " + bare + " SET " + Quote(identity) + " = (SELECT IFNULL(MAX(" + Quote(identity) + "), " +
+                    (seed - increment) + ") + " + increment + " FROM " + bare + ") WHERE rowid = NEW.rowid; END");
+            }
+        }
+
+        /// <summary>The value SCOPE_IDENTITY() gives after an INSERT: the identity of the row it made.</summary>
+        private void RememberIdentity(List<Token> t)
+        {
+            int name = t.FindIndex(x => x.IsName && !x.Is("INSERT") && !x.Is("INTO"));
+            int end = name;
+            while (end + 2 < t.Count && t[end + 1].Is(".")) end += 2;
+            string table = Rewrite(t.Skip(name).Take(end - name + 1).ToList());
+            string bare = t[end].Text;
+            object rowid = Server.Scalar(_connection, "SELECT last_insert_rowid()");
+            string trigger = (string)Server.Scalar(_connection, "SELECT sql FROM " + SchemaOf(table) + "sqlite_master WHERE type = 'trigger' AND name = $n",
+                ("$n", "standin_identity_" + bare));
+            if (trigger == null)
+            {
+                _lastIdentity = rowid;
+                return;
+            }
+            string column = trigger.Substring(trigger.IndexOf(" SET ", StringComparison.Ordinal) + 5);
+            column = column.Substring(0, column.IndexOf(" = ", StringComparison.Ordinal));
+            _lastIdentity = Server.Scalar(_connection, "SELECT " + column + " FROM " + table + " WHERE rowid = $r", ("$r", rowid));
         }
 
         /// <summary>A column definition for SQLite: (max) dropped, character columns compared case-insensitively,

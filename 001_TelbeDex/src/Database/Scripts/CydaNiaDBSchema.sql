@@ -17,8 +17,9 @@ CREATE TABLE Application (
     ModTimestamp datetime NOT NULL CONSTRAINT DF_Application_ModTimestamp DEFAULT (GETUTCDATE())
 );
 
+-- PolicyIndex repeats: the install writes a few indexes under two applications.
 CREATE TABLE Policy (
-    PolicyIndex int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    PolicyIndex int IDENTITY(1,1) NOT NULL,
     ApplicationIndex int NOT NULL,
     PolicyName nvarchar(1024) NOT NULL,
     LegacyPolicyName nvarchar(1024) NULL,

@@ -1,0 +1,71 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using CydaNia.Configuration.Installation.SqlServer;
+
+namespace PolicyServerSetup.Tests.Database
+{
+	/// <summary>
+	/// Starts the SQL Server stand-in (stubs/SqlServerStandIn) on a free loopback port with a fresh data folder,
+	/// and stops it when disposed.
+	/// </summary>
+	internal sealed class SqlServer : IDisposable
+	{
+		public const string SaPassword = "Setup#Sa1";
+
+		private readonly Process _process;
+
+		public SqlServer()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+
+			DataDirectory = Path.Combine(Path.GetTempPath(), "sqlserver-" + Guid.NewGuid().ToString("N"));
+			Name = "127.0.0.1," + port;
+			_process = Process.Start(new ProcessStartInfo("dotnet", "\"" + StandIn() + "\" --port " + port + " --data \"" + DataDirectory + "\" --sa-password " + SaPassword)
+			{
+				UseShellExecute = false,
+				RedirectStandardOutput = true
+			});
+			_process.StandardOutput.ReadLine(); // "listening on ..."
+		}
+
+		/// <summary>The server name as a user types it.</summary>
+		public string Name { get; }
+
+		public string DataDirectory { get; }
+
+		public string Journal { get { return File.ReadAllText(Path.Combine(DataDirectory, "journal.log")); } }
+
+		public SqlServerLogon Sa { get { return new SqlServerLogon(Name, "sa", SaPassword); } }
+
+		public void Dispose()
+		{
+			_process.Kill();
+			_process.WaitForExit();
+			Directory.Delete(DataDirectory, true);
+		}
+
+		private static string StandIn()
+		{
+			string directory = AppDomain.CurrentDomain.BaseDirectory;
+			while (!Directory.Exists(Path.Combine(directory, "stubs")))
+			{
+				directory = Path.GetDirectoryName(directory.TrimEnd(Path.DirectorySeparatorChar));
+			}
+			foreach (string configuration in new[] { "Debug", "Release" })
+			{
+				string dll = Path.Combine(directory, "stubs", "SqlServerStandIn", "bin", configuration, "net10.0", "SqlServerStandIn.dll");
+				if (File.Exists(dll))
+				{
+					return dll;
+				}
+			}
+			throw new FileNotFoundException("Build stubs/SqlServerStandIn first (dotnet build at the root).");
+		}
+	}
+}
