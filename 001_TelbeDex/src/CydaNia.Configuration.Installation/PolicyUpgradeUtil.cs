@@ -559,7 +559,8 @@ namespace CydaNia.PS.Database.Upgrade
         /// <param name="policyDefaultValue"> </param>
         /// <param name="policyParentId"> </param>
         /// <param name="policyMultipleValue"> </param>
-        public void InsertPolicy(PolicyIndex policyIndex, string legacyPolicyName, CydaNiaApplication application, PolicyDataType policyDataType, PolicyEnforcer policyEnforcer, string policyRange, string policyDefaultValue, PolicyIndex? policyParentId, bool policyMultipleValue)
+        /// <param name="setLockDown"> Not stored: the Policy table has no lock-down column. </param>
+        public void InsertPolicy(PolicyIndex policyIndex, string legacyPolicyName, CydaNiaApplication application, PolicyDataType policyDataType, PolicyEnforcer policyEnforcer, string policyRange, string policyDefaultValue, PolicyIndex? policyParentId = null, bool policyMultipleValue = false, bool setLockDown = false)
         {
             var dbParameters = new List<DbParameter>();
             dbParameters.Add(primaryDatabase.GetDbParameter("@PolicyIndex", MAParameterDataType.Int, policyIndex));

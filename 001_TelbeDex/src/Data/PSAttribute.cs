@@ -14,6 +14,9 @@ namespace CydaNia.Data.AdminTypes.Attribute
             AttributeValue = attributeValue;
         }
 
+        /// <summary>The attribute's row in the Attributes table; null for one not read from there.</summary>
+        public int? AttributeIndex { get; set; }
+
         public AttributeId AttributeId { get; private set; }
 
         public string AttributeValue { get; private set; }

@@ -107,6 +107,40 @@ namespace CydaNia.PS.Database.Upgrade
             return idList;
         }
 
+        /// <summary>
+        /// Adds an application to the Application table under its own index, named (and described) by its branded name
+        /// </summary>
+        public static void AddApplication(IDatabaseClass _primaryDatabase, CydaNiaApplication application, bool enabled)
+        {
+            if (_primaryDatabase == null)
+            {
+                Logging.Debug($"Cannot insert application into Application table {application} because _primaryDatabase is NULL");
+                return;
+            }
+
+            try
+            {
+                string applicationName = MaFormat.FormatEnum(BrandedResources.ResourceManager, application);
+
+                List<DbParameter> prms = new List<DbParameter>();
+                prms.Add(_primaryDatabase.GetDbParameter("@ApplicationIndex", MAParameterDataType.Int, (int)application));
+                prms.Add(_primaryDatabase.GetDbParameter("@ApplicationName", MAParameterDataType.String, applicationName));
+                prms.Add(_primaryDatabase.GetDbParameter("@Description", MAParameterDataType.String, applicationName));
+                prms.Add(_primaryDatabase.GetDbParameter("@Enabled", MAParameterDataType.Boolean, enabled));
+
+                string insertSql = @"SET IDENTITY_INSERT Application ON;
+                            INSERT INTO Application (ApplicationIndex, ApplicationName, Description, Enabled, ModTimestamp)
+                            VALUES (@ApplicationIndex, @ApplicationName, @Description, @Enabled, GetUtcDate());
+                            SET IDENTITY_INSERT Application OFF;";
+
+                _primaryDatabase.ExecuteCommand(insertSql, prms);
+            }
+            catch (Exception ex)
+            {
+                Logging.Post(TraceCategory.Exception, ActivityLogLevel.Low, TraceMessage.UnhandledException, ex.ToString());
+            }
+        }
+
         public static void InsertApplicationIntoEnterpriseApplicationsTable(IDatabaseClass _primaryDatabase, CydaNiaApplication application, bool enabled, bool turnOn)
         {
             if (_primaryDatabase == null)
@@ -122,7 +156,7 @@ namespace CydaNia.PS.Database.Upgrade
                 prms.Add(_primaryDatabase.GetDbParameter("@Enabled", MAParameterDataType.Boolean, enabled));
                 prms.Add(_primaryDatabase.GetDbParameter("@TurnOn", MAParameterDataType.Boolean, turnOn));
 
-                string insertSql = @"INSERT INTO EnterpriseApplications (EnterpriseIndex, ApplicationIndex, Enabled, TurnedOn, ModTimestamp) 
+                string insertSql = @"INSERT INTO EnterpriseApplications (EnterpriseIndex, ApplicationIndex, Enabled, TurnedOn, ModTimestamp)
                             select EnterpriseIndex, @ApplicationIndex, @Enabled, @TurnOn, GetUtcDate() 
                             FROM Enterprise WHERE enterpriseIndex > 0";
 

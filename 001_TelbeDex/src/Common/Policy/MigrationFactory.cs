@@ -12,22 +12,22 @@ namespace CydaNia.Configuration.Installation
             _policyMigrationDataAccess = policyMigrationDataAccess;
         }
 
-        public IPolicyValueResolver MultipleSelectTakeSuperset(int[] originalPolicyIndexes)
+        public IPolicyValueResolver MultipleSelectTakeSuperset(params int[] originalPolicyIndexes)
         {
             return new MigratePolicyResolver(new EnumRangeSelector(), new EnumValueSelector(), originalPolicyIndexes, _policyMigrationDataAccess);
         }
 
-        public IPolicyValueResolver ChooseLargestNumber(int[] originalPolicyIndexes)
+        public IPolicyValueResolver ChooseLargestNumber(params int[] originalPolicyIndexes)
         {
             return new MigratePolicyResolver(new MaxNumericRangeSelector(), new MaxNumericValueSelector(), originalPolicyIndexes, _policyMigrationDataAccess);
         }
 
-        public IPolicyValueResolver BooleanDefaultToNo(int[] originalPolicyIndexes)
+        public IPolicyValueResolver BooleanDefaultToNo(params int[] originalPolicyIndexes)
         {
             return new MigratePolicyResolver(new BooleanRangeSelector(), new BooleanValueSelector(), originalPolicyIndexes, _policyMigrationDataAccess);
         }
         
-        public IPolicyValueResolver ChooseSmallestNumber(int[] originalPolicyIndexes)
+        public IPolicyValueResolver ChooseSmallestNumber(params int[] originalPolicyIndexes)
         {
             return new MigratePolicyResolver(new MinNumericRangeSelector(), new MinNumericValueSelector(), originalPolicyIndexes, _policyMigrationDataAccess);
         }
@@ -37,12 +37,12 @@ namespace CydaNia.Configuration.Installation
             return new MigratePolicyResolver(new EnumRangeSelector(), new AllSameEnumElseUseDefaultValueSelector(defaultValue), originalPolicyIndexes, _policyMigrationDataAccess);
         }
 
-        public IMultiValuePolicyValueResolver IncludeAllUniqueValues(string defaultRange, int[] originalPolicyIndexes)
+        public IMultiValuePolicyValueResolver IncludeAllUniqueValues(string defaultRange, params int[] originalPolicyIndexes)
         {
             return new MultiValueMigrator(defaultRange, originalPolicyIndexes, _policyMigrationDataAccess);
         }
 
-        public IPolicyValueResolver TakeString(int[] originalPolicyIndexes)
+        public IPolicyValueResolver TakeString(params int[] originalPolicyIndexes)
         {
             return new MigratePolicyResolver(new MinNumericRangeSelector(), new EnumValueSelector(), originalPolicyIndexes, _policyMigrationDataAccess);
         }

@@ -114,7 +114,7 @@ namespace CydaNia.PS.Database.Upgrade
                 }
 
                 // In latest PS, the tab is turned off from console side till required features implemented in Agent
-                UpgradeHelper.InsertApplicationIntoEnterpriseApplicationsTable(_primaryDatabase, CydaNiaApplication.Agent, enabled: false, turnedOn: false);
+                UpgradeHelper.InsertApplicationIntoEnterpriseApplicationsTable(_primaryDatabase, CydaNiaApplication.Agent, enabled: false, turnOn: false);
 
             }
             catch (System.Exception e)
@@ -142,7 +142,7 @@ namespace CydaNia.PS.Database.Upgrade
                     int groupIndex = (int) drEnum["GroupIndex"];
 
                     // Fetch applications enabled for this group
-                    Dictionary<CydaNiaApplication, bool> applicationsEnabled = adp.GetApplicationEnabledForGroup(groupIndex, CydaNiaApplication.Finder);
+                    bool applicationsEnabled = adp.GetApplicationEnabledForGroup(groupIndex, CydaNiaApplication.Finder);
 
                     UpgradeHelper.InsertApplicationIntoGroupApplicationsTable(_primaryDatabase, groupIndex, CydaNiaApplication.Agent, enabled: false);
                 }

@@ -643,7 +643,7 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
             var parameters = new List<DbParameter>();
             parameters.Add(_primaryDatabase.GetDbParameter("@PolicyIndex", MAParameterDataType.Integer, policyIndex));
             parameters.Add(_primaryDatabase.GetDbParameter("@ApplicationIndex", MAParameterDataType.Integer, (int) application));
-            parameters.Add(_primaryDatabase.GetDbParameter("@PolicyName", MAParameterDataType.String, MaFormat.FormatEnum<PolicyIndex>(ServerSharedResources.ResourceManager, policyIndex, "Name_")));
+            parameters.Add(_primaryDatabase.GetDbParameter("@PolicyName", MAParameterDataType.String, ServerSharedResources.ResourceManager.FormatEnum(policyIndex, "Name_")));
             parameters.Add(_primaryDatabase.GetDbParameter("@PolicyDataType", MAParameterDataType.Integer, (int)policyDataType));
             parameters.Add(_primaryDatabase.GetDbParameter("@PolicyRange", MAParameterDataType.String, policyRange));
             parameters.Add(_primaryDatabase.GetDbParameter("@PolicyDefaultValue", MAParameterDataType.String, policyDefaultValue));
