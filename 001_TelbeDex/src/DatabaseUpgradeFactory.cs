@@ -1,5 +1,4 @@
 using System;
-using DatabaseClass;
 using CydaNia.Configuration.InstallProcesses;
 using CydaNia.Data.Audit;
 using CydaNia.Data.ClientTypes.Communications;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DatabaseClass;
 using CydaNia.Configuration.InstallProcesses;
 using CydaNia.Data;
 using CydaNia.Data.Audit;

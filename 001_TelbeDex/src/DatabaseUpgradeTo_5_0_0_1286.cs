@@ -1,5 +1,4 @@
 using System;
-using DatabaseClass;
 using CydaNia.Configuration.InstallProcesses;
 using CydaNia.Diagnostics;
 using CydaNia.Data.Audit;

@@ -70,6 +70,10 @@ namespace SqlServerStandIn
                         case "CLUSTERED":
                         case "NONCLUSTERED":
                             continue;
+                        case "ISNULL":
+                            // ISNULL is an operator in SQLite
+                            Emit(output, "IFNULL", token.Space);
+                            continue;
                         case "CURRENT_TIMESTAMP":
                             Emit(output, "GETDATE()", token.Space);
                             continue;

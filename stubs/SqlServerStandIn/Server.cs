@@ -70,7 +70,6 @@ namespace SqlServerStandIn
             connection.CreateFunction("GETDATE", () => FormatDateTime(DateTime.Now), false);
             connection.CreateFunction("SYSDATETIME", () => FormatDateTime(DateTime.Now), false);
             connection.CreateFunction("NEWID", () => Guid.NewGuid().ToString().ToUpperInvariant(), false);
-            connection.CreateFunction("ISNULL", (object value, object replacement) => value ?? replacement, true);
             connection.CreateFunction("LEN", (string value) => value == null ? (long?)null : value.TrimEnd(' ').Length, true);
             connection.CreateFunction("DATALENGTH", (object value) => value == null ? (long?)null :
                 value is byte[] bytes ? bytes.Length : Encoding.Unicode.GetByteCount(Convert.ToString(value, CultureInfo.InvariantCulture)), true);

@@ -276,8 +276,8 @@ namespace SqlServerStandIn
         {
             Token token = tokens[i], previous = current[current.Count - 1], first = current[0];
             Token next = i + 1 < tokens.Count ? tokens[i + 1] : null;
-            string[] joiners = { "ON", "FOR", "AFTER", "OF", "INSTEAD", ",", "UNION", "ALL", "EXCEPT", "INTERSECT", "AS", "EXISTS", "IN", "(" };
-            if (joiners.Any(previous.Is))
+            string[] joiners = { "FOR", "AFTER", "OF", "INSTEAD", ",", "UNION", "ALL", "EXCEPT", "INTERSECT", "AS", "EXISTS", "IN", "(" };
+            if (joiners.Any(previous.Is) || (previous.Is("ON") && (token.Is("DELETE") || token.Is("UPDATE"))))
             {
                 return false;
             }

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
-using DatabaseClass;
 using CydaNia.Security.Cryptography;
 using CydaNia.Data.ClientTypes.Policy;
 using CydaNia.Data.ClientTypes;
-using CydaNia.Data.ClientTypes.Dashboard;
 using CydaNia.Data.ClientTypes.Communications;
 
 namespace CydaNia.PS.Database.Install

@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using DatabaseClass;
 using CydaNia.Configuration.InstallProcesses;
 using CydaNia.Diagnostics;
 using CydaNia.Configuration.Installation.InstallProcess;

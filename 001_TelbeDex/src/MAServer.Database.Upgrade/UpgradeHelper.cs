@@ -7,18 +7,13 @@ using System.Linq;
 using CydaNia.Configuration.InstallProcesses;
 using CydaNia.Data;
 using CydaNia.Data.AdminTypes.Enterprise;
-using CydaNia.Data.AdminTypes.Group;
 using CydaNia.Data.AdminTypes.Util;
 using CydaNia.Data.ClientTypes;
 using CydaNia.Data.ClientTypes.Audit;
 using CydaNia.Data.ClientTypes.Policy;
 using CydaNia.Data.DataProcessor.Enterprise;
-using CydaNia.Data.DataProcessor.Group;
 using CydaNia.Data.DataProcessor.Policy;
 using CydaNia.Diagnostics;
-using CydaNia.DirectoryServices.ActiveDirectory;
-using CydaNia.PS.Database.PolicyChanges;
-using CydaNia.Security.Cryptography.Policy;
 
 namespace CydaNia.PS.Database.Upgrade
 {

@@ -12,7 +12,6 @@ using CydaNia.Data.ClientTypes.Policy;
 using CydaNia.Data.DataProcessor.Enterprise;
 using CydaNia.Data.DataProcessor.Policy;
 using CydaNia.Diagnostics;
-using CydaNia.PS.Database.PolicyChanges;
 
 namespace CydaNia.PS.Database.Upgrade._3_1_3
 {

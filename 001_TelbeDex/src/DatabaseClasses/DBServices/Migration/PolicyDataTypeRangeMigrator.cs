@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Data.Common;
-using CydaNia.Data.AdminTypes.Policy.PolicyGuiHelper;
 using CydaNia.Data;
 using CydaNia.Data.DataProcessor.Policy;
 using CydaNia.Data.ClientTypes.Policy;
-using CydaNia.Data.ClientTypes.Policy.PolicySettings;
-using CydaNia.Data.ClientTypes.Policy.ActivityMonitor;
-using CydaNia.Data.ClientTypes.Policy.Core;
 using CydaNia.Data.ClientTypes.Communications;
 using CydaNia.Diagnostics;
 

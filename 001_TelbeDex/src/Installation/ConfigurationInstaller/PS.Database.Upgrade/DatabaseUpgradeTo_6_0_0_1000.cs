@@ -8,12 +8,10 @@ using CydaNia.Data.Audit;
 using CydaNia.Data.ClientTypes;
 using CydaNia.Data.DataProcessor.Application;
 using CydaNia.Data.ClientTypes.Communications;
-using CydaNia.Data.ClientTypes.Application;
-using CydaNia.Data.ClientTypes.Widget;
 using Policy = CydaNia.Data.ClientTypes.Policy;
 using Audit = CydaNia.Data.ClientTypes.Audit;
 
-using IDatabaseClass = CydaNia.Configuration.IDatabaseClass;
+using IDatabaseClass = CydaNia.IDatabaseClass;
 
 namespace CydaNia.PS.Database.Upgrade
 {

@@ -92,7 +92,7 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
                 parms.Add(parm);
 
                 parm = this.installedDatabase.GetDbParameter("@DisplayText", MAParameterDataType.MAChar, 
-                    MaFormat.FormatEnum<AuditMessage>(ServerSharedResources.ResourceManager, auditCategory));
+                    MaFormat.FormatEnum<AuditCategory>(ServerSharedResources.ResourceManager, auditCategory));
                 parms.Add(parm);
 
                 this.installedDatabase.ExecuteCommand
@@ -113,7 +113,7 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
                 parms.Add(parm);
 
                 parm = this.installedDatabase.GetDbParameter("@DisplayText", MAParameterDataType.MAChar, 
-                    MaFormat.FormatEnum<AuditMessage>(ServerSharedResources.ResourceManager, auditSeverity));
+                    MaFormat.FormatEnum<AuditSeverity>(ServerSharedResources.ResourceManager, auditSeverity));
                 parms.Add(parm);
 
                 this.installedDatabase.ExecuteCommand

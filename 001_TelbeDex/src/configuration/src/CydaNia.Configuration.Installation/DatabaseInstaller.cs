@@ -1,10 +1,8 @@
 using System.DirectoryServices;
 using System.ServiceProcess;
-using DatabaseClass;
 using CydaNia.Data.AdminTypes;
 using CydaNia.Data.ClientTypes;
 using CydaNia.Data.ClientTypes.Communications;
-using CydaNia.DirectoryServices.ActiveDirectory;
 using CydaNia.PS.Database.Upgrade;
 
 namespace CydaNia.PS.Database.Install

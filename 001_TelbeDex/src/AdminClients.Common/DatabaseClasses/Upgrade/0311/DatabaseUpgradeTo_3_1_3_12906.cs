@@ -8,16 +8,9 @@ using CydaNia.Data.ClientTypes;
 using CydaNia.Data.ClientTypes.Communications;
 using CydaNia.Data.DataProcessor.Policy;
 using CydaNia.Data.DataProcessor;
-using CydaNia.Data.Loggers;
 using CydaNia.Diagnostics;
-using CydaNia.Data.AdminTypes.Policy.PolicyGuiHelper;
-using CydaNia.Data.AdminTypes.Data;
 using CydaNia.Data.ClientTypes.Policy;
-using CydaNia.Data.ClientTypes.Policy.PolicySettings;
-using CydaNia.Data.ClientTypes.Policy.ActivityMonitor;
-using CydaNia.Data.ClientTypes.Policy.Core;
 using System.Data.Common;
-using AdminClients.Common.DatabaseClasses;
 
 namespace CydaNia.PS.Database.Upgrade._3_1_3
 {

@@ -4,7 +4,6 @@ using System.Data;
 
 using Microsoft.Win32;
 
-using DatabaseClass;
 using CydaNia;
 using CydaNia.Configuration.InstallProcesses;
 using CydaNia.Data;
@@ -15,11 +14,8 @@ using CydaNia.Data.Audit;
 using CydaNia.Data.ClientTypes;
 using CydaNia.Data.ClientTypes.Audit;
 using CydaNia.Data.ClientTypes.Communications;
-using CydaNia.Data.ClientTypes.Environment;
 using CydaNia.Data.ClientTypes.Policy;
-using CydaNia.DataAccessLayer.MSSQL;
 using CydaNia.Diagnostics;
-using CydaNia.PolicyServer.DataAccessLayer;
 using MALocalization;
 
 namespace CydaNia.PS.Database.Upgrade

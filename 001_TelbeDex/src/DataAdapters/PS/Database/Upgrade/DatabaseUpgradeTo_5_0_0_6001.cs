@@ -1,6 +1,5 @@
 using System;
 
-using DatabaseClass;
 using CydaNia;
 using CydaNia.Configuration.InstallProcesses;
 using CydaNia.Data.ClientTypes.Audit;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using DatabaseClass;
 using CydaNia;
 using CydaNia.Configuration.InstallProcesses;
 using CydaNia.Data;
@@ -11,11 +10,8 @@ using CydaNia.Data.Audit;
 using CydaNia.Data.ClientTypes;
 using CydaNia.Data.ClientTypes.Audit;
 using CydaNia.Data.ClientTypes.Communications;
-using CydaNia.Data.ClientTypes.Environment;
 using CydaNia.Data.ClientTypes.Policy;
-using CydaNia.DataAccessLayer.MSSQL;
 using CydaNia.Diagnostics;
-using CydaNia.PolicyServer.DataAccessLayer;
 using MALocalization;
 
 namespace CydaNia.PS.Database.Upgrade

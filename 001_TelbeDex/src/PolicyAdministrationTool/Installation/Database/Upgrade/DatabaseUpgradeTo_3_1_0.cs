@@ -7,11 +7,9 @@ using System.Data.Common;
 using CydaNia;
 using CydaNia.Data;
 using CydaNia.Data.DataProcessor;
-using CydaNia.Data.DataProcessor.CydaNiaUser;
 using CydaNia.Data.DataProcessor.Policy;
 using CydaNia.Diagnostics;
 using CydaNia.Security.Cryptography;
-using CydaNia.ServiceProcess;
 using CydaNia.Configuration.InstallProcesses;
 
 namespace CydaNia.PS.Database.Upgrade

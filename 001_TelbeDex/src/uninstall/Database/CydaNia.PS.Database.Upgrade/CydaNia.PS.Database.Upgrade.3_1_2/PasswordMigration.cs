@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
-using CydaNia.Credentials;
 using CydaNia.Data;
 using CydaNia.Data.AdminTypes.Password;
 using CydaNia.Data.AdminTypes.Util;

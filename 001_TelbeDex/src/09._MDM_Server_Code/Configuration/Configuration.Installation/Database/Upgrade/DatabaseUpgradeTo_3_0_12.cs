@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Diagnostics;
-using DBClass;
 using CydaNia.Configuration.InstallProcesses;
 using CydaNia.Data;
 using CydaNia.Data.AdminTypes;

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Linq;
 
 using Policy = CydaNia.Data.ClientTypes.Policy;
-using CydaNia.DirectoryServices.ActiveDirectory;
 using System.Windows.Forms;
 using CydaNia.Data.AdminTypes;
 using CydaNia.Data.ClientTypes;
