@@ -1,5 +1,6 @@
 // Stand-in for Microsoft SQL Server: rewrites the T-SQL forms the setup program uses into SQLite SQL
-// (db.dbo.table names, [names], N'..', TOP n, identity and date functions, catalog views, string concatenation).
+// (db.dbo.table names, [names], N'..', 0x.. binary constants, TOP n, identity and date functions, catalog views,
+// string concatenation).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -128,6 +129,13 @@ namespace SqlServerStandIn
                     }
                     string canonical = parameters.Keys.FirstOrDefault(k => k.Equals(token.Text, StringComparison.OrdinalIgnoreCase));
                     Emit(output, canonical ?? token.Text, token.Space);
+                    continue;
+                }
+                else if (token.Kind == TokenKind.Number && token.Text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+                {
+                    // binary constant 0x0A1B: a blob, not SQLite's hexadecimal integer
+                    string hex = token.Text.Substring(2);
+                    Emit(output, "X'" + (hex.Length % 2 == 1 ? "0" : "") + hex + "'", token.Space);
                     continue;
                 }
                 else if (token.Is("+") && (Stringish(tokens, i - 1) || Stringish(tokens, i + 1)))

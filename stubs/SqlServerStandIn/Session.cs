@@ -685,9 +685,22 @@ namespace SqlServerStandIn
         }
 
         /// <summary>ALTER TABLE ADD for one column. SQLite takes no NOT NULL without a default and no function default:
-        /// such a column is added plainly and existing rows get the default, as SQL Server gives them.</summary>
+        /// such a column is added plainly and existing rows get the default, as SQL Server gives them. SQLite adds no
+        /// UNIQUE column either: the column is added, then indexed as SQL Server's unique constraint is.</summary>
         private string AddColumn(string table, List<Token> column, List<StatementResult> results)
         {
+            int unique = column.FindIndex(x => x.Is("UNIQUE"));
+            if (unique > 0)
+            {
+                int from = unique >= 2 && column[unique - 2].Is("CONSTRAINT") ? unique - 2 : unique;
+                string bare = table.Substring(SchemaOf(table).Length);
+                string index = from < unique ? column[unique - 1].Text : "UQ_" + bare.Trim('"') + "_" + column[0].Text;
+                var plain = new List<Token>(column);
+                plain.RemoveRange(from, unique - from + 1);
+                string outcome = AddColumn(table, plain, results);
+                Command("CREATE UNIQUE INDEX " + SchemaOf(table) + Quote(index) + " ON " + bare + " (" + Quote(column[0].Text) + ")", results, false);
+                return outcome;
+            }
             int defaultAt = column.FindIndex(x => x.Is("DEFAULT"));
             int notNull = column.FindIndex(x => x.Is("NOT") );
             List<Token> defaultExpression = null;
