@@ -125,6 +125,8 @@ INSERT INTO GroupPolicy (ValueIndex, EnterpriseIndex, GroupIndex, PolicyIndex, C
     (51, 1, NULL, 267, NULL, 'True', '', 0x01),
     (52, 1, NULL, 275, NULL, 'True', '', 0x01),
     (53, 1, 7, 267, NULL, 'True', '', 0x01),
+    (54, 1, 7, 43, NULL, 'True', '', 0x01),
+    (55, 1, 7, 275, NULL, 'True', '', 0x01),
     (60, 1, NULL, 295, NULL, 'value', 'old preboot range', 0x01),
     (61, 1, NULL, 296, NULL, 'value', 'old range', 0x01),
     (62, 1, NULL, 297, NULL, 'True', '', 0x01),

@@ -39,7 +39,7 @@ CREATE TABLE Policy (PolicyIndex int IDENTITY(1,1) NOT NULL, ApplicationIndex in
 SET IDENTITY_INSERT Policy ON;
 INSERT INTO Policy (PolicyIndex, ApplicationIndex, PolicyName, PolicyDataType, PolicyRange, PolicyDefaultValue, PolicyParentId, PolicyMultipleValue) VALUES
     (43, 22, 'EncryptDevice', 48, '', 'True', NULL, 0),
-    (265, 15, 'ACTIVE_DIRECTORY_GROUP', 23, '256', '', NULL, 0),
+    (265, 15, 'ACTIVE_DIRECTORY_GROUP', 23, '512', '', NULL, 0),
     (267, 23, 'POLICIES', 49, '', 'True', NULL, 0),
     (275, 22, 'LoginUserBackgroundColor', 49, '', 'True', NULL, 0),
     (288, 22, 'Network', 49, '', 'True', NULL, 0),
