@@ -198,7 +198,8 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
 
             LogDatabaseLogonController =
                 new LogDatabaseLogonController(ParentControl, "LogDatabaseLogon");
-            _oldTmeeServicePort = _newTmeeServicePort = GetTmeeSerivcePort();
+            _oldTmeeServicePort = GetTmeeSerivcePort();
+            _newTmeeServicePort = _oldTmeeServicePort == -1 ? _newTmeeServicePort : _oldTmeeServicePort;
             RestoreTmeeServiceController = new RestoreTmeeServiceController(ParentControl,
                 "RestoreTmeeService") {Port = _newTmeeServicePort};
 
@@ -709,7 +710,7 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
         private void ServiceLogonBack(Object sender, EventArgs e)
         {
             // On a fresh install the previous page is the enterprise admin page.
-            if (IsNewInstall())
+            if (isFreshInstall())
             {
                 CreateEnterpriseAdminController.GoBack();
             }
@@ -1191,8 +1192,8 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
                 == ClientWebServiceInstallLocationController.NewPort ||
                 WebSite
                 .IsPortInUse(newProxyPort.ToString(),
-                oldProxyPort.ToString(),
-                _oldTmeeServicePort.ToString())
+                new[] { oldProxyPort.ToString(),
+                _oldTmeeServicePort.ToString() })
                                 )
             {
                 ClientWebServiceInstallLocationController.ShowPortIsInUse();

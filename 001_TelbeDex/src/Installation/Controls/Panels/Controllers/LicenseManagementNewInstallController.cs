@@ -4,7 +4,7 @@
 using System;
 using System.Windows.Forms;
 using CydaNia.Configuration.Installation.Panels;
-using CydaNia.Data.AdminTypes.License.PrLicensingModule;
+using static CydaNia.Data.AdminTypes.License.PrLicensingModule;
 using CydaNia.Diagnostics;
 
 namespace CydaNia.Configuration.Installation.Controls.Panels.Controllers

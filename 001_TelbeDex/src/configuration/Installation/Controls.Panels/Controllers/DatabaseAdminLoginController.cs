@@ -228,6 +228,12 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
                             NonBrandedResources.AnError,
                             MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
+                    else
+                    {
+                        MessageBox.Show( parentControl.Owner, psException.Message,
+                            NonBrandedResources.DatabaseCheckFailed,
+                            MessageBoxButtons.OK, MessageBoxIcon.Error );
+                    }
                 }
             }
             else

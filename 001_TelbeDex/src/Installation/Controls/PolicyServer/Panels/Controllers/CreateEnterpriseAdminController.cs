@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using CydaNia.Configuration.Installation;
 using CydaNia.Configuration.Installation.Controls.Panels.Controllers;
 using CydaNia.Configuration.Installation.Panels;
-using CydaNia.Data.AdminTypes.License.PrLicensingModule;
+using static CydaNia.Data.AdminTypes.License.PrLicensingModule;
 
 namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
 {
