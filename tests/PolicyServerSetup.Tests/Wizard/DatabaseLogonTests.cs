@@ -6,7 +6,6 @@ using CydaNia.Data.ClientTypes;
 using CydaNia.Diagnostics;
 using CydaNia.PolicyServer.Installation.Controls.Panels.Controllers;
 using CydaNia.PolicyServer.Installation.InstallProcess;
-using Microsoft.Win32;
 using PolicyServerSetup.Tests.Database;
 using Xunit;
 
@@ -63,21 +62,12 @@ namespace PolicyServerSetup.Tests.Wizard
 				panel.SqlExpress.Checked = true;
 
 				Logon(panel, "", "", "Strong#2026");
-				try
+				using (new SeededKey(DotNet20Key, "Install", 1, "SP", 2))
 				{
-					using (var key = Registry.LocalMachine.CreateSubKey(DotNet20Key))
-					{
-						key.SetValue("Install", 1);
-						key.SetValue("SP", 2);
-					}
 					Logon(panel, "", "", "short#1");
 					Logon(panel, "", "", "lowercaseonly");
 					Assert.False(continued);
 					Logon(panel, "", "", "Strong#2026");
-				}
-				finally
-				{
-					Registry.LocalMachine.DeleteSubKeyTree(DotNet20Key);
 				}
 
 				Assert.Equal(new[]

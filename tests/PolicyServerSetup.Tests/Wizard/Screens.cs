@@ -43,17 +43,6 @@ namespace PolicyServerSetup.Tests.Wizard
 			return (screens ?? Parent).Cast<Control>().Single(screen => screen.Visible);
 		}
 
-		/// <summary>Waits, answering message boxes, until the condition holds.</summary>
-		public void WaitFor(Func<bool> condition)
-		{
-			var until = DateTime.Now.AddSeconds(60);
-			while (!condition() && DateTime.Now < until)
-			{
-				Application.DoEvents();
-			}
-			Assert.True(condition());
-		}
-
 		public static void Execute(SqlServerLogon logon, string sql)
 		{
 			using (var connection = new SqlConnection(logon.GetConnectionString("master")))

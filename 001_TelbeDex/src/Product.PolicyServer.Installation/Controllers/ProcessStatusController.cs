@@ -42,6 +42,7 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
             {
                 _installController.MainInstallerForm.ControlBox = false;
             }
+            Process.ProcessStarted += Status;
             Process.ProcessStatus += Status;
             Process.ProcessComplete += Ended;
             Process.ProcessFailed += Ended;
@@ -60,6 +61,7 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
 
         private void Ended(MonitoredProcess sender, TraceRecord record)
         {
+            sender.ProcessStarted -= Status;
             sender.ProcessStatus -= Status;
             sender.ProcessComplete -= Ended;
             sender.ProcessFailed -= Ended;
