@@ -23,6 +23,11 @@ namespace CydaNia.PS.InstallProcess
 			get { return _policyServerProduct; }
 		}
 
+		public bool ShowDbAccountPage
+		{
+			get { return false; }
+		}
+
 		public void Install(string[] args, string resourceBasePath)
 		{
 			var parameters = InstallParameterHelper.GetInstallParameterDictionary(args);

@@ -321,7 +321,7 @@ namespace CydaNia.Configuration.Installation
         /// <param name="port">port string</param>
         /// <param name="ignorePorts">array of ignored port in string format </param>
         /// <returns></returns>
-        public static bool IsPortInUse(string port, string[] ignorePorts = null)
+        public static bool IsPortInUse(string port, params string[] ignorePorts)
         {
             using (DirectoryEntry iisDirEntry = new DirectoryEntry(_rootPath))
             {

@@ -7,6 +7,7 @@ namespace CydaNia.Data.ClientTypes
 	{
 		System = 0,
 		Service = 3,
+		User = Service,
 		NewCredentials = 9
 	}
 }

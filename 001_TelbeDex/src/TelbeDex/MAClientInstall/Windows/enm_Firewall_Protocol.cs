@@ -1,0 +1,12 @@
+namespace CydaNia.Configuration.Installation.Windows
+{
+    /// <summary>
+    /// The protocol of a firewall rule; its value indexes the protocol names netsh takes.
+    /// </summary>
+    public enum enm_Firewall_Protocol
+    {
+        TCP = 1,
+        UDP = 2,
+        All = 3
+    }
+}
