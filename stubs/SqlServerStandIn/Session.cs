@@ -382,7 +382,7 @@ namespace SqlServerStandIn
 
         private void AddRoleMember(string database, string role, string member)
         {
-            ExecuteMaster("INSERT OR IGNORE INTO standin_rolemembers SELECT $db, $r, name FROM standin_users WHERE dbname = $db AND name = $m",
+            ExecuteMaster("INSERT OR REPLACE INTO standin_rolemembers SELECT $db, $r, name FROM standin_users WHERE dbname = $db AND name = $m",
                 "User or role '" + member + "' does not exist in this database.", ("$db", database), ("$r", role), ("$m", member));
         }
 
