@@ -33,9 +33,16 @@ namespace CydaNia.DirectoryServices
             }
         }
 
+        /// <summary>Closes the connection; a failure to close it does not change what the bind gave.</summary>
         public void Dispose()
         {
-            _entry.Dispose();
+            try
+            {
+                _entry.Dispose();
+            }
+            catch (Exception)
+            {
+            }
         }
     }
 
