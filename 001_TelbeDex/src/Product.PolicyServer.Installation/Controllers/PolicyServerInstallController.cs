@@ -1192,8 +1192,8 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
                 == ClientWebServiceInstallLocationController.NewPort ||
                 WebSite
                 .IsPortInUse(newProxyPort.ToString(),
-                new[] { oldProxyPort.ToString(),
-                _oldTmeeServicePort.ToString() })
+                oldProxyPort.ToString(),
+                _oldTmeeServicePort.ToString())
                                 )
             {
                 ClientWebServiceInstallLocationController.ShowPortIsInUse();

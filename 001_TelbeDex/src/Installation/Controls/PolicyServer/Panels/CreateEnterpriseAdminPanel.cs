@@ -21,9 +21,9 @@ namespace CydaNia.Configuration.Installation.Panels
             Confirmation = AddTextBox(NonBrandedResources.LabelConfirmPassword, true);
         }
 
-        public PrLicensingModule.PrLicenseInfo LicenseInfo { private get; set; }
+        public CydaNia.Data.AdminTypes.License.PrLicensingModule.PrLicenseInfo LicenseInfo { private get; set; }
 
-        public PrLicensingModule.PrLicenseProfile LicenseProfile { private get; set; }
+        public CydaNia.Data.AdminTypes.License.PrLicensingModule.PrLicenseProfile LicenseProfile { private get; set; }
 
         public int LicenseState { private get; set; }
 

@@ -1,12 +1,13 @@
 namespace CydaNia.Data.ClientTypes
 {
 	/// <summary>
-	/// How a service or an application pool logs on (values as IIS AppPoolIdentityType takes them)
+	/// How a service or an application pool logs on (values as IIS AppPoolIdentityType takes them: a domain account is SpecifiedUser under each of its names)
 	/// </summary>
 	public enum WindowsLogonType
 	{
 		System = 0,
 		Service = 3,
-		NewCredentials = 9
+		User = Service,
+		NewCredentials = Service
 	}
 }

@@ -1,7 +1,7 @@
 using System;
 using Microsoft.Win32;
 
-namespace PolicyServerSetup.Tests.Wizard
+namespace PolicyServerSetup.Tests
 {
 	/// <summary>
 	/// A key under HKLM with the values given; disposing removes the values, and the key and its parents that it created.
