@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using CydaNia.Configuration.Installation.SqlServer;
+using CydaNia.Configuration.InstallProcesses;
+using CydaNia.Data;
+using CydaNia.Data.DataProcessor.Policy;
+using CydaNia.Diagnostics;
+using CydaNia.PolicyServer.Installation.InstallProcess;
+using Xunit;
+
+namespace PolicyServerSetup.Tests.Database
+{
+	public class DatabaseUpgradeTests
+	{
+		private readonly List<object[]> _status = new List<object[]>();
+
+		/// <summary>Both databases at an older version, from a script of the tests (CydaNiaDB, "-- CydaNiaLog", CydaNiaLog).</summary>
+		private static void Seed(SqlServer server, string script)
+		{
+			string text;
+			using (var reader = new StreamReader(typeof(DatabaseUpgradeTests).Assembly.GetManifestResourceStream(script)))
+			{
+				text = reader.ReadToEnd();
+			}
+			Run(server.Sa, "master", "CREATE DATABASE CydaNiaDB; CREATE DATABASE CydaNiaLog");
+			string[] databases = text.Split(new[] { "-- CydaNiaLog" }, StringSplitOptions.None);
+			Run(server.Sa, "CydaNiaDB", databases[0]);
+			Run(server.Sa, "CydaNiaLog", databases[1]);
+		}
+
+		/// <summary>Runs a script batch by batch, as a query tool sends what GO separates.</summary>
+		private static object Run(SqlServerLogon logon, string database, string sql)
+		{
+			using (var connection = new SqlConnection(logon.GetConnectionString(database)))
+			{
+				connection.Open();
+				object result = null;
+				foreach (string batch in Regex.Split(sql, @"^GO\s*$", RegexOptions.Multiline).Where(b => b.Trim().Length > 0))
+				{
+					result = new SqlCommand(batch, connection).ExecuteScalar();
+				}
+				return result;
+			}
+		}
+
+		/// <summary>The upgrade as the install runs it: PrimaryDatabaseUpdateProcess with the status queue.</summary>
+		private void Upgrade(SqlServer server, string installedVersion)
+		{
+			new PrimaryDatabaseUpdateProcess(server.Sa, server.Sa, "CydaNiaDB", server.Sa, server.Sa, "CydaNiaLog", installedVersion, null)
+				.Run(new MonitoredProcessStatusQueue((message, values) => _status.Add(new object[] { message }.Concat(values).ToArray())));
+		}
+
+		/// <summary>The versions that the steps announced, in order.</summary>
+		private string Steps()
+		{
+			return string.Join(" ", _status.Where(s => !s[0].Equals(TraceMessage.DATABASE_UPGRADED)).SelectMany(s => s.OfType<Version>()));
+		}
+
+		[Theory]
+		[InlineData("From_6_0_0_1078.sql", "6.0.0.1078", "6.0.0.1100 6.0.0.1160 6.0.0.2000 6.0.0.3000",
+			"SELECT PolicyDefaultValue FROM Policy WHERE PolicyIndex = 301", "114")]
+		[InlineData("From_5_0_0_3015.sql", "5.0.0.3015", "5.0.0.5000 5.0.0.6001 6.0.0.1000 6.0.0.1078 6.0.0.1100 6.0.0.1160 6.0.0.2000 6.0.0.3000",
+			"SELECT COUNT(*) FROM GroupPolicy WHERE PolicyIndex = 268 AND PolicyValue = 'True'", 2)]
+		[InlineData("From_3_1_3_12906.sql", "3.1.3.12906", "5.0.0.1098 5.0.0.1186 5.0.0.1271 5.0.0.1286 5.0.0.3015 5.0.0.5000 5.0.0.6001 6.0.0.1000 6.0.0.1078 6.0.0.1100 6.0.0.1160 6.0.0.2000 6.0.0.3000",
+			"SELECT COUNT(*) FROM CydaNiaUser WHERE AllowInstallToEnterprise = 1", 2)]
+		public void AnInstalledVersionIsUpgradedStepByStepToTheCurrentOne(string script, string installedVersion, string steps, string changedRow, object changedValue)
+		{
+			using (var server = new SqlServer())
+			{
+				Seed(server, script);
+
+				Upgrade(server, installedVersion);
+
+				Assert.Equal(steps, Steps());
+				var check = new DatabaseCheckProcess(null, null);
+				Assert.Equal("6.0.0.3000", check.CheckDatabase(server.Sa, "CydaNiaDB"));
+				Assert.Equal("6.0.0.3000", check.CheckDatabase(server.Sa, "CydaNiaLog"));
+				Assert.Equal(changedValue, Run(server.Sa, "CydaNiaDB", changedRow));
+				// the reports: the old ones disabled, the known ones added and given to the enterprise
+				Assert.Equal(21, Run(server.Sa, "CydaNiaDB", "SELECT COUNT(*) FROM EnterpriseReport r JOIN Reports k ON k.ReportIndex = r.ReportIndex WHERE k.Active = 1 AND r.EnterpriseIndex = 1"));
+				Assert.Equal(1, Run(server.Sa, "CydaNiaDB", "SELECT COUNT(*) FROM Reports WHERE Active = 0"));
+				Assert.DoesNotContain(" error: ", server.Journal);
+			}
+		}
+
+		[Fact]
+		public void AStepRewritesPolicyValuesWithTheirHmac()
+		{
+			using (var server = new SqlServer())
+			{
+				Seed(server, "From_6_0_0_1078.sql");
+
+				Upgrade(server, "6.0.0.1078");
+
+				var primary = new SQLDatabase("CydaNiaDB", "sa", SqlServer.SaPassword, server.Name, false);
+				primary.ConnectToDatabase();
+				var row = primary.SelectQuery("SELECT PolicyValue, PolicyValueHmac FROM GroupPolicy WHERE PolicyIndex = 297").Tables[0].Rows[0];
+				Assert.Equal("False", row["PolicyValue"]);
+				Assert.Equal(new PolicyIntegrityDataProcessor(primary).GetPolicyValueHmac("False", 297, 1), row["PolicyValueHmac"]);
+				Assert.Equal(0, primary.SelectValue<int>("SELECT COUNT(*) FROM Policy WHERE PolicyIndex IN (298, 299, 300)"));
+				Assert.Contains("<PolicyValueEnum>WEBAUTHN</PolicyValueEnum>", primary.SelectValue<string>("SELECT PolicyRange FROM GroupPolicy WHERE PolicyIndex = 296"));
+				primary.DisconnectFromDatabase();
+				Assert.Equal(0, Run(server.Sa, "CydaNiaLog", "SELECT COUNT(*) FROM RepairedRecord"));
+			}
+		}
+
+		[Fact]
+		public void DatabasesAtTheCurrentVersionRunNoStep()
+		{
+			using (var server = new SqlServer())
+			{
+				var application = new SqlServerLogon(server.Name, "policyapp", "App#Pass2026");
+				new PrimaryDatabaseInstallProcess(server.Sa, application, "CydaNiaDB").Run(new MonitoredProcessStatusQueue((m, v) => { }));
+				new LogDatabaseInstallProcess(server.Sa, application, "CydaNiaLog").Run(new MonitoredProcessStatusQueue((m, v) => { }));
+
+				Upgrade(server, "6.0.0.3000");
+
+				Assert.Equal("", Steps());
+				Assert.Contains(_status, s => s[0].Equals(TraceMessage.DATABASE_UPGRADED));
+			}
+		}
+
+		[Fact]
+		public void AFailingStepStopsTheUpgradeAndRollsBack()
+		{
+			using (var server = new SqlServer())
+			{
+				Seed(server, "From_6_0_0_1078.sql");
+				Run(server.Sa, "CydaNiaDB", "DROP TABLE GroupPolicy");
+
+				var failure = Assert.Throws<SqlException>(() => Upgrade(server, "6.0.0.1078"));
+
+				Assert.Contains("GroupPolicy", failure.Message);
+				Assert.Equal("6.0.0.1100", Steps());
+				Assert.Equal("6.0.0.1078", new DatabaseCheckProcess(null, null).CheckDatabase(server.Sa, "CydaNiaDB"));
+				Assert.Equal("old preboot range", Run(server.Sa, "CydaNiaDB", "SELECT PolicyRange FROM Policy WHERE PolicyIndex = 295"));
+			}
+		}
+	}
+}
