@@ -12,6 +12,7 @@ using CydaNia.Diagnostics;
 using CydaNia.PolicyServer.Installation.Controls.Panels.Controllers;
 using Microsoft.Win32;
 using PolicyServerSetup.Tests.Database;
+using PolicyServerSetup.Tests.Setup;
 using Xunit;
 
 namespace PolicyServerSetup.Tests.Wizard
@@ -169,20 +170,24 @@ namespace PolicyServerSetup.Tests.Wizard
 		[Fact]
 		public void TheServiceRunsAsLocalSystemOrAsADomainAccountTheDirectoryAccepts()
 		{
+			using (var directory = new LdapDirectory())
 			using (var wizard = Wizard())
 			{
 				var logon = NewInstallToServiceLogon(wizard);
 				logon.DomainAccount.Checked = true;
-				logon.Domain.Text = "example.org";
-				logon.UserName.Text = "svc";
-				logon.Password.Text = "wrong";
+				logon.Domain.Text = directory.Host;
+				logon.UserName.Text = LdapDirectory.Account;
+				logon.Password.Text = "Wrong#Pass1";
 				Next<ServiceLogonPanel>(wizard, logon);
-				Next<CreateEnterpriseAdminPanel>(wizard, logon, logon.BackButton);
-				logon = Next<ServiceLogonPanel>(wizard, Shown<CreateEnterpriseAdminPanel>(wizard));
+				Assert.Equal(new[] { NonBrandedResources.ServiceLogonCheckFailed + ": " + new PolicyServerException(PSException.DOMAIN_USER_VALIDATION).Message }, wizard.Messages);
+
+				logon.Password.Text = LdapDirectory.Password;
+				Next<DatabaseAdminLogonPanel>(wizard, logon);
+				Assert.Equal(directory.Host, _controller.PolicyServerProduct.InstallProcess.ServiceLogon.Domain);
+
+				Next<ServiceLogonPanel>(wizard, Shown<DatabaseAdminLogonPanel>(wizard), Shown<DatabaseAdminLogonPanel>(wizard).BackButton);
 				logon.LocalSystem.Checked = true;
 				Next<DatabaseAdminLogonPanel>(wizard, logon);
-
-				Assert.Equal(new[] { NonBrandedResources.ServiceLogonCheckFailed + ": " + new PolicyServerException(PSException.DOMAIN_USER_VALIDATION).Message }, wizard.Messages);
 				Assert.Equal(WindowsLogonType.System, _controller.PolicyServerProduct.InstallProcess.ServiceLogon.Type);
 			}
 		}
