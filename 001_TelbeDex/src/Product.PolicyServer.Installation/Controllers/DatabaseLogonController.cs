@@ -36,15 +36,7 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
             set { _logonPanel.Servers[1].Text = value; }
         }
 
-        public override void GoForward()
-        {
-            _logonPanel.DisplayPanel();
-        }
 
-        public override void GoBack()
-        {
-            _logonPanel.DisplayPanel();
-        }
 
         protected override void panel_Continue(object sender, EventArgs args)
         {

@@ -31,15 +31,7 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
         /// <summary>The licence of the activation code accepted.</summary>
         public EnterpriseCredentials ValidEnterpriseCredentials { get; private set; }
 
-        public override void GoForward()
-        {
-            _renewPanel.DisplayPanel();
-        }
 
-        public override void GoBack()
-        {
-            _renewPanel.DisplayPanel();
-        }
 
         protected override void panel_Continue(object sender, EventArgs args)
         {

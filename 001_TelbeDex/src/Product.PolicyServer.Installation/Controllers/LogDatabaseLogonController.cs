@@ -26,15 +26,7 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
 
         public string LogInstalledVersionText { get; private set; }
 
-        public override void GoForward()
-        {
-            _logonPanel.DisplayPanel();
-        }
 
-        public override void GoBack()
-        {
-            _logonPanel.DisplayPanel();
-        }
 
         protected override void panel_Continue(object sender, EventArgs args)
         {

@@ -49,10 +49,6 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
             Process.Start();
         }
 
-        public override void GoBack()
-        {
-            _statusPanel.DisplayPanel();
-        }
 
         private void Status(MonitoredProcess sender, TraceRecord record)
         {

@@ -38,15 +38,7 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
             get { return InstalledLogon("LogConnectionString"); }
         }
 
-        public override void GoForward()
-        {
-            _serviceLogonPanel.DisplayPanel();
-        }
 
-        public override void GoBack()
-        {
-            _serviceLogonPanel.DisplayPanel();
-        }
 
         protected override void panel_Continue(object sender, EventArgs args)
         {

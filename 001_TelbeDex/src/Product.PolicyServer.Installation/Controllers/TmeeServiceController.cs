@@ -40,15 +40,7 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
             get { return _tmeePanel.CertificatePassword.Text; }
         }
 
-        public override void GoForward()
-        {
-            _tmeePanel.DisplayPanel();
-        }
 
-        public override void GoBack()
-        {
-            _tmeePanel.DisplayPanel();
-        }
 
         protected override void panel_Continue(object sender, EventArgs args)
         {

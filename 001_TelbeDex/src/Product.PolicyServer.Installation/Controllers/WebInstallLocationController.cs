@@ -88,10 +88,6 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
             }
         }
 
-        public override void GoBack()
-        {
-            _locationPanel.DisplayPanel();
-        }
 
         protected override void panel_Continue(object sender, EventArgs args)
         {

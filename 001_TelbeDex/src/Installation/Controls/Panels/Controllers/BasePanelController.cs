@@ -12,6 +12,7 @@ namespace CydaNia.Configuration.Installation.Controls.Panels.Controllers
     public abstract class BasePanelController : Control
     {
         protected readonly ControlCollection parentControl;
+        private BasePanel _panel;
 
         protected BasePanelController(ControlCollection parentControl)
         {
@@ -22,12 +23,21 @@ namespace CydaNia.Configuration.Installation.Controls.Panels.Controllers
         public event EventHandler Back;
         public event EventHandler Exit;
 
-        public abstract void GoForward();
+        /// <summary>Shows the screen, coming from the one before it.</summary>
+        public virtual void GoForward()
+        {
+            _panel.DisplayPanel();
+        }
 
-        public abstract void GoBack();
+        /// <summary>Shows the screen again, coming back from the one after it.</summary>
+        public virtual void GoBack()
+        {
+            _panel.DisplayPanel();
+        }
 
         protected void SetupPanel(BasePanel panel, string name, string title = null)
         {
+            _panel = panel;
             panel.Name = name;
             if (title != null)
             {
