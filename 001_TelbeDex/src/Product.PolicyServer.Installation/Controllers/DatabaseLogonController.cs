@@ -36,8 +36,6 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
             set { _logonPanel.Servers[1].Text = value; }
         }
 
-
-
         protected override void panel_Continue(object sender, EventArgs args)
         {
             if (_logonPanel.ValidateLogonData() && RunCheck(new DatabaseCheckProcessForRestoreOrUpgrade(_logonPanel.Logon(0),

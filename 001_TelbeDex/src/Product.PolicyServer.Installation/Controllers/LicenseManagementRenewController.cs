@@ -31,8 +31,6 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
         /// <summary>The licence of the activation code accepted.</summary>
         public EnterpriseCredentials ValidEnterpriseCredentials { get; private set; }
 
-
-
         protected override void panel_Continue(object sender, EventArgs args)
         {
             var code = _renewPanel.ActivationCode.Text;

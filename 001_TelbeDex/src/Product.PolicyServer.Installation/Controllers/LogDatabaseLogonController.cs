@@ -26,8 +26,6 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
 
         public string LogInstalledVersionText { get; private set; }
 
-
-
         protected override void panel_Continue(object sender, EventArgs args)
         {
             var check = new DatabaseCheckProcess(null, _logonPanel.Logon(0));

@@ -49,7 +49,6 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
             Process.Start();
         }
 
-
         private void Status(MonitoredProcess sender, TraceRecord record)
         {
             _statusPanel.BeginInvoke(new Action(() => _statusPanel.StatusLines.Items.Add(record.Message.ToString())));

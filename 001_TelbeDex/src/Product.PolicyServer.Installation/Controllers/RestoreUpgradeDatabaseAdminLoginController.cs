@@ -31,8 +31,6 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
 
         public string LogInstalledVersionText { get; private set; }
 
-
-
         protected override void panel_Continue(object sender, EventArgs args)
         {
             var check = new DatabaseCheckProcess(_logonPanel.Logon(0), _logonPanel.Logon(1));

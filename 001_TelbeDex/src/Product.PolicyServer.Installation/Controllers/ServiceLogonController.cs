@@ -38,8 +38,6 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
             get { return InstalledLogon("LogConnectionString"); }
         }
 
-
-
         protected override void panel_Continue(object sender, EventArgs args)
         {
             var logon = _serviceLogonPanel.ServiceLogon;

@@ -40,8 +40,6 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
             get { return _tmeePanel.CertificatePassword.Text; }
         }
 
-
-
         protected override void panel_Continue(object sender, EventArgs args)
         {
             if (_tmeePanel.ValidateTmeeData())

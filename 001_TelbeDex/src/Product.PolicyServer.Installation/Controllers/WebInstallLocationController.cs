@@ -88,7 +88,6 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
             }
         }
 
-
         protected override void panel_Continue(object sender, EventArgs args)
         {
             if (TargetSite == null)
