@@ -24,14 +24,6 @@ namespace PolicyServerSetup.Tests.Database
 			_status.Add(message + " " + string.Join(" ", substitutions));
 		}
 
-		private static object Scalar(SqlServerLogon logon, string database, string sql)
-		{
-			using (var connection = new SqlConnection(logon.GetConnectionString(database)))
-			{
-				connection.Open();
-				return new SqlCommand(sql, connection).ExecuteScalar();
-			}
-		}
 
 		/// <summary>Both databases as InstallDatabase installs them: primary, then log, each with the status queue.</summary>
 		private void Install(SqlServer server)
@@ -57,10 +49,10 @@ namespace PolicyServerSetup.Tests.Database
 				Assert.Contains(_status, s => s.StartsWith("StatusDatabaseInstallationComplete CydaNiaLog"));
 
 				var application = new SqlServerLogon(server.Name, Application, ApplicationPassword);
-				Assert.True(Convert.ToInt32(Scalar(application, "CydaNiaDB", "SELECT COUNT(*) FROM Policy")) > 100);
-				Assert.Equal(21, Convert.ToInt32(Scalar(application, "CydaNiaDB", "SELECT COUNT(*) FROM Reports WHERE Active = 1")));
-				Assert.Equal(Enum.GetValues(typeof(AuditMessage)).Length, Convert.ToInt32(Scalar(application, "CydaNiaLog", "SELECT COUNT(*) FROM MessageRecord")));
-				Assert.Equal("Information", Scalar(application, "CydaNiaLog", "SELECT DisplayText FROM SeverityRecord WHERE SeverityID = '" + ((int)AuditSeverity.Information).ToString("000000") + "'"));
+				Assert.True(Convert.ToInt32(SqlServer.Query(application, "CydaNiaDB", "SELECT COUNT(*) FROM Policy")) > 100);
+				Assert.Equal(21, Convert.ToInt32(SqlServer.Query(application, "CydaNiaDB", "SELECT COUNT(*) FROM Reports WHERE Active = 1")));
+				Assert.Equal(Enum.GetValues(typeof(AuditMessage)).Length, Convert.ToInt32(SqlServer.Query(application, "CydaNiaLog", "SELECT COUNT(*) FROM MessageRecord")));
+				Assert.Equal("Information", SqlServer.Query(application, "CydaNiaLog", "SELECT DisplayText FROM SeverityRecord WHERE SeverityID = '" + ((int)AuditSeverity.Information).ToString("000000") + "'"));
 				Assert.Contains("EXEC [CydaNiaDB].dbo.sp_addrolemember N'db_ddladmin', N'policyapp'", server.Journal);
 				Assert.DoesNotContain(" error: ", server.Journal);
 			}
@@ -90,9 +82,9 @@ namespace PolicyServerSetup.Tests.Database
 				var check = new DatabaseCheckProcess(null, null);
 				Func<string, PSException> refusal = rows =>
 				{
-					Scalar(server.Sa, "master", "IF EXISTS (SELECT 1 FROM sysdatabases WHERE name = 'CydaNiaDB') DROP DATABASE CydaNiaDB");
-					Scalar(server.Sa, "master", "CREATE DATABASE CydaNiaDB");
-					Scalar(server.Sa, "CydaNiaDB", "CREATE TABLE DatabaseVersion (DatabaseVersion nvarchar(50), ModTimestamp datetime); " + rows);
+					SqlServer.Query(server.Sa, "master", "IF EXISTS (SELECT 1 FROM sysdatabases WHERE name = 'CydaNiaDB') DROP DATABASE CydaNiaDB");
+					SqlServer.Query(server.Sa, "master", "CREATE DATABASE CydaNiaDB");
+					SqlServer.Query(server.Sa, "CydaNiaDB", "CREATE TABLE DatabaseVersion (DatabaseVersion nvarchar(50), ModTimestamp datetime); " + rows);
 					return Assert.Throws<PolicyServerException>(() => check.CheckDatabase(server.Sa, "CydaNiaDB")).PsException;
 				};
 
@@ -100,7 +92,7 @@ namespace PolicyServerSetup.Tests.Database
 				Assert.Equal(PSException.BadDatabaseUpgrade, refusal("INSERT INTO DatabaseVersion VALUES ('5.0.0.3015', '2013-01-01'); INSERT INTO DatabaseVersion VALUES ('3.1.3.12906', '2014-01-01')"));
 				Assert.Equal(PSException.BadDatabaseUpgrade, refusal("INSERT INTO DatabaseVersion VALUES ('7.0.0.1', '2015-01-01')"));
 
-				Scalar(server.Sa, "master", "CREATE LOGIN plain WITH PASSWORD = 'Other#Pass1'");
+				SqlServer.Query(server.Sa, "master", "CREATE LOGIN plain WITH PASSWORD = 'Other#Pass1'");
 				Assert.Equal(PSException.LackAdminPrivileges, Assert.Throws<PolicyServerException>(() =>
 					check.CheckDatabase(new SqlServerLogon(server.Name, "plain", "Other#Pass1"), "CydaNiaDB")).PsException);
 			}

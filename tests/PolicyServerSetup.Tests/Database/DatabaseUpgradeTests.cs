@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using CydaNia.Configuration.Installation.SqlServer;
 using CydaNia.Configuration.InstallProcesses;
 using CydaNia.Data;
@@ -26,25 +25,10 @@ namespace PolicyServerSetup.Tests.Database
 			{
 				text = reader.ReadToEnd();
 			}
-			Run(server.Sa, "master", "CREATE DATABASE CydaNiaDB; CREATE DATABASE CydaNiaLog");
+			SqlServer.Query(server.Sa, "master", "CREATE DATABASE CydaNiaDB; CREATE DATABASE CydaNiaLog");
 			string[] databases = text.Split(new[] { "-- CydaNiaLog" }, StringSplitOptions.None);
-			Run(server.Sa, "CydaNiaDB", databases[0]);
-			Run(server.Sa, "CydaNiaLog", databases[1]);
-		}
-
-		/// <summary>Runs a script batch by batch, as a query tool sends what GO separates.</summary>
-		private static object Run(SqlServerLogon logon, string database, string sql)
-		{
-			using (var connection = new SqlConnection(logon.GetConnectionString(database)))
-			{
-				connection.Open();
-				object result = null;
-				foreach (string batch in Regex.Split(sql, @"^GO\s*$", RegexOptions.Multiline).Where(b => b.Trim().Length > 0))
-				{
-					result = new SqlCommand(batch, connection).ExecuteScalar();
-				}
-				return result;
-			}
+			SqlServer.Query(server.Sa, "CydaNiaDB", databases[0]);
+			SqlServer.Query(server.Sa, "CydaNiaLog", databases[1]);
 		}
 
 		/// <summary>The upgrade as the install runs it: PrimaryDatabaseUpdateProcess with the status queue.</summary>
@@ -79,10 +63,10 @@ namespace PolicyServerSetup.Tests.Database
 				var check = new DatabaseCheckProcess(null, null);
 				Assert.Equal("6.0.0.3000", check.CheckDatabase(server.Sa, "CydaNiaDB"));
 				Assert.Equal("6.0.0.3000", check.CheckDatabase(server.Sa, "CydaNiaLog"));
-				Assert.Equal(changedValue, Run(server.Sa, "CydaNiaDB", changedRow));
+				Assert.Equal(changedValue, SqlServer.Query(server.Sa, "CydaNiaDB", changedRow));
 				// the reports: the old ones disabled, the known ones added and given to the enterprise
-				Assert.Equal(21, Run(server.Sa, "CydaNiaDB", "SELECT COUNT(*) FROM EnterpriseReport r JOIN Reports k ON k.ReportIndex = r.ReportIndex WHERE k.Active = 1 AND r.EnterpriseIndex = 1"));
-				Assert.Equal(1, Run(server.Sa, "CydaNiaDB", "SELECT COUNT(*) FROM Reports WHERE Active = 0"));
+				Assert.Equal(21, SqlServer.Query(server.Sa, "CydaNiaDB", "SELECT COUNT(*) FROM EnterpriseReport r JOIN Reports k ON k.ReportIndex = r.ReportIndex WHERE k.Active = 1 AND r.EnterpriseIndex = 1"));
+				Assert.Equal(1, SqlServer.Query(server.Sa, "CydaNiaDB", "SELECT COUNT(*) FROM Reports WHERE Active = 0"));
 				Assert.DoesNotContain(" error: ", server.Journal);
 			}
 		}
@@ -104,7 +88,7 @@ namespace PolicyServerSetup.Tests.Database
 				Assert.Equal(0, primary.SelectValue<int>("SELECT COUNT(*) FROM Policy WHERE PolicyIndex IN (298, 299, 300)"));
 				Assert.Contains("<PolicyValueEnum>WEBAUTHN</PolicyValueEnum>", primary.SelectValue<string>("SELECT PolicyRange FROM GroupPolicy WHERE PolicyIndex = 296"));
 				primary.DisconnectFromDatabase();
-				Assert.Equal(0, Run(server.Sa, "CydaNiaLog", "SELECT COUNT(*) FROM RepairedRecord"));
+				Assert.Equal(0, SqlServer.Query(server.Sa, "CydaNiaLog", "SELECT COUNT(*) FROM RepairedRecord"));
 			}
 		}
 
@@ -130,14 +114,14 @@ namespace PolicyServerSetup.Tests.Database
 			using (var server = new SqlServer())
 			{
 				Seed(server, "From_6_0_0_1078.sql");
-				Run(server.Sa, "CydaNiaDB", "DROP TABLE GroupPolicy");
+				SqlServer.Query(server.Sa, "CydaNiaDB", "DROP TABLE GroupPolicy");
 
 				var failure = Assert.Throws<SqlException>(() => Upgrade(server, "6.0.0.1078"));
 
 				Assert.Contains("GroupPolicy", failure.Message);
 				Assert.Equal("6.0.0.1100", Steps());
 				Assert.Equal("6.0.0.1078", new DatabaseCheckProcess(null, null).CheckDatabase(server.Sa, "CydaNiaDB"));
-				Assert.Equal("old preboot range", Run(server.Sa, "CydaNiaDB", "SELECT PolicyRange FROM Policy WHERE PolicyIndex = 295"));
+				Assert.Equal("old preboot range", SqlServer.Query(server.Sa, "CydaNiaDB", "SELECT PolicyRange FROM Policy WHERE PolicyIndex = 295"));
 			}
 		}
 	}

@@ -2,7 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Data.SqlClient;
+using System.Linq;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using CydaNia.Configuration.Installation.SqlServer;
 
 namespace PolicyServerSetup.Tests.Database
@@ -48,6 +51,21 @@ namespace PolicyServerSetup.Tests.Database
 			_process.Kill();
 			_process.WaitForExit();
 			Directory.Delete(DataDirectory, true);
+		}
+
+		/// <summary>Runs SQL batch by batch, as a query tool sends what GO separates; returns the last batch's first value.</summary>
+		public static object Query(SqlServerLogon logon, string database, string sql)
+		{
+			using (var connection = new SqlConnection(logon.GetConnectionString(database)))
+			{
+				connection.Open();
+				object result = null;
+				foreach (string batch in Regex.Split(sql, @"^GO\s*$", RegexOptions.Multiline).Where(b => b.Trim().Length > 0))
+				{
+					result = new SqlCommand(batch, connection).ExecuteScalar();
+				}
+				return result;
+			}
 		}
 
 		private static string StandIn()

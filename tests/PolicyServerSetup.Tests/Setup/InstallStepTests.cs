@@ -50,14 +50,6 @@ namespace PolicyServerSetup.Tests.Setup
 			return args.Concat(more).ToArray();
 		}
 
-		private static object Scalar(SqlServerLogon logon, string sql)
-		{
-			using (var connection = new SqlConnection(logon.GetConnectionString("CydaNiaDB")))
-			{
-				connection.Open();
-				return new SqlCommand(sql, connection).ExecuteScalar();
-			}
-		}
 
 		[Fact]
 		public void InstallDatabaseInstallsBothDatabasesThenUpgradesTheInstalledOnes()
@@ -89,13 +81,13 @@ namespace PolicyServerSetup.Tests.Setup
 				Assert.Null(refused.EnterpriseCredentials);
 				refused.InstallDatabase();
 				refused.RegisterEnterprise();
-				Assert.Equal(0, Scalar(server.Sa, "SELECT COUNT(*) FROM Enterprise"));
+				Assert.Equal(0, SqlServer.Query(server.Sa, "CydaNiaDB", "SELECT COUNT(*) FROM Enterprise"));
 
 				PolicyServerInstallProcess trial = Prepare(server, Args(server, enterprise));
 				trial.RegisterEnterprise();
 
-				Assert.Equal("admin", Scalar(server.Sa, "SELECT UserID FROM CydaNiaUser WHERE UserType = 1"));
-				Assert.Equal(3, Scalar(server.Sa, "SELECT COUNT(*) FROM EnterpriseApplications WHERE Enabled = 1"));
+				Assert.Equal("admin", SqlServer.Query(server.Sa, "CydaNiaDB", "SELECT UserID FROM CydaNiaUser WHERE UserType = 1"));
+				Assert.Equal(3, SqlServer.Query(server.Sa, "CydaNiaDB", "SELECT COUNT(*) FROM EnterpriseApplications WHERE Enabled = 1"));
 				using (new SeededKey(@"Software\AlmeZo, Inc.\TMEEService", "DbConnectionString", trial.PrimaryDatabaseLogon.GetConnectionString("CydaNiaDB")))
 				{
 					Assert.Equal(30, CreateEnterpriseLicense.GetDaysLeft(null, true));
@@ -121,7 +113,7 @@ namespace PolicyServerSetup.Tests.Setup
 
 				process.CertificatePassword = "Cert#Pass1";
 				process.InstallCertificate();
-				Assert.Equal(Convert.ToBase64String(new X509Certificate2(process.CertificatePath, "Cert#Pass1").RawData), Scalar(server.Sa, "SELECT Certificate FROM Enterprise"));
+				Assert.Equal(Convert.ToBase64String(new X509Certificate2(process.CertificatePath, "Cert#Pass1").RawData), SqlServer.Query(server.Sa, "CydaNiaDB", "SELECT Certificate FROM Enterprise"));
 			}
 		}
 

@@ -29,7 +29,7 @@ namespace PolicyServerSetup.Tests.Wizard
 			using (var server = new SqlServer())
 			using (var screens = new Screens())
 			{
-				Screens.Execute(server.Sa, "CREATE LOGIN reader WITH PASSWORD = N'Books#2026'");
+				SqlServer.Query(server.Sa, "master", "CREATE LOGIN reader WITH PASSWORD = N'Books#2026'");
 				var controller = new DatabaseAdminLoginController(screens.Parent, "databaseAdminLogon");
 				controller.Continue += (sender, args) => Assert.Fail("went on");
 				controller.GoForward();

@@ -13,13 +13,13 @@ namespace PolicyServerSetup.Tests.Wizard
 		public static SqlServerLogon Seed(SqlServer server)
 		{
 			var application = new SqlServerLogon(server.Name, "policyapp", "App#Pass2026");
-			Screens.Execute(server.Sa, "CREATE LOGIN policyapp WITH PASSWORD = N'App#Pass2026'");
+			SqlServer.Query(server.Sa, "master", "CREATE LOGIN policyapp WITH PASSWORD = N'App#Pass2026'");
 			foreach (var database in new[] { "CydaNiaDB", "CydaNiaLog" })
 			{
-				Screens.Execute(server.Sa, "CREATE DATABASE " + database);
-				Screens.Execute(server.Sa, "CREATE TABLE " + database + ".dbo.DatabaseVersion (DatabaseVersion nvarchar(32), ModTimestamp datetime)");
-				Screens.Execute(server.Sa, "INSERT INTO " + database + ".dbo.DatabaseVersion VALUES (N'" + Version + "', GETUTCDATE())");
-				Screens.Execute(server.Sa, "EXEC " + database + ".dbo.sp_grantdbaccess N'policyapp', N'policyapp'");
+				SqlServer.Query(server.Sa, "master", "CREATE DATABASE " + database);
+				SqlServer.Query(server.Sa, "master", "CREATE TABLE " + database + ".dbo.DatabaseVersion (DatabaseVersion nvarchar(32), ModTimestamp datetime)");
+				SqlServer.Query(server.Sa, "master", "INSERT INTO " + database + ".dbo.DatabaseVersion VALUES (N'" + Version + "', GETUTCDATE())");
+				SqlServer.Query(server.Sa, "master", "EXEC " + database + ".dbo.sp_grantdbaccess N'policyapp', N'policyapp'");
 			}
 			return application;
 		}

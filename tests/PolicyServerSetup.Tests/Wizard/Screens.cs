@@ -43,14 +43,6 @@ namespace PolicyServerSetup.Tests.Wizard
 			return (screens ?? Parent).Cast<Control>().Single(screen => screen.Visible);
 		}
 
-		public static void Execute(SqlServerLogon logon, string sql)
-		{
-			using (var connection = new SqlConnection(logon.GetConnectionString("master")))
-			{
-				connection.Open();
-				new SqlCommand(sql, connection).ExecuteNonQuery();
-			}
-		}
 
 		private void Answer()
 		{

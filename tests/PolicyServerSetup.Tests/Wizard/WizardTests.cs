@@ -256,8 +256,8 @@ namespace PolicyServerSetup.Tests.Wizard
 			using (var wizard = Wizard())
 			{
 				var application = InstalledDatabases.Seed(server);
-				Screens.Execute(server.Sa, "CREATE TABLE CydaNiaDB.dbo.Enterprise (Certificate nvarchar(100))");
-				Screens.Execute(server.Sa, "INSERT INTO CydaNiaDB.dbo.Enterprise VALUES (N'installed')");
+				SqlServer.Query(server.Sa, "master", "CREATE TABLE CydaNiaDB.dbo.Enterprise (Certificate nvarchar(100))");
+				SqlServer.Query(server.Sa, "master", "INSERT INTO CydaNiaDB.dbo.Enterprise VALUES (N'installed')");
 				var product = ProductScreen(wizard);
 				var admins = Next<SqlLogonPanel>(wizard, Next<ServiceLogonPanel>(wizard, product, product.InstallButton));
 				Assert.Equal("restoreUpgradeDatabaseAdminLogon", admins.Name);
