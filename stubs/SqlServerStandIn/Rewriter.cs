@@ -189,16 +189,18 @@ namespace SqlServerStandIn
 
             if (parts.Count == 3 && (parts[1].Equals("sys", StringComparison.OrdinalIgnoreCase) || parts[1].Equals("INFORMATION_SCHEMA", StringComparison.OrdinalIgnoreCase)))
             {
-                return Catalog(parts[0], parts[1] + "." + parts[2], catalogDatabase);
+                return Catalog(parts[0], parts[1] + "." + parts[2], catalogDatabase, database.Equals("master", StringComparison.OrdinalIgnoreCase) ? "main" : "\"master\"");
             }
             return string.Join(".", parts.Select((p, n) => n == 0 && (p == "main" || p.StartsWith("\"")) ? p : Session.Quote(p)));
         }
 
         /// <summary>The catalog views the setup program reads, built from SQLite's schema.</summary>
-        private static string Catalog(string schema, string view, string database)
+        private static string Catalog(string schema, string view, string database, string master)
         {
             switch (view.ToLowerInvariant())
             {
+                case "sys.database_principals":
+                    return "(SELECT name AS name FROM " + master + ".standin_users WHERE dbname = '" + database.Replace("'", "''") + "')";
                 case "sys.objects":
                 case "sys.tables":
                     return "(SELECT name AS name, rowid AS object_id, CASE type WHEN 'table' THEN 'U' WHEN 'view' THEN 'V' WHEN 'trigger' THEN 'TR' ELSE 'UQ' END AS type " +

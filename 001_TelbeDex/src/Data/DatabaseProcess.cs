@@ -15,12 +15,13 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
             master.ExecuteCommand("DROP DATABASE " + Name(databaseName));
         }
 
-        /// <summary>The login (made if it is missing) and its user in the database.</summary>
+        /// <summary>The login and its user in the database, each made if it is missing.</summary>
         public static void CreateUser(IDatabaseClass master, string databaseName, string userName, string password)
         {
             master.ExecuteCommand("IF NOT EXISTS (SELECT 1 FROM master.dbo.syslogins WHERE loginname = N'" + Literal(userName) + "') " +
                 "CREATE LOGIN " + Name(userName) + " WITH PASSWORD = N'" + Literal(password) + "', DEFAULT_DATABASE = " + Name(databaseName));
-            master.ExecuteCommand("EXEC " + Name(databaseName) + ".dbo.sp_grantdbaccess N'" + Literal(userName) + "', N'" + Literal(userName) + "'");
+            master.ExecuteCommand("IF NOT EXISTS (SELECT 1 FROM " + Name(databaseName) + ".sys.database_principals WHERE name = N'" + Literal(userName) + "') " +
+                "EXEC " + Name(databaseName) + ".dbo.sp_grantdbaccess N'" + Literal(userName) + "', N'" + Literal(userName) + "'");
         }
 
         public static void CreateRoleMembership(IDatabaseClass database, string databaseName, string userName, string role)

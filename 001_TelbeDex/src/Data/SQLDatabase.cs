@@ -5,6 +5,7 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
 using CydaNia.Configuration.Installation.SqlServer;
+using CydaNia.Diagnostics;
 
 namespace CydaNia.Data
 {
@@ -36,7 +37,18 @@ namespace CydaNia.Data
             if (_connection == null)
             {
                 _connection = new SqlConnection(_connectionString);
-                _connection.Open();
+                try
+                {
+                    _connection.Open();
+                }
+                catch (SqlException exception) when (exception.Number == 18456)
+                {
+                    throw new PolicyServerException(PSException.SA_LOGON_FAILED, exception);
+                }
+                catch (SqlException exception) when (exception.Number == 18487 || exception.Number == 18488)
+                {
+                    throw new PolicyServerException(PSException.SA_PASSWORD_EXPIRED, exception);
+                }
             }
         }
 

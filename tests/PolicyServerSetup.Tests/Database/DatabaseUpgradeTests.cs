@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using System.IO;
 using System.Linq;
 using CydaNia.Configuration.Installation.SqlServer;
 using CydaNia.Configuration.InstallProcesses;
@@ -16,20 +15,6 @@ namespace PolicyServerSetup.Tests.Database
 	public class DatabaseUpgradeTests
 	{
 		private readonly List<object[]> _status = new List<object[]>();
-
-		/// <summary>Both databases at an older version, from a script of the tests (CydaNiaDB, "-- CydaNiaLog", CydaNiaLog).</summary>
-		private static void Seed(SqlServer server, string script)
-		{
-			string text;
-			using (var reader = new StreamReader(typeof(DatabaseUpgradeTests).Assembly.GetManifestResourceStream(script)))
-			{
-				text = reader.ReadToEnd();
-			}
-			SqlServer.Query(server.Sa, "master", "CREATE DATABASE CydaNiaDB; CREATE DATABASE CydaNiaLog");
-			string[] databases = text.Split(new[] { "-- CydaNiaLog" }, StringSplitOptions.None);
-			SqlServer.Query(server.Sa, "CydaNiaDB", databases[0]);
-			SqlServer.Query(server.Sa, "CydaNiaLog", databases[1]);
-		}
 
 		/// <summary>The upgrade as the install runs it: PrimaryDatabaseUpdateProcess with the status queue.</summary>
 		private void Upgrade(SqlServer server, string installedVersion)
@@ -55,7 +40,7 @@ namespace PolicyServerSetup.Tests.Database
 		{
 			using (var server = new SqlServer())
 			{
-				Seed(server, script);
+				InstalledDatabases.Seed(server, script);
 
 				Upgrade(server, installedVersion);
 
@@ -76,7 +61,7 @@ namespace PolicyServerSetup.Tests.Database
 		{
 			using (var server = new SqlServer())
 			{
-				Seed(server, "From_6_0_0_1078.sql");
+				InstalledDatabases.Seed(server, "From_6_0_0_1078.sql");
 
 				Upgrade(server, "6.0.0.1078");
 
@@ -113,7 +98,7 @@ namespace PolicyServerSetup.Tests.Database
 		{
 			using (var server = new SqlServer())
 			{
-				Seed(server, "From_6_0_0_1078.sql");
+				InstalledDatabases.Seed(server, "From_6_0_0_1078.sql");
 				SqlServer.Query(server.Sa, "CydaNiaDB", "DROP TABLE GroupPolicy");
 
 				var failure = Assert.Throws<SqlException>(() => Upgrade(server, "6.0.0.1078"));

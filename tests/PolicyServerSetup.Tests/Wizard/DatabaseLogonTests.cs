@@ -42,7 +42,7 @@ namespace PolicyServerSetup.Tests.Wizard
 				Assert.Equal(new[]
 				{
 					BrandedResources.PolicyServerError + ": " + NonBrandedResources.FillInEveryField,
-					NonBrandedResources.ConnectionFailed + ": " + NonBrandedResources.UnexpectedExceptionWhileConfirmingDatabaseCredentials,
+					NonBrandedResources.DatabaseCheckFailed + ": " + new PolicyServerException(PSException.SA_LOGON_FAILED).Message,
 					NonBrandedResources.DatabaseCheckFailed + ": " + new PolicyServerException(PSException.LackAdminPrivileges).Message
 				}, screens.Messages);
 				Assert.Same(panel, screens.Shown());
@@ -73,8 +73,8 @@ namespace PolicyServerSetup.Tests.Wizard
 				Assert.Equal(new[]
 				{
 					BrandedResources.PolicyServerError + ": " + new PolicyServerException(PSException.NO_NET2_FRAMEWORK_INSTALLED).Message,
-					NonBrandedResources.DatabaseCheckFailed + ": PasswordTooShort " + NonBrandedResources.PasswordPolicyLength,
-					NonBrandedResources.DatabaseCheckFailed + ": PasswordNotComplexEnough " + NonBrandedResources.PasswordPolicyCharacters
+					NonBrandedResources.DatabaseCheckFailed + ": " + NonBrandedResources.PasswordPolicyLength,
+					NonBrandedResources.DatabaseCheckFailed + ": " + NonBrandedResources.PasswordPolicyCharacters
 				}, screens.Messages);
 				Assert.True(continued);
 				Assert.Equal(@"localhost\SQLEXPRESS", controller.DbAdminLogon.Server);

@@ -10,6 +10,7 @@ using CydaNia.Data.AdminTypes.License;
 using CydaNia.Data.ClientTypes;
 using CydaNia.Diagnostics;
 using CydaNia.PolicyServer.Installation.Controls.Panels.Controllers;
+using CydaNia.PolicyServer.Installation.InstallProcess;
 using Microsoft.Win32;
 using PolicyServerSetup.Tests.Database;
 using PolicyServerSetup.Tests.Setup;
@@ -114,6 +115,8 @@ namespace PolicyServerSetup.Tests.Wizard
 
 				var license = Next<LicenseManagementRenewPanel>(wizard, product, product.LicenseButton);
 				Assert.Equal(string.Format(NonBrandedResources.LabelCurrentLicense, "PolicyServer License"), license.Current.Text);
+				Next<LicenseManagementRenewPanel>(wizard, license);
+				Assert.Equal(new[] { BrandedResources.PolicyServerError + ": " + NonBrandedResources.RenewActivationCodeRequired }, wizard.Messages);
 				Next<ProductPanel>(wizard, license, license.BackButton);
 				Next<ServiceLogonPanel>(wizard, product, product.InstallButton).ExitButton.PerformClick();
 				var status = Next<ProcessStatusPanel>(wizard, product, product.UninstallButton);
@@ -161,6 +164,8 @@ namespace PolicyServerSetup.Tests.Wizard
 
 				Assert.Equal(new[] { NonBrandedResources.FillInEveryField, NonBrandedResources.PasswordsDoNotMatch }
 					.Select(text => BrandedResources.PolicyServerError + ": " + text), wizard.Messages);
+				var label = admin.Fields.Controls[admin.Fields.Controls.GetChildIndex(admin.Confirmation) - 1];
+				Assert.InRange(label.Top, admin.Confirmation.Top, admin.Confirmation.Bottom);
 				var credentials = _controller.PolicyServerProduct.InstallProcess.EnterpriseCredentials;
 				Assert.Equal(new[] { "Contoso", "root", "Admin#2026", PrLicenseAnalyzer.TrialLicenseInfo.AC },
 					new[] { credentials.EnterpriseName, credentials.AdministratorName, credentials.Password, credentials.ActivationCode });
@@ -207,7 +212,7 @@ namespace PolicyServerSetup.Tests.Wizard
 				Fill(log, 0, server.Name, "sa", SqlServer.SaPassword);
 				Next<CreateDatabaseLogonPanel>(wizard, log);
 
-				Assert.Equal(new[] { NonBrandedResources.ConnectionFailed + ": " + NonBrandedResources.UnexpectedExceptionWhileConfirmingDatabaseCredentials }, wizard.Messages);
+				Assert.Equal(new[] { NonBrandedResources.DatabaseCheckFailed + ": " + new PolicyServerException(PSException.SA_LOGON_FAILED).Message }, wizard.Messages);
 				Assert.Equal(server.Name, _controller.PolicyServerProduct.InstallProcess.LogDatabaseAdminLogon.Server);
 				Assert.Equal("LogDatabaseLogon", log.Name);
 			}
@@ -238,7 +243,7 @@ namespace PolicyServerSetup.Tests.Wizard
 				Assert.Equal(new[]
 				{
 					BrandedResources.PolicyServerError + ": " + NonBrandedResources.LoginMustDifferFromAdministrator,
-					NonBrandedResources.AnError + ": PasswordNotComplexEnough " + NonBrandedResources.PasswordPolicyCharacters
+					NonBrandedResources.AnError + ": " + NonBrandedResources.PasswordPolicyCharacters
 				}, wizard.Messages);
 				var install = _controller.PolicyServerProduct.InstallProcess;
 				Assert.True(install.RequireInstallSqlExpress);
@@ -255,9 +260,7 @@ namespace PolicyServerSetup.Tests.Wizard
 			using (InstalledProduct())
 			using (var wizard = Wizard())
 			{
-				var application = InstalledDatabases.Seed(server);
-				SqlServer.Query(server.Sa, "master", "CREATE TABLE CydaNiaDB.dbo.Enterprise (Certificate nvarchar(100))");
-				SqlServer.Query(server.Sa, "master", "INSERT INTO CydaNiaDB.dbo.Enterprise VALUES (N'installed')");
+				InstalledDatabases.Seed(server);
 				var product = ProductScreen(wizard);
 				var admins = Next<SqlLogonPanel>(wizard, Next<ServiceLogonPanel>(wizard, product, product.InstallButton));
 				Assert.Equal("restoreUpgradeDatabaseAdminLogon", admins.Name);
@@ -285,6 +288,11 @@ namespace PolicyServerSetup.Tests.Wizard
 				Assert.Equal("sa", install.PrimaryDatabaseAdminLogon.UserName);
 				Assert.Equal(8443, install.TmeeServicePort);
 				Assert.False(install.RequireInstallCertificate);
+
+				// the installed databases are upgraded with the application login that they already have
+				install.InstallDatabase();
+				Assert.Equal("6.0.0.3000", new DatabaseCheckProcess(null, null).CheckDatabase(server.Sa, "CydaNiaDB"));
+				Assert.Equal("6.0.0.3000", new DatabaseCheckProcess(null, null).CheckDatabase(server.Sa, "CydaNiaLog"));
 			}
 		}
 

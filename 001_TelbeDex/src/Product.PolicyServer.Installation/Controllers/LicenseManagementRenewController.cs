@@ -36,7 +36,7 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
             var code = _renewPanel.ActivationCode.Text;
             if (code.Length == 0)
             {
-                _renewPanel.ShowMessage(NonBrandedResources.ActivationCodeRequired);
+                _renewPanel.ShowMessage(NonBrandedResources.RenewActivationCodeRequired);
                 return;
             }
             var validator = new ActivationCodeValidator(code);

@@ -1,10 +1,10 @@
--- CydaNiaDB and CydaNiaLog at 5.0.0.3015, holding what the steps to 6.0.0.3000 read and change: enterprise 1 (its
+-- CydaNiaDB and CydaNiaLog at 5.0.0.3015, holding what the steps to 6.0.0.3000 read and change: enterprise 1 (its certificate installed, its
 -- DeviceID keys the policy HMACs) and its group 7, users, a device, applications with their views, the parent policies
 -- that new policies hang under, policies 265 and 295-301 whose ranges and values the steps rewrite, the log tables.
 CREATE TABLE DatabaseVersion (DatabaseVersion nvarchar(50) NOT NULL, ModTimestamp datetime NOT NULL DEFAULT (GETUTCDATE()));
 INSERT INTO DatabaseVersion VALUES ('5.0.0.3015', '2019-06-01');
-CREATE TABLE Enterprise (EnterpriseIndex int IDENTITY(1,1) NOT NULL PRIMARY KEY, EnterpriseName nvarchar(255) NULL, DeviceID nvarchar(255) NULL);
-INSERT INTO Enterprise (EnterpriseName, DeviceID) VALUES ('Default', 'A3C5E9F1-0000-4000-8000-000000000001');
+CREATE TABLE Enterprise (EnterpriseIndex int IDENTITY(1,1) NOT NULL PRIMARY KEY, EnterpriseName nvarchar(255) NULL, DeviceID nvarchar(255) NULL, Certificate varchar(8000) NULL);
+INSERT INTO Enterprise (EnterpriseName, DeviceID, Certificate) VALUES ('Default', 'A3C5E9F1-0000-4000-8000-000000000001', 'installed');
 CREATE TABLE CydaNiaGroup (GroupIndex int IDENTITY(1,1) NOT NULL PRIMARY KEY, EnterpriseIndex int NOT NULL, GroupName nvarchar(256) NOT NULL);
 SET IDENTITY_INSERT CydaNiaGroup ON;
 INSERT INTO CydaNiaGroup (GroupIndex, EnterpriseIndex, GroupName) VALUES (7, 1, 'Laptops');

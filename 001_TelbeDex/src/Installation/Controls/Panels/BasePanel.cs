@@ -74,7 +74,8 @@ namespace CydaNia.Configuration.Installation.Controls.Panels
         protected TextBox AddTextBox(string label, bool password = false)
         {
             var box = new TextBox { Width = 260, UseSystemPasswordChar = password };
-            Fields.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left });
+            // the last row takes the rest of the height: the label keeps to the top of its row, beside its box
+            Fields.Controls.Add(new Label { Text = label, AutoSize = true, Margin = new Padding(3, 6, 3, 0) });
             Fields.Controls.Add(box);
             return box;
         }
