@@ -23,11 +23,6 @@ namespace CydaNia.PS.InstallProcess
 			get { return _policyServerProduct; }
 		}
 
-		public bool ShowDbAccountPage
-		{
-			get { return false; }
-		}
-
 		public void Install(string[] args, string resourceBasePath)
 		{
 			var parameters = InstallParameterHelper.GetInstallParameterDictionary(args);

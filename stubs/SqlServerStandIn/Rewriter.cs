@@ -88,7 +88,6 @@ namespace SqlServerStandIn
                             i = next != null && next.Is("(") ? i + 3 : i + 1;
                             continue;
                         case "ON":
-                        case "TEXTIMAGE_ON":
                             // filegroups: ON [PRIMARY]
                             if (next != null && next.Is("PRIMARY") && !(i + 2 < tokens.Count && tokens[i + 2].Is("KEY")))
                             {
@@ -104,27 +103,14 @@ namespace SqlServerStandIn
                                 continue;
                             }
                             break;
-                        case "NOT":
-                            if (next != null && next.Is("FOR") && i + 2 < tokens.Count && tokens[i + 2].Is("REPLICATION"))
-                            {
-                                i += 2;
-                                continue;
-                            }
-                            break;
                     }
                 }
                 else if (token.Kind == TokenKind.Variable)
                 {
                     switch (token.Text.ToUpperInvariant())
                     {
-                        case "@@IDENTITY":
-                            Emit(output, "STANDIN_IDENTITY()", token.Space);
-                            continue;
                         case "@@ROWCOUNT":
                             Emit(output, "changes()", token.Space);
-                            continue;
-                        case "@@VERSION":
-                            Emit(output, "'Microsoft SQL Server " + Server.VersionMajor + "." + Server.VersionMinor + "." + Server.VersionBuild + " (stand-in)'", token.Space);
                             continue;
                     }
                     string canonical = parameters.Keys.FirstOrDefault(k => k.Equals(token.Text, StringComparison.OrdinalIgnoreCase));

@@ -68,14 +68,9 @@ namespace SqlServerStandIn
             connection.Open();
             connection.CreateFunction("GETUTCDATE", () => FormatDateTime(DateTime.UtcNow), false);
             connection.CreateFunction("GETDATE", () => FormatDateTime(DateTime.Now), false);
-            connection.CreateFunction("SYSDATETIME", () => FormatDateTime(DateTime.Now), false);
             connection.CreateFunction("NEWID", () => Guid.NewGuid().ToString().ToUpperInvariant(), false);
-            connection.CreateFunction("LEN", (string value) => value == null ? (long?)null : value.TrimEnd(' ').Length, true);
             connection.CreateFunction("DATALENGTH", (object value) => value == null ? (long?)null :
                 value is byte[] bytes ? bytes.Length : Encoding.Unicode.GetByteCount(Convert.ToString(value, CultureInfo.InvariantCulture)), true);
-            connection.CreateFunction("CHARINDEX", (string find, string text) => find == null || text == null ? (long?)null :
-                text.IndexOf(find, StringComparison.OrdinalIgnoreCase) + 1, true);
-            connection.CreateFunction("USER_NAME", () => "dbo", true);
             return connection;
         }
 

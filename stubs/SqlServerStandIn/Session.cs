@@ -436,9 +436,6 @@ namespace SqlServerStandIn
                 case "sp_grantdbaccess":
                     AddUser(database, argument(1) ?? argument(0), argument(0));
                     return "executed";
-                case "sp_addsrvrolemember":
-                    AddServerRoleMember(argument(0), argument(1));
-                    return "executed";
                 case "sp_rename":
                     string[] parts = argument(0).Split('.');
                     string table = Rewrite(TSql.Tokenize(string.Join(".", parts.Take(parts.Length == 1 ? 1 : parts.Length - 1).Select(p => "[" + p.Trim('[', ']') + "]"))));

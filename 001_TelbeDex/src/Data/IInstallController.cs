@@ -8,8 +8,5 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
     public interface IInstallController
     {
         PolicyServerProduct PolicyServerProduct { get; }
-
-        /// <summary>The user gave the database application account to create on upgrade (the console never does).</summary>
-        bool ShowDbAccountPage { get; }
     }
 }

@@ -151,7 +151,7 @@ namespace CydaNia.PS.Database.Upgrade
                 prms.Add(_primaryDatabase.GetDbParameter("@Enabled", MAParameterDataType.Boolean, enabled));
                 prms.Add(_primaryDatabase.GetDbParameter("@TurnOn", MAParameterDataType.Boolean, turnOn));
 
-                string insertSql = @"INSERT INTO EnterpriseApplications (EnterpriseIndex, ApplicationIndex, Enabled, TurnedOn, ModTimestamp)
+                string insertSql = @"INSERT INTO EnterpriseApplications (EnterpriseIndex, ApplicationIndex, Enabled, TurnedOn, ModTimestamp) 
                             select EnterpriseIndex, @ApplicationIndex, @Enabled, @TurnOn, GetUtcDate() 
                             FROM Enterprise WHERE enterpriseIndex > 0";
 

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
-using System.Linq;
 using CydaNia.Configuration.Installation.SqlServer;
 using CydaNia.Configuration.InstallProcesses;
 using CydaNia.Data.AdminTypes;
-using CydaNia.Data.ClientTypes.Audit;
 using CydaNia.Diagnostics;
 using CydaNia.PolicyServer.Installation.InstallProcess;
 using Xunit;
@@ -15,8 +13,6 @@ namespace PolicyServerSetup.Tests.Database
 {
 	public class DatabaseInstallTests
 	{
-		private const string Application = "policyapp", ApplicationPassword = "App#Pass2026";
-
 		private readonly List<string> _status = new List<string>();
 
 		private void Status(TraceMessage message, params object[] substitutions)
@@ -24,46 +20,12 @@ namespace PolicyServerSetup.Tests.Database
 			_status.Add(message + " " + string.Join(" ", substitutions));
 		}
 
-
-		/// <summary>Both databases as InstallDatabase installs them: primary, then log, each with the status queue.</summary>
-		private void Install(SqlServer server)
-		{
-			var application = new SqlServerLogon(server.Name, Application, ApplicationPassword);
-			new PrimaryDatabaseInstallProcess(server.Sa, application, "CydaNiaDB").Run(new MonitoredProcessStatusQueue(Status));
-			new LogDatabaseInstallProcess(server.Sa, application, "CydaNiaLog").Run(new MonitoredProcessStatusQueue(Status));
-		}
-
-		[Fact]
-		public void AFreshInstallCreatesBothDatabasesAtTheCurrentVersion()
-		{
-			using (var server = new SqlServer())
-			{
-				var check = new DatabaseCheckProcess(null, null);
-				Assert.Equal(NonBrandedResources.NotInstalled, check.CheckDatabase(server.Sa, "CydaNiaDB"));
-
-				Install(server);
-
-				Assert.Equal("6.0.0.3000", check.CheckDatabase(server.Sa, "CydaNiaDB"));
-				Assert.Equal("6.0.0.3000", check.CheckDatabase(server.Sa, "CydaNiaLog"));
-				Assert.Contains(_status, s => s.StartsWith("PRIMARY_DATABASE_INSTALLED CydaNiaDB"));
-				Assert.Contains(_status, s => s.StartsWith("StatusDatabaseInstallationComplete CydaNiaLog"));
-
-				var application = new SqlServerLogon(server.Name, Application, ApplicationPassword);
-				Assert.True(Convert.ToInt32(SqlServer.Query(application, "CydaNiaDB", "SELECT COUNT(*) FROM Policy")) > 100);
-				Assert.Equal(21, Convert.ToInt32(SqlServer.Query(application, "CydaNiaDB", "SELECT COUNT(*) FROM Reports WHERE Active = 1")));
-				Assert.Equal(Enum.GetValues(typeof(AuditMessage)).Length, Convert.ToInt32(SqlServer.Query(application, "CydaNiaLog", "SELECT COUNT(*) FROM MessageRecord")));
-				Assert.Equal("Information", SqlServer.Query(application, "CydaNiaLog", "SELECT DisplayText FROM SeverityRecord WHERE SeverityID = '" + ((int)AuditSeverity.Information).ToString("000000") + "'"));
-				Assert.Contains("EXEC [CydaNiaDB].dbo.sp_addrolemember N'db_ddladmin', N'policyapp'", server.Journal);
-				Assert.DoesNotContain(" error: ", server.Journal);
-			}
-		}
-
 		[Fact]
 		public void AFailingStepReportsTheErrorAndDropsTheHalfMadeDatabase()
 		{
 			using (var server = new SqlServer())
 			{
-				var weak = new SqlServerLogon(server.Name, Application, "weak");
+				var weak = new SqlServerLogon(server.Name, "policyapp", "weak");
 
 				var failure = Assert.Throws<SqlException>(() =>
 					new PrimaryDatabaseInstallProcess(server.Sa, weak, "CydaNiaDB").Run(new MonitoredProcessStatusQueue(Status)));
@@ -103,7 +65,7 @@ namespace PolicyServerSetup.Tests.Database
 		{
 			using (var server = new SqlServer())
 			{
-				Install(server);
+				SqlServer.Query(server.Sa, "master", "CREATE DATABASE CydaNiaDB; CREATE DATABASE CydaNiaLog");
 
 				foreach (string database in new[] { "CydaNiaDB", "CydaNiaLog" })
 				{

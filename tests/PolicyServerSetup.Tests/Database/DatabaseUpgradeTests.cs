@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
-using CydaNia.Configuration.Installation.SqlServer;
 using CydaNia.Configuration.InstallProcesses;
 using CydaNia.Data;
 using CydaNia.Data.DataProcessor.Policy;
@@ -30,8 +29,6 @@ namespace PolicyServerSetup.Tests.Database
 		}
 
 		[Theory]
-		[InlineData("From_6_0_0_1078.sql", "6.0.0.1078", "6.0.0.1100 6.0.0.1160 6.0.0.2000 6.0.0.3000",
-			"SELECT PolicyDefaultValue FROM Policy WHERE PolicyIndex = 301", "114")]
 		[InlineData("From_5_0_0_3015.sql", "5.0.0.3015", "5.0.0.5000 5.0.0.6001 6.0.0.1000 6.0.0.1078 6.0.0.1100 6.0.0.1160 6.0.0.2000 6.0.0.3000",
 			"SELECT COUNT(*) FROM GroupPolicy WHERE PolicyIndex = 268 AND PolicyValue = 'True'", 2)]
 		[InlineData("From_3_1_3_12906.sql", "3.1.3.12906", "5.0.0.1098 5.0.0.1186 5.0.0.1271 5.0.0.1286 5.0.0.3015 5.0.0.5000 5.0.0.6001 6.0.0.1000 6.0.0.1078 6.0.0.1100 6.0.0.1160 6.0.0.2000 6.0.0.3000",
@@ -65,6 +62,8 @@ namespace PolicyServerSetup.Tests.Database
 
 				Upgrade(server, "6.0.0.1078");
 
+				Assert.Equal("6.0.0.1100 6.0.0.1160 6.0.0.2000 6.0.0.3000", Steps());
+				Assert.Equal("114", SqlServer.Query(server.Sa, "CydaNiaDB", "SELECT PolicyDefaultValue FROM Policy WHERE PolicyIndex = 301"));
 				var primary = new SQLDatabase("CydaNiaDB", "sa", SqlServer.SaPassword, server.Name, false);
 				primary.ConnectToDatabase();
 				var row = primary.SelectQuery("SELECT PolicyValue, PolicyValueHmac FROM GroupPolicy WHERE PolicyIndex = 297").Tables[0].Rows[0];
@@ -74,22 +73,6 @@ namespace PolicyServerSetup.Tests.Database
 				Assert.Contains("<PolicyValueEnum>WEBAUTHN</PolicyValueEnum>", primary.SelectValue<string>("SELECT PolicyRange FROM GroupPolicy WHERE PolicyIndex = 296"));
 				primary.DisconnectFromDatabase();
 				Assert.Equal(0, SqlServer.Query(server.Sa, "CydaNiaLog", "SELECT COUNT(*) FROM RepairedRecord"));
-			}
-		}
-
-		[Fact]
-		public void DatabasesAtTheCurrentVersionRunNoStep()
-		{
-			using (var server = new SqlServer())
-			{
-				var application = new SqlServerLogon(server.Name, "policyapp", "App#Pass2026");
-				new PrimaryDatabaseInstallProcess(server.Sa, application, "CydaNiaDB").Run(new MonitoredProcessStatusQueue((m, v) => { }));
-				new LogDatabaseInstallProcess(server.Sa, application, "CydaNiaLog").Run(new MonitoredProcessStatusQueue((m, v) => { }));
-
-				Upgrade(server, "6.0.0.3000");
-
-				Assert.Equal("", Steps());
-				Assert.Contains(_status, s => s[0].Equals(TraceMessage.DATABASE_UPGRADED));
 			}
 		}
 

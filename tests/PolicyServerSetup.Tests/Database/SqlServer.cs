@@ -1,12 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using CydaNia.Configuration.Installation.SqlServer;
+using PolicyServerSetup.Tests.Setup;
 
 namespace PolicyServerSetup.Tests.Database
 {
@@ -22,11 +21,7 @@ namespace PolicyServerSetup.Tests.Database
 
 		public SqlServer()
 		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-
+			int port = StandIns.FreePort();
 			DataDirectory = Path.Combine(Path.GetTempPath(), "sqlserver-" + Guid.NewGuid().ToString("N"));
 			Name = "127.0.0.1," + port;
 			_process = Process.Start(new ProcessStartInfo("dotnet", "\"" + StandIn() + "\" --port " + port + " --data \"" + DataDirectory + "\" --sa-password " + SaPassword)
@@ -70,14 +65,9 @@ namespace PolicyServerSetup.Tests.Database
 
 		private static string StandIn()
 		{
-			string directory = AppDomain.CurrentDomain.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(directory, "stubs")))
-			{
-				directory = Path.GetDirectoryName(directory.TrimEnd(Path.DirectorySeparatorChar));
-			}
 			foreach (string configuration in new[] { "Debug", "Release" })
 			{
-				string dll = Path.Combine(directory, "stubs", "SqlServerStandIn", "bin", configuration, "net10.0", "SqlServerStandIn.dll");
+				string dll = Path.Combine(StandIns.Root, "stubs", "SqlServerStandIn", "bin", configuration, "net10.0", "SqlServerStandIn.dll");
 				if (File.Exists(dll))
 				{
 					return dll;

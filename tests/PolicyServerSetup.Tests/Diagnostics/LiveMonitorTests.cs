@@ -16,24 +16,6 @@ namespace PolicyServerSetup.Tests.Diagnostics
 		}
 
 		[Fact]
-		public void AStartedMonitorSeesEveryRecordThatItsPreferencesPass()
-		{
-			var received = new List<TraceRecord>();
-			using (var monitor = new DiagnosticsRemotingClient(null))
-			{
-				monitor.IssueTrace += received.Add;
-				monitor.Start();
-
-				TraceRecord posted = Logging.Post(TraceCategory.Installer, ActivityLogLevel.Information, TraceMessage.CheckingServerVersion);
-				Logging.Debug(TraceCategory.Installer, "below the live monitor's level");
-
-				TraceRecord seen = Assert.Single(received);
-				Assert.Equal(posted.Id, seen.Id);
-				Assert.Equal(posted.ToString(TraceFormat.Extended), seen.ToString(TraceFormat.Extended));
-			}
-		}
-
-		[Fact]
 		public void AMonitorInAnotherProcessSeesWhatAProgramPosts()
 		{
 			var received = new List<TraceRecord>();

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 
@@ -20,10 +19,7 @@ namespace PolicyServerSetup.Tests.Setup
 
 		public LdapDirectory()
 		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
+			int port = StandIns.FreePort();
 			Host = "127.0.0.1:" + port;
 
 			Directory.CreateDirectory(Path.Combine(_folder, "db"));

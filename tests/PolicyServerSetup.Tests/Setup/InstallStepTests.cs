@@ -11,6 +11,7 @@ using CydaNia.Configuration.Installation.Installers;
 using CydaNia.Configuration.Installation.SqlServer;
 using CydaNia.Data.AdminTypes;
 using CydaNia.Data.AdminTypes.License;
+using CydaNia.Data.ClientTypes.Audit;
 using CydaNia.PolicyServer.Installation.InstallProcess;
 using CydaNia.PS.InstallProcess;
 using PolicyServerSetup.Tests.Database;
@@ -59,6 +60,12 @@ namespace PolicyServerSetup.Tests.Setup
 				PolicyServerInstallProcess fresh = Prepare(server, Args(server));
 				Assert.IsType<PrimaryDatabaseInstallProcess>(fresh.PrimaryDbInstallProcess);
 				fresh.InstallDatabase();
+				Assert.Equal("6.0.0.3000", new DatabaseCheckProcess(null, null).CheckDatabase(server.Sa, "CydaNiaDB"));
+				Assert.True(Convert.ToInt32(SqlServer.Query(fresh.PrimaryDatabaseLogon, "CydaNiaDB", "SELECT COUNT(*) FROM Policy")) > 100);
+				Assert.Equal(21, Convert.ToInt32(SqlServer.Query(fresh.PrimaryDatabaseLogon, "CydaNiaDB", "SELECT COUNT(*) FROM Reports WHERE Active = 1")));
+				Assert.Equal(Enum.GetValues(typeof(AuditMessage)).Length, Convert.ToInt32(SqlServer.Query(fresh.LogDatabaseLogon, "CydaNiaLog", "SELECT COUNT(*) FROM MessageRecord")));
+				Assert.Equal("Information", SqlServer.Query(fresh.LogDatabaseLogon, "CydaNiaLog", "SELECT DisplayText FROM SeverityRecord WHERE SeverityID = '" + ((int)AuditSeverity.Information).ToString("000000") + "'"));
+				Assert.Contains("EXEC [CydaNiaDB].dbo.sp_addrolemember N'db_ddladmin', N'madb'", server.Journal);
 
 				PolicyServerInstallProcess upgrade = Prepare(server, Args(server));
 				Assert.IsType<PrimaryDatabaseUpdateProcess>(upgrade.PrimaryDbInstallProcess);
@@ -118,7 +125,7 @@ namespace PolicyServerSetup.Tests.Setup
 		}
 
 		[Fact]
-		public void TheFirewallStepsRemoveTheOldRulesAndAddTheNewOnes()
+		public void TheFirewallStepsRemoveTheOldRulesAndAddTheNewOnesOnce()
 		{
 			using (var standIns = new StandIns())
 			{
@@ -128,12 +135,14 @@ namespace PolicyServerSetup.Tests.Setup
 
 				Step(process, "RemoveRuleFromWindowsFirewall");
 				Step(process, "AddRuleToWindowsFirewall");
+				Step(process, "AddRuleToWindowsFirewall");
 
 				Assert.Equal(new[]
 				{
 					"netsh advfirewall firewall delete rule \"name=" + TmeeRule + "\" protocol=TCP localport=8080",
 					"netsh advfirewall firewall show rule \"name=" + TmeeRule + "\"",
-					"netsh advfirewall firewall add rule \"name=" + TmeeRule + "\" dir=in action=allow protocol=TCP localport=8443"
+					"netsh advfirewall firewall add rule \"name=" + TmeeRule + "\" dir=in action=allow protocol=TCP localport=8443",
+					"netsh advfirewall firewall show rule \"name=" + TmeeRule + "\""
 				}, standIns.Journal);
 			}
 		}

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 
 namespace PolicyServerSetup.Tests.Setup
 {
@@ -30,6 +32,16 @@ namespace PolicyServerSetup.Tests.Setup
 				}
 				return directory;
 			}
+		}
+
+		/// <summary>A loopback port that nothing listens on, for a server a test starts.</summary>
+		public static int FreePort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
 		}
 
 		public string JournalFile { get; }

@@ -225,10 +225,13 @@ namespace PolicyServerSetup.Tests.Wizard
 			{
 				var admin = Next<DatabaseAdminLogonPanel>(wizard, NewInstallToServiceLogon(wizard));
 				admin.SqlExpress.Checked = true;
-				admin.Passwords[0].Text = "Sa#Strong2026";
+				admin.Passwords[0].Text = "short#1";
+				Next<DatabaseAdminLogonPanel>(wizard, admin);
 				CreateDatabaseLogonPanel login;
 				using (new SeededKey(DotNet20Key, "Install", 1, "SP", 2))
 				{
+					Next<DatabaseAdminLogonPanel>(wizard, admin);
+					admin.Passwords[0].Text = "Sa#Strong2026";
 					login = Next<CreateDatabaseLogonPanel>(wizard, admin);
 				}
 				login.Login.Text = "sa";
@@ -236,18 +239,19 @@ namespace PolicyServerSetup.Tests.Wizard
 				Next<CreateDatabaseLogonPanel>(wizard, login);
 				login.Login.Text = "policyapp";
 				login.PasswordBox.Text = login.Confirmation.Text = "weakpass";
-				Next<CreateDatabaseLogonPanel>(wizard, login);
-				login.PasswordBox.Text = login.Confirmation.Text = "App#Pass2026";
+				// the application password is only warned about
 				var tmee = Next<TmeeServicePanel>(wizard, login);
 
 				Assert.Equal(new[]
 				{
+					BrandedResources.PolicyServerError + ": " + new PolicyServerException(PSException.NO_NET2_FRAMEWORK_INSTALLED).Message,
+					NonBrandedResources.DatabaseCheckFailed + ": " + NonBrandedResources.PasswordPolicyLength,
 					BrandedResources.PolicyServerError + ": " + NonBrandedResources.LoginMustDifferFromAdministrator,
 					NonBrandedResources.AnError + ": " + NonBrandedResources.PasswordPolicyCharacters
 				}, wizard.Messages);
 				var install = _controller.PolicyServerProduct.InstallProcess;
 				Assert.True(install.RequireInstallSqlExpress);
-				Assert.Equal(new[] { @"localhost\SQLEXPRESS", "policyapp", "App#Pass2026", "sa" },
+				Assert.Equal(new[] { @"localhost\SQLEXPRESS", "policyapp", "weakpass", "sa" },
 					new[] { install.PrimaryDatabaseLogon.Server, install.PrimaryDatabaseLogon.UserName, install.LogDatabaseLogon.Password, install.PrimaryDatabaseAdminLogon.UserName });
 				Assert.Equal("8080", tmee.Port.Text);
 			}
@@ -309,11 +313,17 @@ namespace PolicyServerSetup.Tests.Wizard
 				login.Login.Text = "policyapp";
 				login.PasswordBox.Text = login.Confirmation.Text = "App#Pass2026";
 				var tmee = Next<TmeeServicePanel>(wizard, login);
+				tmee.Port.Text = "70000";
+				Next<TmeeServicePanel>(wizard, tmee);
 				tmee.Port.Text = "8443";
+				Next<TmeeServicePanel>(wizard, tmee);
 				tmee.CertificatePath.Text = certificate;
 				tmee.CertificatePassword.Text = "Cert#1";
 
 				Assert.IsType<UriFormatException>(Record.Exception(() => tmee.ContinueButton.PerformClick()));
+
+				Assert.Equal(new[] { NonBrandedResources.PortNotValid, NonBrandedResources.CertificateNotFound }
+					.Select(text => BrandedResources.PolicyServerError + ": " + text), wizard.Messages);
 
 				var install = _controller.PolicyServerProduct.InstallProcess;
 				Assert.Equal(new object[] { 8443, true, certificate, "Cert#1" },

@@ -66,9 +66,9 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
             {
                 Version currentVersion = new Version(installedVersionText);
 
-                if (policyServerInstallController != null)
+                if ((policyServerInstallController != null) && (policyServerInstallController is PolicyServerInstallController))
                 {
-                    if (policyServerInstallController.ShowDbAccountPage)
+                    if (((PolicyServerInstallController)policyServerInstallController).ShowDbAccountPage)
                     {
                         this.CreateUser(databaseName, primaryDatabaseLogon.UserName, primaryDatabaseLogon.Password);
                         this.CreateRoleMembership(databaseName, primaryDatabaseLogon.UserName, "db_ddladmin");

@@ -6,7 +6,6 @@ namespace CydaNia.Configuration.Installation.Windows
     public enum enm_Firewall_Protocol
     {
         TCP = 1,
-        UDP = 2,
         All = 3
     }
 }

@@ -78,7 +78,6 @@ namespace CydaNia.Configuration.Installation.Controls.Panels.Controllers
                 if (monitoredProcessWaitForm.ShowDialog() != DialogResult.OK)
                 {
                     ProcessException(passwordPolicyCheckProcess.PasswordErrorMessage, passwordPolicyCheckProcess.LastException);
-                    return isValid;
                 }
             }
 

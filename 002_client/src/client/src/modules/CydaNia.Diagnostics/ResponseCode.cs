@@ -5,7 +5,6 @@ namespace CydaNia.Data.ClientTypes.Communications
 	/// </summary>
 	public enum ResponseCode
 	{
-		Success = 0,
 		Warning = 1,
 		Error = 2
 	}
