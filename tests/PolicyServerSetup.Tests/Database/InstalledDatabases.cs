@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using CydaNia.Configuration.Installation.SqlServer;
 
 namespace PolicyServerSetup.Tests.Database
 {
@@ -12,7 +11,7 @@ namespace PolicyServerSetup.Tests.Database
 		public const string Version = "5.0.0.3015";
 
 		/// <summary>Both databases at Version, with their application login policyapp, a user of both.</summary>
-		public static SqlServerLogon Seed(SqlServer server)
+		public static void Seed(SqlServer server)
 		{
 			Seed(server, "From_5_0_0_3015.sql");
 			SqlServer.Query(server.Sa, "master", "CREATE LOGIN policyapp WITH PASSWORD = N'App#Pass2026'");
@@ -20,7 +19,6 @@ namespace PolicyServerSetup.Tests.Database
 			{
 				SqlServer.Query(server.Sa, "master", "EXEC " + database + ".dbo.sp_grantdbaccess N'policyapp', N'policyapp'");
 			}
-			return new SqlServerLogon(server.Name, "policyapp", "App#Pass2026");
 		}
 
 		/// <summary>Both databases from a script (CydaNiaDB, "-- CydaNiaLog", CydaNiaLog).</summary>

@@ -295,8 +295,9 @@ namespace PolicyServerSetup.Tests.Wizard
 
 				// the installed databases are upgraded with the application login that they already have
 				install.InstallDatabase();
-				Assert.Equal("6.0.0.3000", new DatabaseCheckProcess(null, null).CheckDatabase(server.Sa, "CydaNiaDB"));
-				Assert.Equal("6.0.0.3000", new DatabaseCheckProcess(null, null).CheckDatabase(server.Sa, "CydaNiaLog"));
+				var check = new DatabaseCheckProcess(null, null);
+				Assert.Equal("6.0.0.3000", check.CheckDatabase(server.Sa, "CydaNiaDB"));
+				Assert.Equal("6.0.0.3000", check.CheckDatabase(server.Sa, "CydaNiaLog"));
 			}
 		}
 
