@@ -4,6 +4,7 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Runtime.Serialization.Formatters;
+using System.Security.Principal;
 using CydaNia.Data.ClientTypes;
 
 namespace CydaNia.Diagnostics
@@ -29,14 +30,14 @@ namespace CydaNia.Diagnostics
 			// policy may require a specific group, since this transmits PII data
 			IDictionary properties = new Hashtable();
 			properties["portName"] = ChannelName;
-			properties["authorizedGroup"] = WindowsCredentials.Everyone;
+			properties["authorizedGroup"] = WindowsIdentity.GetCurrent().Name;
 			properties["exclusiveAddressUse"] = false;	// Shared-memory object persists past excessive channel guarantees
 
 			// https://msdn.microsoft.com/en-us/library/system.runtime.serialization.formatters.typefilterlevel(v=vs.110).aspx
 			// SWA-1721 Deserialization settings compatible with .Net framework versions 4.5 and above.
 			BinaryClientFormatterSinkProvider clientSinkProvider = new BinaryClientFormatterSinkProvider();
 			BinaryServerFormatterSinkProvider serverSinkProvider = new BinaryServerFormatterSinkProvider();
-			serverSinkProvider.TypeFilterLevel = TypeFilterLevel.Full;
+			serverSinkProvider.TypeFilterLevel = TypeFilterLevel.Low;
 			_channel = new IpcChannel(properties, clientSinkProvider, serverSinkProvider);
 			ChannelServices.RegisterChannel(_channel, false);
 			_failure = failure;

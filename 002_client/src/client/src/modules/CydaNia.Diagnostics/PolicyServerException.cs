@@ -56,7 +56,7 @@ namespace CydaNia.Diagnostics
 		{
 			_psException = (PSException)info.GetValue("_psException", typeof(PSException));
 			_substitutionValues = (object[])info.GetValue("_substitutionValues", typeof(object[]));
-			_responseCode = 2;
+			_responseCode = info.GetInt32("_responseCode");
 		}
 		#endregion
 
@@ -115,6 +115,7 @@ namespace CydaNia.Diagnostics
 
 			info.AddValue("_psException", _psException);
 			info.AddValue("_substitutionValues", _substitutionValues);
+			info.AddValue("_responseCode", _responseCode);
 		}
 	}
 }

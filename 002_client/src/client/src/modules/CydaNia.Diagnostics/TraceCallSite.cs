@@ -13,6 +13,7 @@ namespace CydaNia.Diagnostics
     public class TraceCallSite : IComparable<TraceCallSite>
     {
         [DataMember] private static volatile UInt32 _order;
+        private static readonly object _orderLock = new object();
         [DataMember] private static readonly string _processName;
 
         // Information about an exception thrown, if relevant.
@@ -92,7 +93,7 @@ namespace CydaNia.Diagnostics
                 Method = "Unknown";
             }
 
-            Order = _order++;
+            lock (_orderLock) Order = _order++;
             When = DateTime.UtcNow;
             ProcessName = _processName;
             ThreadName = !string.IsNullOrEmpty(Thread.CurrentThread.Name) ? Thread.CurrentThread.Name : Thread.CurrentThread.ManagedThreadId.ToString("00");
@@ -129,7 +130,7 @@ namespace CydaNia.Diagnostics
 
         private TraceCallSite(System.Reflection.MethodBase method, Exception exception)
         {
-            Order = _order++;
+            lock (_orderLock) Order = _order++;
             When = DateTime.UtcNow;
             ProcessName = _processName;
 

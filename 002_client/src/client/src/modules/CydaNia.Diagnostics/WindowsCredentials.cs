@@ -8,8 +8,6 @@ namespace CydaNia.Data.ClientTypes
 	[Serializable]
 	public class WindowsCredentials
 	{
-		public const string Everyone = "Everyone";
-
 		public WindowsLogonType Type { get; private set; }
 
 		public string Domain { get; private set; }
