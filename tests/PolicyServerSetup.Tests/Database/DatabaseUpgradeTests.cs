@@ -46,6 +46,9 @@ namespace PolicyServerSetup.Tests.Database
 				Assert.Equal("6.0.0.3000", check.CheckDatabase(server.Sa, "CydaNiaDB"));
 				Assert.Equal("6.0.0.3000", check.CheckDatabase(server.Sa, "CydaNiaLog"));
 				Assert.Equal(changedValue, SqlServer.Query(server.Sa, "CydaNiaDB", changedRow));
+				// each group application once, with the settings of the group's own enterprise
+				Assert.Equal(SqlServer.Query(server.Sa, "CydaNiaDB", "SELECT COUNT(*) FROM GroupApplication"),
+					SqlServer.Query(server.Sa, "CydaNiaDB", "SELECT COUNT(*) FROM GroupEnterpriseApplicationsView"));
 				// the reports: the old ones disabled, the known ones added and given to the enterprise
 				Assert.Equal(21, SqlServer.Query(server.Sa, "CydaNiaDB", "SELECT COUNT(*) FROM EnterpriseReport r JOIN Reports k ON k.ReportIndex = r.ReportIndex WHERE k.Active = 1 AND r.EnterpriseIndex = 1"));
 				Assert.Equal(1, SqlServer.Query(server.Sa, "CydaNiaDB", "SELECT COUNT(*) FROM Reports WHERE Active = 0"));
@@ -76,19 +79,21 @@ namespace PolicyServerSetup.Tests.Database
 			}
 		}
 
-		[Fact]
-		public void AFailingStepStopsTheUpgradeAndRollsBack()
+		[Theory]
+		[InlineData("From_6_0_0_1078.sql", "6.0.0.1078", "DROP TABLE GroupPolicy", "GroupPolicy", "6.0.0.1100")]
+		[InlineData("From_3_1_3_12906.sql", "3.1.3.12906", "DROP VIEW GroupEnterpriseApplicationsView", "GroupEnterpriseApplicationsView", "5.0.0.1098")]
+		public void AFailingStepStopsTheUpgradeAndRollsBack(string script, string installedVersion, string breaking, string missing, string steps)
 		{
 			using (var server = new SqlServer())
 			{
-				InstalledDatabases.Seed(server, "From_6_0_0_1078.sql");
-				SqlServer.Query(server.Sa, "CydaNiaDB", "DROP TABLE GroupPolicy");
+				InstalledDatabases.Seed(server, script);
+				SqlServer.Query(server.Sa, "CydaNiaDB", breaking);
 
-				var failure = Assert.Throws<SqlException>(() => Upgrade(server, "6.0.0.1078"));
+				var failure = Assert.Throws<SqlException>(() => Upgrade(server, installedVersion));
 
-				Assert.Contains("GroupPolicy", failure.Message);
-				Assert.Equal("6.0.0.1100", Steps());
-				Assert.Equal("6.0.0.1078", new DatabaseCheckProcess(null, null).CheckDatabase(server.Sa, "CydaNiaDB"));
+				Assert.Contains(missing, failure.Message);
+				Assert.Equal(steps, Steps());
+				Assert.Equal(installedVersion, new DatabaseCheckProcess(null, null).CheckDatabase(server.Sa, "CydaNiaDB"));
 				Assert.Equal("old preboot range", SqlServer.Query(server.Sa, "CydaNiaDB", "SELECT PolicyRange FROM Policy WHERE PolicyIndex = 295"));
 			}
 		}

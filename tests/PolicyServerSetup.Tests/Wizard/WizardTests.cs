@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using CydaNia.Configuration.Installation.Controls.Forms;
 using CydaNia.Configuration.Installation.Controls.Panels;
+using CydaNia.Configuration.Installation.Controls.Panels.Controllers;
 using CydaNia.Configuration.Installation.Panels;
 using CydaNia.Data.AdminTypes;
 using CydaNia.Data.AdminTypes.License;
@@ -254,6 +255,20 @@ namespace PolicyServerSetup.Tests.Wizard
 				Assert.Equal(new[] { @"localhost\SQLEXPRESS", "policyapp", "weakpass", "sa" },
 					new[] { install.PrimaryDatabaseLogon.Server, install.PrimaryDatabaseLogon.UserName, install.LogDatabaseLogon.Password, install.PrimaryDatabaseAdminLogon.UserName });
 				Assert.Equal("8080", tmee.Port.Text);
+			}
+
+			// the screen made without the install controller checks its own entries
+			using (var alone = new Screens())
+			{
+				var controller = new CreateDatabaseController(alone.Parent, "createDatabase");
+				var continued = false;
+				controller.Continue += (sender, args) => continued = true;
+				controller.GoForward();
+				var login = Assert.IsType<CreateDatabaseLogonPanel>(alone.Shown());
+				login.Login.Text = "policyapp";
+				login.PasswordBox.Text = login.Confirmation.Text = "App#Pass2026";
+				login.ContinueButton.PerformClick();
+				Assert.True(continued);
 			}
 		}
 

@@ -1,10 +1,10 @@
 -- CydaNiaDB and CydaNiaLog at 3.1.3.12906, holding what the steps to 6.0.0.3000 read and change: enterprise 1 (its
--- DeviceID keys the policy HMACs) and group 7, users with their passwords, a device and its attributes, applications
+-- DeviceID keys the policy HMACs) and group 7, enterprise 2 with its own application settings, users with their passwords, a device and its attributes, applications
 -- and their views, the locking, FE, AD and later policies with the values the steps move, rewrite or delete, log tables.
 CREATE TABLE DatabaseVersion (DatabaseVersion nvarchar(50) NOT NULL, ModTimestamp datetime NOT NULL DEFAULT (GETUTCDATE()));
 INSERT INTO DatabaseVersion VALUES ('3.1.3.12906', '2015-03-01');
 CREATE TABLE Enterprise (EnterpriseIndex int IDENTITY(1,1) NOT NULL PRIMARY KEY, EnterpriseName nvarchar(255) NULL, DeviceID nvarchar(255) NULL);
-INSERT INTO Enterprise (EnterpriseName, DeviceID) VALUES ('Default', 'A3C5E9F1-0000-4000-8000-000000000001');
+INSERT INTO Enterprise (EnterpriseName, DeviceID) VALUES ('Default', 'A3C5E9F1-0000-4000-8000-000000000001'), ('Branch', 'A3C5E9F1-0000-4000-8000-000000000002');
 CREATE TABLE CydaNiaGroup (GroupIndex int IDENTITY(1,1) NOT NULL PRIMARY KEY, EnterpriseIndex int NOT NULL, GroupName nvarchar(255) NOT NULL);
 SET IDENTITY_INSERT CydaNiaGroup ON;
 INSERT INTO CydaNiaGroup (GroupIndex, EnterpriseIndex, GroupName) VALUES (7, 1, 'Laptops');
@@ -32,7 +32,7 @@ INSERT INTO Application (ApplicationIndex, ApplicationName, ApplicationType, Des
 SET IDENTITY_INSERT Application OFF;
 CREATE TABLE EnterpriseApplications (EnterpriseIndex int NOT NULL, ApplicationIndex int NOT NULL, Enabled bit NOT NULL, TurnedOn bit NOT NULL,
     ModTimestamp datetime NOT NULL DEFAULT (GETUTCDATE()));
-INSERT INTO EnterpriseApplications (EnterpriseIndex, ApplicationIndex, Enabled, TurnedOn) VALUES (1, 1, 1, 0), (1, 7, 0, 0);
+INSERT INTO EnterpriseApplications (EnterpriseIndex, ApplicationIndex, Enabled, TurnedOn) VALUES (1, 1, 1, 0), (1, 7, 0, 0), (2, 1, 1, 1);
 CREATE TABLE GroupApplication (GroupIndex int NOT NULL, ApplicationIndex int NOT NULL, Enabled bit NOT NULL, ModTimestamp datetime NOT NULL DEFAULT (GETUTCDATE()));
 INSERT INTO GroupApplication (GroupIndex, ApplicationIndex, Enabled) VALUES (7, 1, 1), (7, 7, 0);
 GO

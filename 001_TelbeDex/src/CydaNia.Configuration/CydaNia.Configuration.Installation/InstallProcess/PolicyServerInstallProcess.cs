@@ -222,8 +222,14 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
         {
             IDatabaseClass database = new SQLDatabase("master", dbAdminLogon.UserName, dbAdminLogon.Password, dbAdminLogon.Server, false);
             database.ConnectToDatabase();
-            DatabaseProcess.CreateRoleMembership(database, dbName, userName, "db_backupoperator");
-            database.DisconnectFromDatabase();
+            try
+            {
+                DatabaseProcess.CreateRoleMembership(database, dbName, userName, "db_backupoperator");
+            }
+            finally
+            {
+                database.DisconnectFromDatabase();
+            }
         }
 
         internal virtual void InstallSqlExpress()
@@ -348,6 +354,10 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
             catch (PolicyServerException ex)
             {
                 MessageBox.Show(ex.Message, BrandedResources.PolicyServerWarning, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+            finally
+            {
+                machine?.Close();
             }
         }
 
@@ -494,6 +504,7 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
             catch (Exception ex)
             {
                 Logging.Debug(ex);
+                throw;
             }
 
             Logging.Debug("Completed client web services installation");

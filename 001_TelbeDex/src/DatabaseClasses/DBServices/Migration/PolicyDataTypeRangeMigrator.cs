@@ -67,6 +67,7 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
                 catch (Exception e)
                 {
                     Logging.Debug(TraceCategory.Program, "Error Migrating Policy Index =" + row["PolicyIndex"], e);
+                    throw;
                 }
             }            
         }
@@ -134,6 +135,7 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
                 catch (Exception e)
                 {
                     Logging.Debug(TraceCategory.Program, "Error Migrating Group Policy Value =" + row["ValueIndex"], e);
+                    throw;
                 }
             }
 
@@ -206,6 +208,8 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
             string policyRange = string.Empty;
             List<string> arrayValues = new List<string>();
             int arrayIndex = -1;
+            int complexParentIndex = -1;
+            int lastComplexParentIndex = -1;
 
             
             foreach (DataRow row in ds.Tables[0].Rows)
@@ -214,14 +218,16 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
                 {
                     enterpriseIndex = (int)row["EnterpriseIndex"];
                     policyIndex = (int)row["PolicyIndex"];
+                    complexParentIndex = (int)row["ComplexParentIndex"];
 
                     //array policy value and found a new policy/value
                     UpdateEnterprisePolicy(isMultipleValue, policyDataType, arrayValues, policyValue, enterpriseIndex, lastEnterpriseIndex,
                                         policyIndex, lastPolicyIndex, policyIntegrityDataProcessor, arrayIndex, policyRange,
-                                        valueIndex, oldValueIndex);
+                                        valueIndex, oldValueIndex, complexParentIndex != lastComplexParentIndex);
                     
                     lastEnterpriseIndex = enterpriseIndex;
                     lastPolicyIndex = policyIndex;
+                    lastComplexParentIndex = complexParentIndex;
                     isMultipleValue = (bool)row["PolicyMultipleValue"];
                     int tempIndex = (int)row["ComplexParentIndex"];
                     oldValueIndex = (int)row["ValueIndex"];
@@ -252,6 +258,7 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
                 catch (Exception e)
                 {
                     Logging.Debug(TraceCategory.Program, "Error Migrating Enterprise Policy Index =" + row["PolicyIndex"], e);
+                    throw;
                 }
             }
 
@@ -260,20 +267,20 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
             //last policy
             UpdateEnterprisePolicy(isMultipleValue, policyDataType, arrayValues, policyValue, enterpriseIndex, lastEnterpriseIndex,
                                 policyIndex, lastPolicyIndex, policyIntegrityDataProcessor, arrayIndex, policyRange,
-                                valueIndex, oldValueIndex);
+                                valueIndex, oldValueIndex, true);
            
         }
 
         private void UpdateEnterprisePolicy(bool isMultipleValue, string policyDataType, List<string> arrayValues, string policyValue, int enterpriseIndex, int lastEnterpriseIndex,
                                             int policyIndex, int lastPolicyIndex, PolicyIntegrityDataProcessor policyIntegrityDataProcessor, int arrayIndex,
-                                            string policyRange, int? valueIndex, int oldValueIndex)
+                                            string policyRange, int? valueIndex, int oldValueIndex, bool complexParentChanged)
         {
             //array policy value and found a new policy/value
             if (isMultipleValue && policyDataType == "String")
             {
                 arrayValues.Add(policyValue);
 
-                if (enterpriseIndex != lastEnterpriseIndex || policyIndex != lastPolicyIndex)
+                if (enterpriseIndex != lastEnterpriseIndex || policyIndex != lastPolicyIndex || complexParentChanged)
                 {
                     policyValue = _serializationHelper.SerializeToXml(arrayValues);
                     Logging.Debug("inserting array policy with x values:" + arrayValues.Count);

@@ -118,6 +118,7 @@ namespace CydaNia.PS.Database.Upgrade
             catch (System.Exception e)
             {
                 Logging.Post(TraceCategory.Database, ActivityLogLevel.Error, TraceMessage.DatabaseUpgradeError, e.ToString());
+                throw;
             }
         }
 
@@ -148,6 +149,7 @@ namespace CydaNia.PS.Database.Upgrade
             catch (System.Exception e)
             {
                 Logging.Post(TraceCategory.Database, ActivityLogLevel.Error, TraceMessage.DatabaseUpgradeError, e.ToString());
+                throw;
             }
         }
 
@@ -294,7 +296,7 @@ namespace CydaNia.PS.Database.Upgrade
 
             _policyUtil.InsertPolicy(
                 Policy.PolicyIndex.SyncCommandsInterval,
-                "SyncInterval",
+                "SyncCommandsInterval",
                 CydaNiaApplication.Agent,
                 Policy.PolicyDataType.Integer,
                 Policy.PolicyEnforcer.EnforcedByDevice,
@@ -813,13 +815,15 @@ namespace CydaNia.PS.Database.Upgrade
                             "AS " +
                             "SELECT G.ApplicationIndex, A.ApplicationName, A.ApplicationType, A.Description, G.Enabled, EA.EnterpriseIndex, G.GroupIndex, EA.TurnedOn " +
                             "FROM   GroupApplication AS G INNER JOIN " +
-                            "EnterpriseApplications AS EA ON G.ApplicationIndex = EA.ApplicationIndex INNER JOIN " +
+                            "CydaNiaGroup AS CG ON G.GroupIndex = CG.GroupIndex INNER JOIN " +
+                            "EnterpriseApplications AS EA ON G.ApplicationIndex = EA.ApplicationIndex AND CG.EnterpriseIndex = EA.EnterpriseIndex INNER JOIN " +
                             "Application AS A ON G.ApplicationIndex = A.ApplicationIndex";
                 _primaryDatabase.ExecuteCommand(szCommand);
             }
             catch (System.Exception e)
             {
                 Logging.Post(TraceCategory.Database, ActivityLogLevel.Error, TraceMessage.DatabaseUpgradeError, e.ToString());
+                throw;
             }
         }
 
@@ -838,6 +842,7 @@ namespace CydaNia.PS.Database.Upgrade
             catch (System.Exception e)
             {
                 Logging.Post(TraceCategory.Database, ActivityLogLevel.Error, TraceMessage.DatabaseUpgradeError, e.ToString());
+                throw;
             }
         }
     }

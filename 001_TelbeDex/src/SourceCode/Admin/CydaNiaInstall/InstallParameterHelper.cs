@@ -129,6 +129,9 @@ namespace CydaNia.Configuration.Installation
             {
 
                 webSite = parameters[NonBrandedResources.WirelessServiceTargetSiteName.ToLower()];
+
+                if(webSite.StartsWith("\""))
+                    webSite = webSite.Trim(new char[]{'"'});
             }
 
             return webService.GetWebServer(webSite);

@@ -33,7 +33,7 @@ namespace CydaNia.Configuration.Installation.IIs
 			}
 			else
 			{
-				retPath = this.GetParentDirectory().GetPhysicalDirectoryPath() + "\\" + this.DirectoryEntry.Properties["AppFriendlyName"][0];
+				retPath = this.GetParentDirectory().GetPhysicalDirectoryPath() + "\\" + this.DirectoryEntry.Name;
 			}
 
 			return retPath;

@@ -70,11 +70,11 @@ namespace CydaNia.Configuration.Installation.Controls.Panels.Controllers
         {
             var isValid = false;
 
-            if (_policyServerInstallController.DatabaseAdminLogonController.InstallSqlExpress)
+            if (_policyServerInstallController?.DatabaseAdminLogonController.InstallSqlExpress == true)
             {
                 // Validate the sa password and display a warning message
                 var passwordPolicyCheckProcess = new PasswordPolicyCheckProcess(createDatabaseLogonPanel.Password);
-                var monitoredProcessWaitForm = new MonitoredProcessWaitForm(parentControl.Owner.FindForm(), passwordPolicyCheckProcess);
+                using var monitoredProcessWaitForm = new MonitoredProcessWaitForm(parentControl.Owner.FindForm(), passwordPolicyCheckProcess);
                 if (monitoredProcessWaitForm.ShowDialog() != DialogResult.OK)
                 {
                     ProcessException(passwordPolicyCheckProcess.PasswordErrorMessage, passwordPolicyCheckProcess.LastException);
@@ -82,10 +82,10 @@ namespace CydaNia.Configuration.Installation.Controls.Panels.Controllers
             }
 
             if (createDatabaseLogonPanel.ValidateLogonData(
-                _policyServerInstallController.DatabaseAdminLogonController.DbAdminLogon.UserName,
-                _policyServerInstallController.DatabaseAdminLogonController.UseDifferentLogDb ?
+                _policyServerInstallController?.DatabaseAdminLogonController.DbAdminLogon.UserName,
+                _policyServerInstallController?.DatabaseAdminLogonController.UseDifferentLogDb == true ?
                     _policyServerInstallController.LogDatabaseLogonController.LogAdminLogon.UserName
-                    : _policyServerInstallController.DatabaseAdminLogonController.LogAdminLogon.UserName
+                    : _policyServerInstallController?.DatabaseAdminLogonController.LogAdminLogon.UserName
                 ))
             {
                 userName = createDatabaseLogonPanel.UserName;

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Management;
 using System.Runtime.InteropServices;
@@ -165,24 +166,34 @@ namespace CydaNia.Configuration.Installation.Installers.Processes
                         {
                             IntPtr[] modulesPointers = new IntPtr[1024];
                             GCHandle gch = GCHandle.Alloc(modulesPointers, GCHandleType.Pinned);
-                            IntPtr pModules = gch.AddrOfPinnedObject();
-                            uint uiSize = (uint)(Marshal.SizeOf(typeof(IntPtr)) * (modulesPointers.Length));
-                            uint cbNeeded = 0;
-
-                            if (EnumProcessModules(p.Handle, pModules, uiSize, out cbNeeded) == 1)
+                            try
                             {
-                                int uiTotalNumberOfModules = (int)(cbNeeded / (Marshal.SizeOf(typeof(IntPtr))));
-                                for (int i = 0; i < uiTotalNumberOfModules; i++)
+                                IntPtr pModules = gch.AddrOfPinnedObject();
+                                uint uiSize = (uint)(Marshal.SizeOf(typeof(IntPtr)) * (modulesPointers.Length));
+                                uint cbNeeded = 0;
+
+                                if (EnumProcessModules(p.Handle, pModules, uiSize, out cbNeeded) == 1)
                                 {
-                                    StringBuilder moduleName = new StringBuilder(1024);
-                                    GetModuleFileNameEx(p.Handle, modulesPointers[i], moduleName, (uint)(moduleName.Capacity));
-                                    if (moduleName.ToString().ToLower().IndexOf("mmcformsshim.dll") >= 0)
+                                    int uiTotalNumberOfModules = (int)(cbNeeded / (Marshal.SizeOf(typeof(IntPtr))));
+                                    for (int i = 0; i < uiTotalNumberOfModules; i++)
                                     {
-                                        throw new PolicyServerException(PSException.TMEEMMCIsTurnedOn);
+                                        StringBuilder moduleName = new StringBuilder(1024);
+                                        GetModuleFileNameEx(p.Handle, modulesPointers[i], moduleName, (uint)(moduleName.Capacity));
+                                        if (moduleName.ToString().ToLower().IndexOf("mmcformsshim.dll") >= 0)
+                                        {
+                                            throw new PolicyServerException(PSException.TMEEMMCIsTurnedOn);
+                                        }
                                     }
                                 }
                             }
-                            gch.Free();
+                            catch (Win32Exception)
+                            {
+                                // an mmc of another account, or with higher rights, whose handle this process may not read
+                            }
+                            finally
+                            {
+                                gch.Free();
+                            }
                         }
                     }
                 }
@@ -230,7 +241,7 @@ namespace CydaNia.Configuration.Installation.Installers.Processes
                 Logging.Debug("IIS version = " + iisVersion);
                 if (iisVersion <= 6)
                 {
-                    var windowsService = new ServiceController(IIsServiceProcessName);
+                    using var windowsService = new ServiceController(IIsServiceProcessName);
                     if (windowsService.Status != ServiceControllerStatus.Running)
                     {
                         throw new PolicyServerException(PSException.NeedStartIIsService);
@@ -240,8 +251,8 @@ namespace CydaNia.Configuration.Installation.Installers.Processes
                 {
                     if (iisVersion >= 7)
                     {
-                        var was_service = new ServiceController(IIsServiceProcessName_WindowsProcessActivationService);
-                        var w3svc_service = new ServiceController(IIsServiceProcessName_worldWideWebPublishingService);
+                        using var was_service = new ServiceController(IIsServiceProcessName_WindowsProcessActivationService);
+                        using var w3svc_service = new ServiceController(IIsServiceProcessName_worldWideWebPublishingService);
                         if (was_service.Status != ServiceControllerStatus.Running ||
                             w3svc_service.Status != ServiceControllerStatus.Running)
                         {
@@ -307,7 +318,7 @@ namespace CydaNia.Configuration.Installation.Installers.Processes
             else if (currentOs == PolicyServerSupportedOperatingSystems.Win2012 || currentOs == PolicyServerSupportedOperatingSystems.Win2012R2 ||
                 currentOs == PolicyServerSupportedOperatingSystems.WindowsServer2016)
             {
-                var localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                using var localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
                 
                 using (var subKey = localMachineKey.OpenSubKey(@"SOFTWARE\Microsoft\InetStp\Components"))
                 {
@@ -365,7 +376,7 @@ namespace CydaNia.Configuration.Installation.Installers.Processes
             // Find SQL Server
             try
             {
-                ServiceController service = new ServiceController(SqlServerServiceProcessName);
+                using ServiceController service = new ServiceController(SqlServerServiceProcessName);
                 localSqlServerAvailable = (service.Status == ServiceControllerStatus.Running);
             }
             catch (Exception)
@@ -378,7 +389,7 @@ namespace CydaNia.Configuration.Installation.Installers.Processes
                 if (!LocalSqlServerAvailable)
                 {
                     bool availableFlag = false;
-                    var serviceRegistry = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services", false);
+                    using var serviceRegistry = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services", false);
                     if (serviceRegistry != null)
                     {
                         string[] serviceNames = serviceRegistry.GetSubKeyNames();
@@ -386,12 +397,17 @@ namespace CydaNia.Configuration.Installation.Installers.Processes
                         {
                             if (serviceName.ToUpper().StartsWith("MSSQL$"))
                             {
-                                ServiceController service = new ServiceController(serviceName);
-                                if (service.Status == ServiceControllerStatus.Running)
+                                using ServiceController service = new ServiceController(serviceName);
+                                try
                                 {
-                                    availableFlag = true;
-                                    break;
+                                    if (service.Status == ServiceControllerStatus.Running)
+                                    {
+                                        availableFlag = true;
+                                        break;
+                                    }
                                 }
+                                catch (InvalidOperationException)
+                                { }
                             }
                         }
                     }

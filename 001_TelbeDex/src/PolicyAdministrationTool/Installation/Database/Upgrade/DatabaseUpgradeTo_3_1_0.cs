@@ -767,7 +767,7 @@ namespace CydaNia.PS.Database.Upgrade
 
 									OPEN AttemptsCursor
 
-									FETCH AttemptsCursor INTO @LastDeviceIndex, @LastDeviceName, @IsFailure, @LastTimeStamp
+									FETCH AttemptsCursor INTO @CurrentDeviceIndex, @CurrentDeviceName, @IsFailure, @CurrentTimeStamp
 
 									SET @FailedCount = 0
 
@@ -857,7 +857,7 @@ namespace CydaNia.PS.Database.Upgrade
 
 									OPEN AttemptsCursor
 
-									FETCH AttemptsCursor INTO @LastDeviceIndex, @LastDeviceName, @IsFailure, @LastTimeStamp
+									FETCH AttemptsCursor INTO @CurrentDeviceIndex, @CurrentDeviceName, @IsFailure, @CurrentTimeStamp
 
 									SET @FailedCount = 0
 

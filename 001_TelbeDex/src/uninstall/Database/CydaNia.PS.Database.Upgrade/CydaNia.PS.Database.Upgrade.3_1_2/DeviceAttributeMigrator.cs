@@ -29,7 +29,7 @@ namespace CydaNia.PS.Database.Upgrade._3_1_2
 				var currentEncryptionStatus = GetEncryptionStatus(currentRow);
 
 #pragma warning disable 612
-                var currentDeviceStatus = (DeviceStatus)currentRow["DeviceStatus"];
+                var currentDeviceStatus = GetKillStatus(currentRow);
 #pragma warning restore 612
 
 				//a 'Kill Status' record appears right after an 'Encrypted' status record;

@@ -281,7 +281,7 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
 													WHEN 'PPC' THEN 1
 													ELSE 0
 												END
-                                                UPDATE Device set ApplicationIndex = 9 WHERE ApplicationIndex IS NULL AND SUBSTRING(DeviceName, 0, 3) = 'KA.'
+                                                UPDATE Device set ApplicationIndex = 9 WHERE ApplicationIndex IS NULL AND SUBSTRING(DeviceName, 1, 3) = 'KA.'
 												ALTER TABLE Device DROP COLUMN DeviceTypeTemp");
         }
 

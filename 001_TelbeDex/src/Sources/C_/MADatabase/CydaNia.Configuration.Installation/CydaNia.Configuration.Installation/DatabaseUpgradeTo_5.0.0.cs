@@ -613,12 +613,14 @@ namespace CydaNia.PS.Database.Upgrade
                 _primaryDatabase.ExecuteCommand("CREATE VIEW GroupEnterpriseApplicationsView AS SELECT G.ApplicationIndex, A.ApplicationName, A.ApplicationType, A.Description, " +
                                    "G.Enabled, EA.EnterpriseIndex, G.GroupIndex, EA.TurnedOn FROM " +
                                    "  GroupApplication AS G INNER JOIN " +
-                                   "EnterpriseApplications AS EA ON G.ApplicationIndex = EA.ApplicationIndex INNER JOIN " +
+                                   "CydaNiaGroup AS CG ON G.GroupIndex = CG.GroupIndex INNER JOIN " +
+                                   "EnterpriseApplications AS EA ON G.ApplicationIndex = EA.ApplicationIndex AND CG.EnterpriseIndex = EA.EnterpriseIndex INNER JOIN " +
                                    "Application AS A ON G.ApplicationIndex = A.ApplicationIndex");
             }
             catch (Exception ex)
             {
                 Logging.Post(TraceCategory.PS_DATABASE, ActivityLogLevel.Error, InstallerTraceMessage.UPGRADE_DATABASE_EXCEPTION, ex.ToString());
+                throw;
             }
         }
 

@@ -35,7 +35,7 @@ namespace CydaNia.PS.Database.Install
 			InsertPolicy(Policy.PolicyIndex.Retries, nameof(Policy.PolicyIndex.Retries), CydaNiaApplication.Firewall, Policy.PolicyDataType.Integer, Policy.PolicyEnforcer.User, _serializationHelper.SerializeToXml(new List<int>() { 1, 65535 }), "1");
 			InsertPolicy(Policy.PolicyIndex.Timeout, nameof(Policy.PolicyIndex.Timeout), CydaNiaApplication.Firewall, Policy.PolicyDataType.Integer, Policy.PolicyEnforcer.User, _serializationHelper.SerializeToXml(new List<int>() { 1, 65535 }), "1");
 
-			InsertPolicy(Policy.PolicyIndex.VirtualIP, "Timeout", CydaNiaApplication.Firewall, Policy.PolicyDataType.CollectionString, Policy.PolicyEnforcer.User, "1024", "");
+			InsertPolicy(Policy.PolicyIndex.VirtualIP, nameof(Policy.PolicyIndex.VirtualIP), CydaNiaApplication.Firewall, Policy.PolicyDataType.CollectionString, Policy.PolicyEnforcer.User, "1024", "");
 			InsertPolicy(Policy.PolicyIndex.WINS, nameof(Policy.PolicyIndex.WINS), CydaNiaApplication.Firewall, Policy.PolicyDataType.CollectionString, Policy.PolicyEnforcer.User, "1024", _serializationHelper.SerializeToXml(new List<string>())/*No valid values*/, policyMultipleValue: true);
 
 			//Identity
