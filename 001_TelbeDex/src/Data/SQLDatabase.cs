@@ -49,6 +49,13 @@ namespace CydaNia.Data
                 {
                     throw new PolicyServerException(PSException.SA_PASSWORD_EXPIRED, exception);
                 }
+                finally
+                {
+                    if (_connection.State != ConnectionState.Open)
+                    {
+                        DisconnectFromDatabase();
+                    }
+                }
             }
         }
 

@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.IO;
 using CydaNia.Configuration.Installation.SqlServer;
 using CydaNia.Configuration.InstallProcesses;
+using CydaNia.Data;
 using CydaNia.Data.AdminTypes;
 using CydaNia.Diagnostics;
 using CydaNia.PolicyServer.Installation.InstallProcess;
@@ -54,7 +55,13 @@ namespace PolicyServerSetup.Tests.Database
 				Assert.Equal(PSException.BadDatabaseUpgrade, refusal("INSERT INTO DatabaseVersion VALUES ('5.0.0.3015', '2013-01-01'); INSERT INTO DatabaseVersion VALUES ('3.1.3.12906', '2014-01-01')"));
 				Assert.Equal(PSException.BadDatabaseUpgrade, refusal("INSERT INTO DatabaseVersion VALUES ('7.0.0.1', '2015-01-01')"));
 
+				// a logon refused before its login exists goes through once it does
+				var plain = new SQLDatabase("master", "plain", "Other#Pass1", server.Name, false);
+				Assert.Equal(PSException.SA_LOGON_FAILED, Assert.Throws<PolicyServerException>(() => plain.ConnectToDatabase()).PsException);
 				SqlServer.Query(server.Sa, "master", "CREATE LOGIN plain WITH PASSWORD = 'Other#Pass1'");
+				plain.ConnectToDatabase();
+				Assert.Equal(1, plain.SelectValue<int>("SELECT 1"));
+				plain.DisconnectFromDatabase();
 				Assert.Equal(PSException.LackAdminPrivileges, Assert.Throws<PolicyServerException>(() =>
 					check.CheckDatabase(new SqlServerLogon(server.Name, "plain", "Other#Pass1"), "CydaNiaDB")).PsException);
 			}

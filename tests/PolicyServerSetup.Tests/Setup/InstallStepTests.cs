@@ -11,6 +11,7 @@ using CydaNia.Configuration.Installation.Installers;
 using CydaNia.Configuration.Installation.SqlServer;
 using CydaNia.Data.AdminTypes;
 using CydaNia.Data.AdminTypes.License;
+using CydaNia.Data.ClientTypes;
 using CydaNia.Data.ClientTypes.Audit;
 using CydaNia.PolicyServer.Installation.InstallProcess;
 using CydaNia.PS.InstallProcess;
@@ -145,6 +146,30 @@ namespace PolicyServerSetup.Tests.Setup
 					"netsh advfirewall firewall show rule \"name=" + TmeeRule + "\""
 				}, standIns.Journal);
 			}
+		}
+
+		[Fact]
+		public void TheTmeeServiceInstallerGetsItsSettingsFileAndTheFileGoesWithIt()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "installers-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "TMEEService Install" + (ServerInfo.Is64BitMachine() ? "_x64ForPS.msi" : ".msi")), "");
+			using (var standIns = new StandIns())
+			{
+				PolicyServerInstallProcess process = new ConsoleInstallProcess().PolicyServerProduct.InstallProcess;
+				process.ResourceBasePath = folder + Path.DirectorySeparatorChar;
+				process.MsiDirectoryPath = Path.Combine(folder, "msi");
+				process.PrimaryDatabaseLogon = process.LogDatabaseLogon = new SqlServerLogon("localhost", "madb", "App#Pass2026");
+				process.ServiceLogon = new WindowsCredentials(WindowsLogonType.System);
+
+				// then the services are started, which ServiceController cannot do here
+				Assert.IsType<NotImplementedException>(Record.Exception(() => process.InstallTmeeService()));
+
+				string settings = Path.Combine(Path.GetTempPath(), "WindowsServiceSettings.bin");
+				Assert.Contains("WindowsServiceSettingsFilePath=" + settings, standIns.Journal.Single());
+				Assert.False(File.Exists(settings));
+			}
+			Directory.Delete(folder, true);
 		}
 
 		/// <summary>Runs a private step of the process, as OnProcessRun runs it.</summary>

@@ -399,7 +399,14 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
             WindowsServiceSettings.ToFile(filePath, winSettings);
             Dictionary<string, string> msiProperties = new Dictionary<string, string>();
             msiProperties.Add("WindowsServiceSettingsFilePath", filePath);
-            InstallMsi_NoUI(destinationPath, msiProperties);
+            try
+            {
+                InstallMsi_NoUI(destinationPath, msiProperties);
+            }
+            finally
+            {
+                File.Delete(filePath);
+            }
 
             StartService("PolicyServerWindowsService");
             OnProcessStatus(TraceMessage.PolicyServerWindowsServiceInstalledSuccess);
@@ -437,7 +444,14 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
             Dictionary<string, string> msiProperties = new Dictionary<string, string>();
             msiProperties.Add("port", TmeeServicePort.ToString());
             msiProperties.Add("WindowsServiceSettingsFilePath", filePath);
-            InstallMsi_NoUI(destinationPath, msiProperties);
+            try
+            {
+                InstallMsi_NoUI(destinationPath, msiProperties);
+            }
+            finally
+            {
+                File.Delete(filePath);
+            }
 
             StartService("PolicyServerWindowsService");
             StartService("TMEEService");

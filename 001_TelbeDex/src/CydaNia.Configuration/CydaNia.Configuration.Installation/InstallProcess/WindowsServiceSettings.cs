@@ -6,7 +6,8 @@ namespace CydaNia.Data.Types
 {
     /// <summary>
     /// What the Policy Server services are set up with: their database connections and the account they run as.
-    /// The service installers read it from the file ToFile writes (WindowsServiceSettingsFilePath).
+    /// The service installers read it from the file ToFile writes (WindowsServiceSettingsFilePath), which is deleted
+    /// once they have run.
     /// </summary>
     [Serializable]
     public class WindowsServiceSettings
