@@ -168,13 +168,15 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
                 var installedPort = 0;
                 try
                 {
-                    var tmeeServiceSetting = Registry.LocalMachine.OpenSubKey(@"Software\AlmeZo, Inc.\TMEEService");
-                    if (tmeeServiceSetting != null)
+                    using (var tmeeServiceSetting = Registry.LocalMachine.OpenSubKey(@"Software\AlmeZo, Inc.\TMEEService"))
                     {
-                        var port = (string)tmeeServiceSetting.GetValue("port", "0");
-                        if (!string.IsNullOrEmpty(port))
+                        if (tmeeServiceSetting != null)
                         {
-                            installedPort = int.Parse(port);
+                            var port = (string)tmeeServiceSetting.GetValue("port", "0");
+                            if (!string.IsNullOrEmpty(port))
+                            {
+                                installedPort = int.Parse(port);
+                            }
                         }
                     }
                 }
@@ -256,8 +258,10 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
                 // support 32-bit program working in 64-bit OS
                 if (psProxy == null)
                 {
-                    RegistryKey localMachineRegistryView64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                    psProxy = localMachineRegistryView64.OpenSubKey(@"SOFTWARE\AlmeZo, Inc.\PolicyServer Client Services");
+                    using (RegistryKey localMachineRegistryView64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                    {
+                        psProxy = localMachineRegistryView64.OpenSubKey(@"SOFTWARE\AlmeZo, Inc.\PolicyServer Client Services");
+                    }
                 }
 
                 if (psProxy == null)
@@ -266,6 +270,7 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
                 }
 
                 string targetSite = psProxy.GetValue("TARGETSITE") as string;
+                psProxy.Close();
 
                 if (string.IsNullOrEmpty(targetSite))
                 {
@@ -276,8 +281,10 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
 
                 targetSite = targetSite.Replace("/LM/", "");
 
-                DirectoryEntry entry = new DirectoryEntry(string.Format("IIS://localhost/{0}", targetSite));
-                siteName = (string)entry.Properties["ServerComment"][0];
+                using (DirectoryEntry entry = new DirectoryEntry(string.Format("IIS://localhost/{0}", targetSite)))
+                {
+                    siteName = (string)entry.Properties["ServerComment"][0];
+                }
 
                 Diagnostics.Logging.Debug("Find a existed client web proxy in " + siteName);
             }

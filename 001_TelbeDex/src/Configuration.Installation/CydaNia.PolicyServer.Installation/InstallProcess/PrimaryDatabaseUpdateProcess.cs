@@ -55,15 +55,15 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
 
             OnProcessStatus(TraceMessage.UPDATE_DATABASE, databaseName);
 
-            this.masterDatabase.ConnectToDatabase();
-            this.installedDatabase.ConnectToDatabase();
-            this.logDatabase.ConnectToDatabase();
-
-            this.installedDatabase.BeginTransaction();
-            this.logDatabase.BeginTransaction();
-
             try
             {
+                this.masterDatabase.ConnectToDatabase();
+                this.installedDatabase.ConnectToDatabase();
+                this.logDatabase.ConnectToDatabase();
+
+                this.installedDatabase.BeginTransaction();
+                this.logDatabase.BeginTransaction();
+
                 Version currentVersion = new Version(installedVersionText);
 
                 if ((policyServerInstallController != null) && (policyServerInstallController is PolicyServerInstallController))

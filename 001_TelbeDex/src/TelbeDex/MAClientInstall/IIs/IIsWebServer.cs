@@ -35,7 +35,7 @@ namespace CydaNia.Configuration.Installation.IIs
 				
 				if (!string.IsNullOrEmpty(strArray[2]))
 				{
-					retStr += String.Format( ":{0}", strArray[ 2 ] );
+					retStr = strArray[ 2 ] + ( strArray[ 1 ] != "80" ? String.Format( ":{0}", strArray[ 1 ] ) : String.Empty );
 				}
 
 				return retStr;

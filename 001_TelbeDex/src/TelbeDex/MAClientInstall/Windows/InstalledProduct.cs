@@ -136,28 +136,32 @@ namespace CydaNia.Configuration.Installation.Windows
                 return;
             }
 
-            parentKey = rootKey.OpenSubKey(keyPath);
-
-            // Enumerate all registry subkeys (e.g. recognized installers)
-            string[] subkeysNames = GetUninstallSubKeyNames(parentKey);
-
-            foreach (string regSubKeyName in subkeysNames)
+            using (rootKey)
+            using (parentKey = rootKey.OpenSubKey(keyPath))
             {
-                if (regSubKeyName.StartsWith("{") && regSubKeyName.EndsWith("}"))
+                // Enumerate all registry subkeys (e.g. recognized installers)
+                string[] subkeysNames = GetUninstallSubKeyNames(parentKey);
+
+                foreach (string regSubKeyName in subkeysNames)
                 {
-                    RegistryKey tmpRegKey = parentKey?.OpenSubKey(regSubKeyName);
-
-                    if (tmpRegKey != null)
+                    if (regSubKeyName.StartsWith("{") && regSubKeyName.EndsWith("}"))
                     {
-                        InstalledProduct product = new InstalledProduct(tmpRegKey);
+                        RegistryKey tmpRegKey = parentKey?.OpenSubKey(regSubKeyName);
 
-                        // Check the product publisher, to ensure that it's ours
-                        if (product.Publisher != null && (product.Publisher.StartsWith(_publisherName) || product.Publisher.StartsWith(BrandedResources.CompanyName)))
+                        if (tmpRegKey != null)
                         {
-                            if (!ContainsValue(product) && !ContainsKey(product.DisplayName))
+                            InstalledProduct product = new InstalledProduct(tmpRegKey);
+
+                            // Check the product publisher, to ensure that it's ours
+                            if (product.Publisher != null && (product.Publisher.StartsWith(_publisherName) || product.Publisher.StartsWith(BrandedResources.CompanyName)))
                             {
-                                Add(product.DisplayName, product);
+                                if (!ContainsValue(product) && !ContainsKey(product.DisplayName))
+                                {
+                                    Add(product.DisplayName, product);
+                                    continue;
+                                }
                             }
+                            tmpRegKey.Dispose();
                         }
                     }
                 }

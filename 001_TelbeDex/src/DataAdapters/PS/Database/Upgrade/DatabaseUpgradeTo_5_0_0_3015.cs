@@ -162,7 +162,7 @@ namespace CydaNia.PS.Database.Upgrade
 				DataSet r = _policyUtil.GetPolicyValue(enterpriseIndex, groupIndex, PolicyIndex.ACTIVE_DIRECTORY_DOMAIN);
 				if (Util.NotEmpty(r))
 				{
-					string distinguishedName = (string)r.Tables[0].Rows[0]["PolicyValue"];
+					string distinguishedName = r.Tables[0].Rows[0]["PolicyValue"] as string;
 					Logging.Debug($"[ChangeDNTypeToMultipleString] enterpriseIndex={enterpriseIndex}, groupIndex={groupIndex}, " +
 						$"distinguished name={distinguishedName}");
 					if (!string.IsNullOrEmpty(distinguishedName))

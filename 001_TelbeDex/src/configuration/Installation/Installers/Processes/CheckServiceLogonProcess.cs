@@ -26,6 +26,7 @@ namespace CydaNia.Configuration.Installation.Installers.Processes
                 server.Dispose();
                 return;
             }
+            server.Dispose();
             throw new PolicyServerException(PSException.DOMAIN_USER_VALIDATION);
         }
 

@@ -72,6 +72,7 @@ namespace CydaNia.PS.Database.Upgrade
                 {
                     timeoutInRegistry = 5000;
                 }
+                regKey.Close();
             }
             _logDatabase.SetTimeout(timeoutInRegistry);
             _logDatabase.ExecuteCommand("ALTER TABLE CydaNiaLog.dbo.AuditLog ALTER Column AdditionalDataDisplay nvarchar(2048) NOT NULL");
