@@ -132,7 +132,7 @@ namespace CydaNia.Configuration.Installation
                 ipAddressPort += hostName;
             }
 
-            DirectoryEntry root = new DirectoryEntry(_rootPath);
+            using DirectoryEntry root = new DirectoryEntry(_rootPath);
             object[] createSiteParams = new object[3];
             createSiteParams[0] = siteName;
             createSiteParams[1] = new object[] { ipAddressPort };
@@ -141,7 +141,7 @@ namespace CydaNia.Configuration.Installation
             root.CommitChanges();
 
             // Turn on the site for ASP.Net execution. This will allow the site to function properly.
-            DirectoryEntry newSite = new DirectoryEntry("IIS://localhost/W3SVC/" + serverName + "/Root");
+            using DirectoryEntry newSite = new DirectoryEntry("IIS://localhost/W3SVC/" + serverName + "/Root");
             if (newSite.SchemaClassName.EndsWith("VirtualDir"))
             {
                 newSite.Properties["AuthNTLM"][0] = true;
@@ -156,7 +156,7 @@ namespace CydaNia.Configuration.Installation
                 objArr[2] = true;
                 newSite.Invoke("AppCreate3", objArr);
             }
-            DirectoryEntry newSiteService = new DirectoryEntry("IIS://localhost/W3SVC/" + serverName);
+            using DirectoryEntry newSiteService = new DirectoryEntry("IIS://localhost/W3SVC/" + serverName);
             try
             {
                 Thread.Sleep(3000);
@@ -174,7 +174,6 @@ namespace CydaNia.Configuration.Installation
                     throw;
                 }
             }
-            newSiteService.Dispose();
             return serverName;
         }
 
@@ -240,13 +239,16 @@ namespace CydaNia.Configuration.Installation
             {
                 foreach (DirectoryEntry site in iisDir.Children)
                 {
-                    if (site != null && site.SchemaClassName == "IIsWebServer")
+                    using (site)
                     {
-                        string existingSiteName = site.Properties["ServerComment"][0].ToString().ToLower();
-
-                        if (existingSiteName == siteName.Trim().ToLowerInvariant())
+                        if (site != null && site.SchemaClassName == "IIsWebServer")
                         {
-                            return true;
+                            string existingSiteName = site.Properties["ServerComment"][0].ToString().ToLower();
+
+                            if (existingSiteName == siteName.Trim().ToLowerInvariant())
+                            {
+                                return true;
+                            }
                         }
                     }
                 }
@@ -327,44 +329,47 @@ namespace CydaNia.Configuration.Installation
             {
                 foreach (DirectoryEntry iisDirEntry_Site in iisDirEntry.Children)
                 {
-                    if (iisDirEntry_Site != null && iisDirEntry_Site.SchemaClassName == "IIsWebServer")
+                    using (iisDirEntry_Site)
                     {
-                        string siteName = iisDirEntry_Site.Name;
-                        if (iisDirEntry_Site.Properties["ServerComment"] != null && iisDirEntry_Site.Properties["ServerComment"].Value != null)
+                        if (iisDirEntry_Site != null && iisDirEntry_Site.SchemaClassName == "IIsWebServer")
                         {
-                            siteName = iisDirEntry_Site.Properties["ServerComment"].Value.ToString();
-                        }
-
-                        if (iisDirEntry_Site.Properties["ServerBindings"].Count > 0)
-                        {
-                            string bindInfo = (string)iisDirEntry_Site.Properties["ServerBindings"][0];
-                            string[] splitInfo = bindInfo.Split(':');
-
-                            if (splitInfo.Length >= 2)
+                            string siteName = iisDirEntry_Site.Name;
+                            if (iisDirEntry_Site.Properties["ServerComment"] != null && iisDirEntry_Site.Properties["ServerComment"].Value != null)
                             {
-                                if (int.Parse(port) == int.Parse(splitInfo[1]))
+                                siteName = iisDirEntry_Site.Properties["ServerComment"].Value.ToString();
+                            }
+
+                            if (iisDirEntry_Site.Properties["ServerBindings"].Count > 0)
+                            {
+                                string bindInfo = (string)iisDirEntry_Site.Properties["ServerBindings"][0];
+                                string[] splitInfo = bindInfo.Split(':');
+
+                                if (splitInfo.Length >= 2)
                                 {
-                                    if (ignorePorts != null)
+                                    if (int.Parse(port) == int.Parse(splitInfo[1]))
                                     {
-                                        foreach (string portIgnore in ignorePorts)
+                                        if (ignorePorts != null)
                                         {
-                                            if (int.Parse(port) == int.Parse(portIgnore))
+                                            foreach (string portIgnore in ignorePorts)
                                             {
-                                                return false;
+                                                if (int.Parse(port) == int.Parse(portIgnore))
+                                                {
+                                                    return false;
+                                                }
                                             }
                                         }
+                                        return true;
                                     }
-                                    return true;
-                                }
-                                else
-                                {
-                                    Logging.Debug(string.Format("[IsPortInUse] cannot get port number that web site {0} binds at IP={1}", siteName, splitInfo[0]));
+                                    else
+                                    {
+                                        Logging.Debug(string.Format("[IsPortInUse] cannot get port number that web site {0} binds at IP={1}", siteName, splitInfo[0]));
+                                    }
                                 }
                             }
-                        }
-                        else
-                        {
-                            Logging.Debug("[IsPortInUse] cannot get property of ServerBindings for web site " + siteName);
+                            else
+                            {
+                                Logging.Debug("[IsPortInUse] cannot get property of ServerBindings for web site " + siteName);
+                            }
                         }
                     }
                 }

@@ -35,6 +35,8 @@ namespace CydaNia.Configuration.Installation.IIs
 			foreach ( DirectoryEntry entry in this.dirEntry.Children )
 				if ( entry.SchemaClassName == schemaClassName && entry.Name == name )
 					find = entry;
+				else
+					entry.Dispose();
 
 			return find;
 		}

@@ -68,6 +68,7 @@ namespace CydaNia.Configuration.Installation.SqlServer
 				// NB.  We can only do this once, because once we start appending new rows
 				// we'll then destroy from this point
 				//
+                maConnection.BeginTransaction();
                 maConnection.ExecuteCommand( "DELETE FROM PDASOFTWARE" );
 
 				reader = new StringReader( xmlData );
@@ -83,15 +84,21 @@ namespace CydaNia.Configuration.Installation.SqlServer
                             bFileBlock = Convert.FromBase64String(dr["FileBlock"].ToString());
 
                             // Now add the PDA software to the server
-                            AddPDASoftware(dr["PDAType"].ToString(), dr["ApplicationName"].ToString(), dr["Filename"].ToString(), dr["MAVersion"].ToString(), bFileBlock.Length, bFileBlock);
+                            if (!AddPDASoftware(dr["PDAType"].ToString(), dr["ApplicationName"].ToString(), dr["Filename"].ToString(), dr["MAVersion"].ToString(), bFileBlock.Length, bFileBlock))
+                            {
+                                maConnection.RollbackTransaction();
+                                return false;
+                            }
                         }
 					}
 				}
+				maConnection.CommitTransaction();
 				bRetVal = true;
 			}
 			catch( Exception e )
 			{
-				e.ToString();
+				maConnection.RollbackTransaction();
+				errorStr = e.Message;
 			}
 			
 			return bRetVal;
@@ -117,18 +124,21 @@ namespace CydaNia.Configuration.Installation.SqlServer
 				{
 					foreach( DataRow dr in ds.Tables[ 0 ].Rows )
 					{
-						AddPDADevice( 
+						if( !AddPDADevice( 
 							dr[ "PDAType" ].ToString(),
 							dr[ "PDADeviceName" ].ToString(),
 							dr[ "HeaderTag" ].ToString()
-							);
+							) )
+						{
+							return false;
+						}
 					}
 				}
 				bRetVal = true;
 			}
             catch( Exception e )
 			{
-				e.ToString();
+				errorStr = e.Message;
 			}
 			
 			return bRetVal;
@@ -152,6 +162,10 @@ namespace CydaNia.Configuration.Installation.SqlServer
                 {
                     // If there's an error, try adding the PDA type to the list...
                     nPDATypeIndex = AddPDAType(pdaType);
+                }
+                if (nPDATypeIndex == -1)
+                {
+                    return false;
                 }
                 // Second, add the device to the table
                 // We'll also see if this device already exists in the table
@@ -189,7 +203,7 @@ namespace CydaNia.Configuration.Installation.SqlServer
 			}
 			catch( Exception e )
 			{
-				e.ToString();
+				errorStr = e.Message;
 			}
 			
 			return bRetVal;
@@ -218,7 +232,7 @@ namespace CydaNia.Configuration.Installation.SqlServer
 			}
 			catch( Exception e )
 			{
-				e.ToString();
+				errorStr = e.Message;
 			}
 			return -1;
 		}
@@ -253,6 +267,10 @@ namespace CydaNia.Configuration.Installation.SqlServer
 					// If we had an error, try adding the PDA type to the list...
 					//
 					nPDATypeIndex = AddPDAType( pdaType );
+				}
+				if( nApplicationIndex == -1 || nPDATypeIndex == -1 )
+				{
+					return false;
 				}
 
 				//
@@ -300,7 +318,7 @@ namespace CydaNia.Configuration.Installation.SqlServer
 			}
 			catch( Exception e )
 			{
-				e.ToString();
+				errorStr = e.Message;
 			}
 			
 			return bRetVal;
