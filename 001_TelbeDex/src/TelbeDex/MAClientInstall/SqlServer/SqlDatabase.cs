@@ -68,7 +68,6 @@ namespace CydaNia.Configuration.Installation.SqlServer
 				// NB.  We can only do this once, because once we start appending new rows
 				// we'll then destroy from this point
 				//
-                maConnection.BeginTransaction();
                 maConnection.ExecuteCommand( "DELETE FROM PDASOFTWARE" );
 
 				reader = new StringReader( xmlData );
@@ -86,18 +85,15 @@ namespace CydaNia.Configuration.Installation.SqlServer
                             // Now add the PDA software to the server
                             if (!AddPDASoftware(dr["PDAType"].ToString(), dr["ApplicationName"].ToString(), dr["Filename"].ToString(), dr["MAVersion"].ToString(), bFileBlock.Length, bFileBlock))
                             {
-                                maConnection.RollbackTransaction();
                                 return false;
                             }
                         }
 					}
 				}
-				maConnection.CommitTransaction();
 				bRetVal = true;
 			}
 			catch( Exception e )
 			{
-				maConnection.RollbackTransaction();
 				errorStr = e.Message;
 			}
 			
