@@ -216,9 +216,9 @@ namespace CydaNia.Configuration.Installation.Installers.Processes
                         service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMinutes(1));
                     }
                 }
-                catch (InvalidOperationException)
+                catch (InvalidOperationException e) when ((e.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == 1060)
                 {
-                    // Not installed
+                    // Not installed (ERROR_SERVICE_DOES_NOT_EXIST)
                 }
             }
         }

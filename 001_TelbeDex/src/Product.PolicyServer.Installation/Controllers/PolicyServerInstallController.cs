@@ -120,14 +120,14 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
 
             var skipEula = false;
 
-            var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
-                RegistryView.Registry32);
-
-            var tmeeKey = localMachine.OpenSubKey(TMEE_HKLM_SUBKEY);
-
-            if (tmeeKey != null)
+            using (var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
+                RegistryView.Registry32))
+            using (var tmeeKey = localMachine.OpenSubKey(TMEE_HKLM_SUBKEY))
             {
-                skipEula = (int)tmeeKey.GetValue(TMEE_SKIP_EULA_VALUE_NAME, 0) > 0;
+                if (tmeeKey != null)
+                {
+                    skipEula = (int)tmeeKey.GetValue(TMEE_SKIP_EULA_VALUE_NAME, 0) > 0;
+                }
             }
 
             if (skipEula)
@@ -664,7 +664,7 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
 
                             if (_showDbAccountPage)
                             {
-                                _showDbAdminAccountPage = true;
+                                _showNonFreshInstallDbAdminAccountPage = true;
                                 RestoreUpgradeDatabaseAdminLoginController.GoForward();
                                 return;
                             }

@@ -286,7 +286,7 @@ namespace CydaNia.PS.Database.Upgrade._3_1_2
 			var fill = new PolicyUpgradeUtil(primaryDatabase);
 			fill.AddPolicyRowsForNewPolicy(5144, 5700, "No", "Yes,No");
 			fill.AddPolicyRowsForNewPolicy(19150, 19003, "No", "Yes,No");
-			fill.AddPolicyRowsForNewPolicy(11118, 11000, "No", "Yes,No");
+			fill.AddPolicyRowsForNewPolicy(11118, 11101, "No", "Yes,No");
 		}
 
 

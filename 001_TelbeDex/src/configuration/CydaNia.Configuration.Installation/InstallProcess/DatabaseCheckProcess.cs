@@ -125,11 +125,11 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
             // if the database already exists...            
             if( databaseVersion != NonBrandedResources.NotInstalled)
             {
-                DataSet dsVersions = databaseClass.SelectQuery( string.Format( ListDatabaseVersion, dbName) );
-                if(new Version(databaseVersion) < MinimumDatabaseVersion)
+                if(String.IsNullOrEmpty(databaseVersion) || new Version(databaseVersion) < MinimumDatabaseVersion)
                 {
                     throw new PolicyServerException(PSException.BadDatabaseVersion, databaseVersion, "Contoso Security");
                 }
+                DataSet dsVersions = databaseClass.SelectQuery( string.Format( ListDatabaseVersion, dbName) );
                 if(!IsDatabaseAccumulatively(dsVersions,databaseClass, dbName))
                 {               
                     throw new PolicyServerException(PSException.BadDatabaseUpgrade);

@@ -41,7 +41,7 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
 
             if (_fromVersion < DatabaseUpgradeFactory.VERSION_3_1_3_12906)
             {
-                _processStatusQueue.Invoke(TraceMessage.UpgradingDatabaseToVersion, DatabaseUpgradeFactory.VERSION_3_1_3_12820);
+                _processStatusQueue.Invoke(TraceMessage.UpgradingDatabaseToVersion, DatabaseUpgradeFactory.VERSION_3_1_3_12906);
                 Logging.Debug("Change Policy Value for If Found Policy and Support Info Policy");
                 PolicyValueChanges();
             }

@@ -64,9 +64,12 @@ namespace CydaNia.Configuration.Installation.Controls.Panels.Controllers
         /// </summary>
         internal bool RunCheck(MonitoredProcess check, string caption)
         {
-            if (new MonitoredProcessWaitForm(parentControl.Owner.FindForm(), check).ShowDialog() == DialogResult.OK)
+            using (var waitForm = new MonitoredProcessWaitForm(parentControl.Owner.FindForm(), check))
             {
-                return true;
+                if (waitForm.ShowDialog() == DialogResult.OK)
+                {
+                    return true;
+                }
             }
             MessageBox.Show(parentControl.Owner, check.LastException.Message, caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
             return false;

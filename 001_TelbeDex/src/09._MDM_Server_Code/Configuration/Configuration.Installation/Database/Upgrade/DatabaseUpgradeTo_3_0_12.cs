@@ -83,7 +83,6 @@ namespace CydaNia.PS.Database.Upgrade
         private void UpdateDatabaseVersion()
         {
             primaryDatabase.ExecuteCommand(@"ALTER TABLE CydaNiaDb.dbo.DatabaseVersion ADD CONSTRAINT df_DatabaseVersion_ModTimestamp DEFAULT (GetUTCDate()) for ModTimeStamp");
-            primaryDatabase.ExecuteCommand(@"INSERT INTO CydaNiaDb.dbo.DatabaseVersion (DatabaseName, DatabaseVersion) VALUES ('CydaNiaDb','3.0.12.0')");
 
             logDatabase.ExecuteCommand(@"ALTER TABLE CydaNiaLog.dbo.DatabaseVersion ADD CONSTRAINT df_DatabaseVersion_ModTimestamp DEFAULT (GetUTCDate()) for ModTimeStamp");
             logDatabase.ExecuteCommand(@"INSERT INTO CydaNiaLog.dbo.DatabaseVersion (DatabaseName, DatabaseVersion) VALUES ('CydaNiaLog','3.0.12.0')");
