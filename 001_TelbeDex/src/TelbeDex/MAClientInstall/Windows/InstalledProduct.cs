@@ -136,7 +136,6 @@ namespace CydaNia.Configuration.Installation.Windows
                 return;
             }
 
-            using (rootKey)
             using (parentKey = rootKey.OpenSubKey(keyPath))
             {
                 // Enumerate all registry subkeys (e.g. recognized installers)
@@ -158,8 +157,8 @@ namespace CydaNia.Configuration.Installation.Windows
                                 if (!ContainsValue(product) && !ContainsKey(product.DisplayName))
                                 {
                                     Add(product.DisplayName, product);
-                                    continue;
                                 }
+                                continue;
                             }
                             tmpRegKey.Dispose();
                         }
