@@ -120,14 +120,14 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
 
             var skipEula = false;
 
-            using (var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
-                RegistryView.Registry32))
-            using (var tmeeKey = localMachine.OpenSubKey(TMEE_HKLM_SUBKEY))
+            using var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
+                RegistryView.Registry32);
+
+            using var tmeeKey = localMachine.OpenSubKey(TMEE_HKLM_SUBKEY);
+
+            if (tmeeKey != null)
             {
-                if (tmeeKey != null)
-                {
-                    skipEula = (int)tmeeKey.GetValue(TMEE_SKIP_EULA_VALUE_NAME, 0) > 0;
-                }
+                skipEula = (int)tmeeKey.GetValue(TMEE_SKIP_EULA_VALUE_NAME, 0) > 0;
             }
 
             if (skipEula)

@@ -168,15 +168,13 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
                 var installedPort = 0;
                 try
                 {
-                    using (var tmeeServiceSetting = Registry.LocalMachine.OpenSubKey(@"Software\AlmeZo, Inc.\TMEEService"))
+                    using var tmeeServiceSetting = Registry.LocalMachine.OpenSubKey(@"Software\AlmeZo, Inc.\TMEEService");
+                    if (tmeeServiceSetting != null)
                     {
-                        if (tmeeServiceSetting != null)
+                        var port = (string)tmeeServiceSetting.GetValue("port", "0");
+                        if (!string.IsNullOrEmpty(port))
                         {
-                            var port = (string)tmeeServiceSetting.GetValue("port", "0");
-                            if (!string.IsNullOrEmpty(port))
-                            {
-                                installedPort = int.Parse(port);
-                            }
+                            installedPort = int.Parse(port);
                         }
                     }
                 }
@@ -258,10 +256,8 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
                 // support 32-bit program working in 64-bit OS
                 if (psProxy == null)
                 {
-                    using (RegistryKey localMachineRegistryView64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-                    {
-                        psProxy = localMachineRegistryView64.OpenSubKey(@"SOFTWARE\AlmeZo, Inc.\PolicyServer Client Services");
-                    }
+                    using RegistryKey localMachineRegistryView64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                    psProxy = localMachineRegistryView64.OpenSubKey(@"SOFTWARE\AlmeZo, Inc.\PolicyServer Client Services");
                 }
 
                 if (psProxy == null)
@@ -281,10 +277,8 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
 
                 targetSite = targetSite.Replace("/LM/", "");
 
-                using (DirectoryEntry entry = new DirectoryEntry(string.Format("IIS://localhost/{0}", targetSite)))
-                {
-                    siteName = (string)entry.Properties["ServerComment"][0];
-                }
+                using DirectoryEntry entry = new DirectoryEntry(string.Format("IIS://localhost/{0}", targetSite));
+                siteName = (string)entry.Properties["ServerComment"][0];
 
                 Diagnostics.Logging.Debug("Find a existed client web proxy in " + siteName);
             }

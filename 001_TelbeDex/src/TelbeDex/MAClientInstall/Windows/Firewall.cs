@@ -89,7 +89,7 @@ namespace CydaNia.Configuration.Installation.Windows
 
         private string ExecuteCmdOnCommandPrompt(string strCmd)
         {
-            using (Process cmd = new Process 
+            using Process cmd = new Process 
             {
                 StartInfo =
                 {
@@ -99,12 +99,11 @@ namespace CydaNia.Configuration.Installation.Windows
                     // Can't use stdinput, as adf.msi executes netsh to configure firewall.
                     Arguments = strCmd
                 }
-            })
-            {
-                cmd.Start();
+            };
 
-                return cmd.StandardOutput.ReadToEnd();
-            }
+            cmd.Start();
+
+            return cmd.StandardOutput.ReadToEnd();
 
         }        
     }

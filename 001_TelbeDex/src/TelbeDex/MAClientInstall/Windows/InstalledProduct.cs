@@ -114,7 +114,6 @@ namespace CydaNia.Configuration.Installation.Windows
 
         private void PopulateProductsFromKey(string keyPath, AccessRegMode mode)
         {
-            RegistryKey parentKey = null;
             RegistryKey rootKey = null;
             switch (mode)
             {
@@ -136,32 +135,31 @@ namespace CydaNia.Configuration.Installation.Windows
                 return;
             }
 
-            using (parentKey = rootKey.OpenSubKey(keyPath))
+            using RegistryKey parentKey = rootKey.OpenSubKey(keyPath);
+
+            // Enumerate all registry subkeys (e.g. recognized installers)
+            string[] subkeysNames = GetUninstallSubKeyNames(parentKey);
+
+            foreach (string regSubKeyName in subkeysNames)
             {
-                // Enumerate all registry subkeys (e.g. recognized installers)
-                string[] subkeysNames = GetUninstallSubKeyNames(parentKey);
-
-                foreach (string regSubKeyName in subkeysNames)
+                if (regSubKeyName.StartsWith("{") && regSubKeyName.EndsWith("}"))
                 {
-                    if (regSubKeyName.StartsWith("{") && regSubKeyName.EndsWith("}"))
+                    RegistryKey tmpRegKey = parentKey?.OpenSubKey(regSubKeyName);
+
+                    if (tmpRegKey != null)
                     {
-                        RegistryKey tmpRegKey = parentKey?.OpenSubKey(regSubKeyName);
+                        InstalledProduct product = new InstalledProduct(tmpRegKey);
 
-                        if (tmpRegKey != null)
+                        // Check the product publisher, to ensure that it's ours
+                        if (product.Publisher != null && (product.Publisher.StartsWith(_publisherName) || product.Publisher.StartsWith(BrandedResources.CompanyName)))
                         {
-                            InstalledProduct product = new InstalledProduct(tmpRegKey);
-
-                            // Check the product publisher, to ensure that it's ours
-                            if (product.Publisher != null && (product.Publisher.StartsWith(_publisherName) || product.Publisher.StartsWith(BrandedResources.CompanyName)))
+                            if (!ContainsValue(product) && !ContainsKey(product.DisplayName))
                             {
-                                if (!ContainsValue(product) && !ContainsKey(product.DisplayName))
-                                {
-                                    Add(product.DisplayName, product);
-                                }
-                                continue;
+                                Add(product.DisplayName, product);
                             }
-                            tmpRegKey.Dispose();
+                            continue;
                         }
+                        tmpRegKey.Dispose();
                     }
                 }
             }

@@ -64,12 +64,10 @@ namespace CydaNia.Configuration.Installation.Controls.Panels.Controllers
         /// </summary>
         internal bool RunCheck(MonitoredProcess check, string caption)
         {
-            using (var waitForm = new MonitoredProcessWaitForm(parentControl.Owner.FindForm(), check))
+            using var waitForm = new MonitoredProcessWaitForm(parentControl.Owner.FindForm(), check);
+            if (waitForm.ShowDialog() == DialogResult.OK)
             {
-                if (waitForm.ShowDialog() == DialogResult.OK)
-                {
-                    return true;
-                }
+                return true;
             }
             MessageBox.Show(parentControl.Owner, check.LastException.Message, caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
             return false;

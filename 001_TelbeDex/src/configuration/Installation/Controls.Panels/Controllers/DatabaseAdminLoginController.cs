@@ -280,27 +280,26 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
             bool retValue = true;
             try
             {
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(FrameworkRegistryKeyPath))
+                using RegistryKey key = Registry.LocalMachine.OpenSubKey(FrameworkRegistryKeyPath);
+
+                if (key == null)
                 {
-                    if (key == null)
-                    {
-                        //Microsoft .Net Framework 2.0 have NOT been installed
-                        throw new PolicyServerException(PSException.NO_NET2_FRAMEWORK_INSTALLED);
-                    }
+                    //Microsoft .Net Framework 2.0 have NOT been installed
+                    throw new PolicyServerException(PSException.NO_NET2_FRAMEWORK_INSTALLED);
+                }
 
-                    int installed = (int)key.GetValue(FrameworkInstalledRegistryValueName, 0);
-                    if (installed <= 0)
-                    {
-                        //Microsoft .Net Framework 2.0 have NOT been installed
-                        throw new PolicyServerException( PSException.NO_NET2_FRAMEWORK_INSTALLED );
-                    }
+                int installed = (int)key.GetValue(FrameworkInstalledRegistryValueName, 0);
+                if (installed <= 0)
+                {
+                    //Microsoft .Net Framework 2.0 have NOT been installed
+                    throw new PolicyServerException( PSException.NO_NET2_FRAMEWORK_INSTALLED );
+                }
 
-                    int sp = (int)key.GetValue(FrameworkServicePackRegistryValueName, 0);
-                    if (sp < 1)
-                    {
-                        //Microsoft .Net Framework 2.0 service pack has NOT been installed
-                        throw new PolicyServerException( PSException.NO_NET2_FRAMEWORK_INSTALLED );
-                    }
+                int sp = (int)key.GetValue(FrameworkServicePackRegistryValueName, 0);
+                if (sp < 1)
+                {
+                    //Microsoft .Net Framework 2.0 service pack has NOT been installed
+                    throw new PolicyServerException( PSException.NO_NET2_FRAMEWORK_INSTALLED );
                 }
             }
             catch( Exception ex )
