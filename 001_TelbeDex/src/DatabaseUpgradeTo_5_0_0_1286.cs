@@ -46,7 +46,7 @@ namespace CydaNia.PS.Database.Upgrade
 			catch (Exception exception)
 			{
 				Logging.Post(TraceCategory.Error,
-					ActivityLogLevel.A,
+					ActivityLogLevel.Error,
 					TraceMessage.AdminInstallProcess_GeneralError,
 					exception.ToString());
 
@@ -65,7 +65,7 @@ namespace CydaNia.PS.Database.Upgrade
 			catch (Exception exception)
 			{
 				Logging.Post(TraceCategory.Error,
-					ActivityLogLevel.A,
+					ActivityLogLevel.Error,
 					TraceMessage.AdminInstallProcess_GeneralError,
 					exception.ToString());
 

@@ -63,12 +63,7 @@ namespace CydaNia.Diagnostics
         /// <summary >
         /// Indicates that the logged records are errors, at exception level.
         /// </summary >
-        Error = Exception,
-
-        /// <summary >
-        /// Indicates that the logged records are general setup errors, at exception level.
-        /// </summary >
-        A = Exception
+        Error = Exception
 
 
     }
