@@ -82,11 +82,11 @@ namespace CydaNia.Diagnostics
 
 		public static TraceRecord Post(TraceCategory traceCategory, ActivityLogLevel activityLogLevel, PolicyServerResponseCodeValue response, params object[] substitutions)
 		{
-			EnumDisplay<ResponseCode> result = new EnumDisplay<ResponseCode>((ResponseCode)response.ResponseCode, response.ResponseCodeSubstitutionValues, substitutions);
-			TraceRecord postResult = new TraceRecord(traceCategory, activityLogLevel, 1, result);
-			SubmitTraceRecord(postResult);
+			EnumDisplay<ResponseCode> message = new EnumDisplay<ResponseCode>((ResponseCode)response.ResponseCode, response.ResponseCodeSubstitutionValues, substitutions);
+			TraceRecord result = new TraceRecord(traceCategory, activityLogLevel, 1, message);
+			SubmitTraceRecord(result);
 
-			return postResult;
+			return result;
 		}
 
 		public static TraceRecord Post(TraceCategory traceCategory, System.Exception exception)

@@ -22,7 +22,7 @@ namespace CydaNia.Diagnostics
 		public PolicyServerException(PSException psException)
 		{
 			_psException = psException;
-			_responseCode = 2;
+			_responseCode = (int)CydaNia.Data.ClientTypes.Communications.ResponseCode.Error;
 		}
 
 		public PolicyServerException(PSException psException, ResponseCode responseCode)
@@ -35,7 +35,7 @@ namespace CydaNia.Diagnostics
 		{
 			_psException = psException;
 			_substitutionValues = substitutionValues;
-			_responseCode = 2;
+			_responseCode = (int)CydaNia.Data.ClientTypes.Communications.ResponseCode.Error;
 		}
 
 		public PolicyServerException(PSException psException, ResponseCode responseCode, params object[] substitutionValues)
@@ -49,7 +49,7 @@ namespace CydaNia.Diagnostics
 		{
 			_psException = psException;
 			_substitutionValues = substitutionValues;
-			_responseCode = 2;
+			_responseCode = (int)CydaNia.Data.ClientTypes.Communications.ResponseCode.Error;
 		}
 
 		public PolicyServerException(SerializationInfo info, StreamingContext context) : base(info, context)

@@ -56,7 +56,7 @@ namespace CydaNia.Diagnostics
         private void _Init(int whereInCallStack, Exception exception)
         {
             // Compute call site information
-            bool err = false;
+            bool found = false;
             System.Reflection.MethodBase thisMeth = null;
             StackTrace stackTrace = new StackTrace(1); // frame 0 is _Init's caller
             if (stackTrace != null)
@@ -80,12 +80,12 @@ namespace CydaNia.Diagnostics
                             Class = "Unknown";
                         }
                         Method = thisMeth.Name;
-                        err = true;
+                        found = true;
                     }
                 }
             }
 
-            if (!err)
+            if (!found)
             {
                 AssemblyName = "Unknown";
                 AssemblyVersion = new Version("0.0.0.0");
