@@ -80,9 +80,9 @@ namespace CydaNia.PS.Database.Upgrade
 			{
 				return new DatabaseUpgradeTo_3_1_1(primaryDatabaseClass, logDatabaseClass, processStatusQueue, fromVersion);
 			}
-			else if (fromVersion < DatabaseupgradeTo_3_1_2.LatestVersion)
+			else if (fromVersion < DatabaseUpgradeTo_3_1_2.LatestVersion)
 			{
-				return new DatabaseupgradeTo_3_1_2(primaryDatabaseClass, logDatabaseClass, processStatusQueue, fromVersion, _auditLog);
+				return new DatabaseUpgradeTo_3_1_2(primaryDatabaseClass, logDatabaseClass, processStatusQueue, fromVersion, _auditLog);
 			}
 			else if (fromVersion < DatabaseUpgradeTo_3_1_3.LatestVersion)
 			{

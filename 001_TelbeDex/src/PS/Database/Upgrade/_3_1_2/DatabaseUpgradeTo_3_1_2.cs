@@ -16,7 +16,7 @@ using CydaNia.Data;
 
 namespace CydaNia.PS.Database.Upgrade._3_1_2
 {
-    public class DatabaseupgradeTo_3_1_2 : IDatabaseUpgrader
+    public class DatabaseUpgradeTo_3_1_2 : IDatabaseUpgrader
     {
         public static readonly Version LatestVersion = DatabaseUpgradeFactory.VERSION_3_1_2_10816;
         private readonly IDatabaseClass primaryDatabase;
@@ -25,7 +25,7 @@ namespace CydaNia.PS.Database.Upgrade._3_1_2
         private readonly Version fromVersion;
         private readonly AuditLog _auditLog;
 
-        public DatabaseupgradeTo_3_1_2(IDatabaseClass primaryDatabase, IDatabaseClass logDatabase, MonitoredProcessStatusQueue processStatusQueue, Version fromVersion, AuditLog auditLog)
+        public DatabaseUpgradeTo_3_1_2(IDatabaseClass primaryDatabase, IDatabaseClass logDatabase, MonitoredProcessStatusQueue processStatusQueue, Version fromVersion, AuditLog auditLog)
         {
             this.primaryDatabase = primaryDatabase;
             this.logDatabase = logDatabase;
