@@ -663,21 +663,21 @@ namespace CydaNia.PS.Database.Upgrade
                     logRecord.ServerAddress = (string)dbRead.GetValue(2);
                     logRecord.ModuleName = (string)dbRead.GetValue(3);
                     int primaryEnterpriseIndex = (int)dbRead.GetValue(4);
-                    if(-2 == primaryEnterpriseIndex)
+                    if(INDEX_NOT_FOUND == primaryEnterpriseIndex)
                     {
                         primaryEnterpriseIndex = AUDIT_INDEX_NOT_FOUND;
                     }
                     logRecord.PrimaryEnterpriseIndex = primaryEnterpriseIndex;
                     logRecord.EnterpriseName = (string)dbRead.GetValue(5);
                     int primaryGroupIndex = (int)dbRead.GetValue(6);
-                    if (-2 == primaryGroupIndex)
+                    if (INDEX_NOT_FOUND == primaryGroupIndex)
                     {
                         primaryGroupIndex = AUDIT_INDEX_NOT_FOUND;
                     }
                     logRecord.PrimaryGroupIndex = primaryGroupIndex;
                     logRecord.GroupName = (string)dbRead.GetValue(7);
                     int primaryUserIndex = (int)dbRead.GetValue(8);
-                    if (-2 == primaryUserIndex)
+                    if (INDEX_NOT_FOUND == primaryUserIndex)
                     {
                         primaryUserIndex = AUDIT_INDEX_NOT_FOUND;
                     }
@@ -686,7 +686,7 @@ namespace CydaNia.PS.Database.Upgrade
                     logRecord.UserDisplayName = (string)dbRead.GetValue(10);
                     logRecord.UserType = (int)dbRead.GetValue(11);
                     int primaryDeviceIndex = (int)dbRead.GetValue(12);
-                    if (-2 == primaryDeviceIndex)
+                    if (INDEX_NOT_FOUND == primaryDeviceIndex)
                     {
                         primaryDeviceIndex = AUDIT_INDEX_NOT_FOUND;
                     }
