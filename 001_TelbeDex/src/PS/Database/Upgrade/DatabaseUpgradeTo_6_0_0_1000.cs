@@ -155,10 +155,10 @@ namespace CydaNia.PS.Database.Upgrade
 
         private void HidePolicy()
         {
-            List<Tuple<int, int?>> applicationsForAllEnterprises
+            List<Tuple<int, int?>> allGroups
                 = UpgradeHelper.GetAllGroupsForAllEnterprises(_primaryDatabase);
 
-            foreach (var enterGroupTuple in applicationsForAllEnterprises)
+            foreach (var enterGroupTuple in allGroups)
             {
                 int enterpriseIndex = enterGroupTuple.Item1;
                 int? groupIndex = enterGroupTuple.Item2;
@@ -460,10 +460,10 @@ namespace CydaNia.PS.Database.Upgrade
 
         void CreateNewPolicyForExistingGroup()
         {
-            List<Tuple<int, int?>> applicationsForAllEnterprises
+            List<Tuple<int, int?>> allGroups
                 = UpgradeHelper.GetAllGroupsForAllEnterprises(_primaryDatabase);
 
-            foreach (var enterGroupTuple in applicationsForAllEnterprises)
+            foreach (var enterGroupTuple in allGroups)
             {
                 int enterpriseIndex = enterGroupTuple.Item1;
                 int? groupIndex = enterGroupTuple.Item2;
