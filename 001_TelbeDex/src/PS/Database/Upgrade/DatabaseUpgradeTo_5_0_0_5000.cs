@@ -76,8 +76,8 @@ namespace CydaNia.PS.Database.Upgrade
 				int? groupIndex = item.Item2;
 
 				Logging.Debug($"[CreateNewPolicyForExistingGroup] enterIndex={enterIndex}, groupIndex={(groupIndex.HasValue ? groupIndex.ToString() : "NULL")}");
-				int np = _policyUtil.GetPolicyValueIndex(enterIndex, groupIndex, PolicyIndex.POLICIES);
-				_policyUtil.InsertGroupPolicyRowsForNewPolicy(enterIndex, groupIndex, PolicyIndex.ALLOW_END_USER_TO_CHANGE_WIFI, np,
+				int policiesValueIndex = _policyUtil.GetPolicyValueIndex(enterIndex, groupIndex, PolicyIndex.POLICIES);
+				_policyUtil.InsertGroupPolicyRowsForNewPolicy(enterIndex, groupIndex, PolicyIndex.ALLOW_END_USER_TO_CHANGE_WIFI, policiesValueIndex,
 					_serializationHelper.SerializeToXml(new List<bool> { true, false }), true.ToString());
 			}
 			_policyUtil.UpdateGroupPolicyRangeByPolicyIndex(PolicyIndex.ACTIVE_DIRECTORY_GROUP, "512");
