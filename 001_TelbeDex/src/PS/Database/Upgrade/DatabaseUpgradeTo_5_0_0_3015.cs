@@ -93,23 +93,23 @@ namespace CydaNia.PS.Database.Upgrade
 		private void RestructurePolicy()
 		{
 			// ACTIVE_DIRECTORY1
-			_policyUtil.UpdatePolicyDefinition(PolicyIndex.ACTIVE_DIRECTORY1, 11200);
+			_policyUtil.UpdatePolicyDefinition(PolicyIndex.ACTIVE_DIRECTORY1, (int)PolicyIndex.Networking);
 			_policyUtil.UpdatePolicyDataType(PolicyIndex.ACTIVE_DIRECTORY1, PolicyDataType.BOOLEAN, PolicyEnforcer.POLICYSERVER,
 				_serializationHelper.SerializeToXml(new List<bool> { true, false }), false.ToString(), false);
 
 			// ACTIVE_DIRECTORY_DOMAIN
-			_policyUtil.UpdatePolicyDefinition(PolicyIndex.ACTIVE_DIRECTORY_DOMAIN, 11500);
+			_policyUtil.UpdatePolicyDefinition(PolicyIndex.ACTIVE_DIRECTORY_DOMAIN, (int)PolicyIndex.ACTIVE_DIRECTORY_SYNC);
 			_policyUtil.UpdatePolicyDataType(PolicyIndex.ACTIVE_DIRECTORY_DOMAIN, PolicyDataType.STRING, PolicyEnforcer.POLICYSERVER,
 				"255", _serializationHelper.SerializeToXml(new List<string> { }), true);
 
 			// ACTIVE_DIRECTORY_OU
-			_policyUtil.UpdatePolicyDefinition(PolicyIndex.ACTIVE_DIRECTORY_OU, 11201);
+			_policyUtil.UpdatePolicyDefinition(PolicyIndex.ACTIVE_DIRECTORY_OU, (int)PolicyIndex.DomainAuthentication);
 			// ACTIVE_DIRECTORY_COMPUTER
-			_policyUtil.UpdatePolicyDefinition(PolicyIndex.ACTIVE_DIRECTORY_COMPUTER, 11201);
+			_policyUtil.UpdatePolicyDefinition(PolicyIndex.ACTIVE_DIRECTORY_COMPUTER, (int)PolicyIndex.DomainAuthentication);
 			// ACTIVE_DIRECTORY_USER
-			_policyUtil.UpdatePolicyDefinition(PolicyIndex.ACTIVE_DIRECTORY_USER, 11201);
+			_policyUtil.UpdatePolicyDefinition(PolicyIndex.ACTIVE_DIRECTORY_USER, (int)PolicyIndex.DomainAuthentication);
 			// ACTIVE_DIRECTORY_GLOBAL
-			_policyUtil.UpdatePolicyDefinition(PolicyIndex.ACTIVE_DIRECTORY_GLOBAL, 11201);
+			_policyUtil.UpdatePolicyDefinition(PolicyIndex.ACTIVE_DIRECTORY_GLOBAL, (int)PolicyIndex.DomainAuthentication);
 
 			_policyUtil.UpdatePolicyRangeByPolicyIndex(PolicyIndex.ACTIVE_DIRECTORY_GROUP, "512");
 		}
@@ -159,10 +159,10 @@ namespace CydaNia.PS.Database.Upgrade
 		{
 			try
 			{
-				DataSet r = _policyUtil.GetPolicyValue(enterpriseIndex, groupIndex, PolicyIndex.ACTIVE_DIRECTORY_DOMAIN);
-				if (Util.NotEmpty(r))
+				DataSet ds = _policyUtil.GetPolicyValue(enterpriseIndex, groupIndex, PolicyIndex.ACTIVE_DIRECTORY_DOMAIN);
+				if (Util.NotEmpty(ds))
 				{
-					string distinguishedName = r.Tables[0].Rows[0]["PolicyValue"] as string;
+					string distinguishedName = ds.Tables[0].Rows[0]["PolicyValue"] as string;
 					Logging.Debug($"[ChangeDNTypeToMultipleString] enterpriseIndex={enterpriseIndex}, groupIndex={groupIndex}, " +
 						$"distinguished name={distinguishedName}");
 					if (!string.IsNullOrEmpty(distinguishedName))
