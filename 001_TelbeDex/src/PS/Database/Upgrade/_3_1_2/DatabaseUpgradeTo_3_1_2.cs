@@ -570,7 +570,7 @@ namespace CydaNia.PS.Database.Upgrade._3_1_2
         private void UpdateDatabaseVersion()
         {
             Thread.Sleep(1000);
-            string sql = "INSERT INTO CydaNiaDb.dbo.DatabaseVersion (DatabaseName, DatabaseVersion, ModTimeStamp) VALUES ('CydaNiaDb','" + LatestVersion?.ToString() + "', GetUTCDate())";
+            string sql = "INSERT INTO CydaNiaDb.dbo.DatabaseVersion (DatabaseName, DatabaseVersion, ModTimeStamp) VALUES ('CydaNiaDb','" + LatestVersion + "', GetUTCDate())";
             primaryDatabase.ExecuteCommand(sql);
         }
 
