@@ -460,15 +460,15 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
             CreateExistingValuesForNewPolicies(policyIntegrityDataProcessor, PolicyIndex.ChannelEnabled, true.ToString(), _serializationHelper.SerializeToXml(new List<bool> { true }));
             MigrateExistingValuesToNewPolicies(policyIntegrityDataProcessor, PolicyIndex.SyncInterval, PolicyIndex.PolicySyncInterval, PolicyIndex.ChannelEnabled);
             MigrateExistingValuesToNewPolicies(policyIntegrityDataProcessor, PolicyIndex.PasswordIsProtected, PolicyIndex.PasswordIsProtected, PolicyIndex.Credentials);
-            CreateExistingValuesForNewPolicies2(policyIntegrityDataProcessor, PolicyIndex.ChallengeResponseTokenSignature, _serializationHelper.SerializeToXml(new List<string>()), "1024");
-            CreateExistingValuesForNewPolicies2(policyIntegrityDataProcessor, PolicyIndex.AutomaticLockoutPrompt, _serializationHelper.SerializeToXml(new List<string>()), "1024");
-            CreateExistingValuesForNewPolicies2(policyIntegrityDataProcessor, PolicyIndex.OCSAATokenSignature, _serializationHelper.SerializeToXml(new List<string>()), "1024");
-            CreateExistingValuesForNewPolicies2(policyIntegrityDataProcessor, PolicyIndex.SoftwareInventoryUri, _serializationHelper.SerializeToXml(new List<string>()), "255");
-            CreateExistingValuesForNewPolicies2(policyIntegrityDataProcessor, PolicyIndex.Note, _serializationHelper.SerializeToXml(new List<string>()), "1024");
-            CreateExistingValuesForNewPolicies2(policyIntegrityDataProcessor, PolicyIndex.SyncTime, _serializationHelper.SerializeToXml(new List<string>()), "1024");
-            CreateExistingValuesForNewPolicies2(policyIntegrityDataProcessor, PolicyIndex.XBPRoot, _serializationHelper.SerializeToXml(new List<string>()), "255");
-            CreateExistingValuesForNewPolicies2(policyIntegrityDataProcessor, PolicyIndex.PmeSeCertificatesXbpRoot, _serializationHelper.SerializeToXml(new List<string>()), "255");
-            CreateExistingValuesForNewPolicies2(policyIntegrityDataProcessor, PolicyIndex.BandwidthLimitAcceptRegKey, _serializationHelper.SerializeToXml(new List<string>()), "255");
+            CreateMissingValuesForNewPolicies(policyIntegrityDataProcessor, PolicyIndex.ChallengeResponseTokenSignature, _serializationHelper.SerializeToXml(new List<string>()), "1024");
+            CreateMissingValuesForNewPolicies(policyIntegrityDataProcessor, PolicyIndex.AutomaticLockoutPrompt, _serializationHelper.SerializeToXml(new List<string>()), "1024");
+            CreateMissingValuesForNewPolicies(policyIntegrityDataProcessor, PolicyIndex.OCSAATokenSignature, _serializationHelper.SerializeToXml(new List<string>()), "1024");
+            CreateMissingValuesForNewPolicies(policyIntegrityDataProcessor, PolicyIndex.SoftwareInventoryUri, _serializationHelper.SerializeToXml(new List<string>()), "255");
+            CreateMissingValuesForNewPolicies(policyIntegrityDataProcessor, PolicyIndex.Note, _serializationHelper.SerializeToXml(new List<string>()), "1024");
+            CreateMissingValuesForNewPolicies(policyIntegrityDataProcessor, PolicyIndex.SyncTime, _serializationHelper.SerializeToXml(new List<string>()), "1024");
+            CreateMissingValuesForNewPolicies(policyIntegrityDataProcessor, PolicyIndex.XBPRoot, _serializationHelper.SerializeToXml(new List<string>()), "255");
+            CreateMissingValuesForNewPolicies(policyIntegrityDataProcessor, PolicyIndex.PmeSeCertificatesXbpRoot, _serializationHelper.SerializeToXml(new List<string>()), "255");
+            CreateMissingValuesForNewPolicies(policyIntegrityDataProcessor, PolicyIndex.BandwidthLimitAcceptRegKey, _serializationHelper.SerializeToXml(new List<string>()), "255");
 
             _primaryDatabase.ExecuteCommand(@"SET IDENTITY_INSERT Policy OFF;
 								DELETE FROM GroupPolicy WHERE PolicyIndex in (3100, 3101, 3102, 3103, 3104, 19001, 19031, 19146,19147, 19411);
@@ -513,7 +513,7 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
             }
         }
 
-        private void CreateExistingValuesForNewPolicies2(PolicyIntegrityDataProcessor policyIntegrityDataProcessor, PolicyIndex newPolicyIndex, string policyValue, string policyRange)
+        private void CreateMissingValuesForNewPolicies(PolicyIntegrityDataProcessor policyIntegrityDataProcessor, PolicyIndex newPolicyIndex, string policyValue, string policyRange)
         {
             var complexParents = _primaryDatabase.SelectQuery(@"	SELECT EnterpriseIndex, null as GroupIndex FROM Enterprise WHERE EnterpriseIndex > 0
 									UNION
@@ -807,8 +807,7 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
 
         private void AlterLogDatabaseViews()
         {
-            var logFactsCompleteView = "";
-            logFactsCompleteView = @"ALTER VIEW LogFactsCompleteView AS
+            var logFactsCompleteView = @"ALTER VIEW LogFactsCompleteView AS
 					select al.auditlogindex as LogIndex,
 					al.PrimaryEnterpriseIndex as EnterpriseIndex,
 					al.EnterpriseName, 
