@@ -53,11 +53,11 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
 
         private void PolicyChanges()
         {
-            var policyIntegrityDmp = new PolicyIntegrityDataProcessor(_primaryDatabase);
+            var policyIntegrityDataProcessor = new PolicyIntegrityDataProcessor(_primaryDatabase);
 
-            FixParentIndexForPolicies(policyIntegrityDmp, PolicyIndex.HostedConfigOSXAllow);
-            FixParentIndexForPolicies(policyIntegrityDmp, PolicyIndex.HostedConfigOSXDeny);
-            FixParentIndexForPolicies(policyIntegrityDmp, PolicyIndex.AppObfuscation);
+            FixParentIndexForPolicies(policyIntegrityDataProcessor, PolicyIndex.HostedConfigOSXAllow);
+            FixParentIndexForPolicies(policyIntegrityDataProcessor, PolicyIndex.HostedConfigOSXDeny);
+            FixParentIndexForPolicies(policyIntegrityDataProcessor, PolicyIndex.AppObfuscation);
         }
 
         private void UpdateEnterpriseAdminApps()
@@ -150,9 +150,7 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
                                         WHERE GP.EnterpriseIndex = @EnterpriseIndex AND GP.GroupIndex is NULL";
             }
 
-            var parentValueIndex = _primaryDatabase.SelectQuery(getParentPolicyIndexSql, selectParameters);
-
-            return parentValueIndex;
+            return _primaryDatabase.SelectQuery(getParentPolicyIndexSql, selectParameters);
         }
 
         private DataSet GetPolicyValue(int enterpriseIndex, int? groupIndex, PolicyIndex policyIndex )
@@ -163,29 +161,27 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
             selectParameters.Add(_primaryDatabase.GetDbParameter("@GroupIndex", MAParameterDataType.Int, groupIndex));
             selectParameters.Add(_primaryDatabase.GetDbParameter("@EnterpriseIndex", MAParameterDataType.Int, enterpriseIndex));
 
-            string updateGPO;
+            string getPolicyValueSql;
 
             if (groupIndex != null)
             {
-                updateGPO = "SELECT ValueIndex, EnterpriseIndex, GroupIndex, PolicyValue FROM GroupPolicy WHERE PolicyIndex = @PolicyIndex AND EnterpriseIndex = @EnterpriseIndex and GroupIndex = @GroupIndex";
+                getPolicyValueSql = "SELECT ValueIndex, EnterpriseIndex, GroupIndex, PolicyValue FROM GroupPolicy WHERE PolicyIndex = @PolicyIndex AND EnterpriseIndex = @EnterpriseIndex and GroupIndex = @GroupIndex";
             }
             else
             {
-                updateGPO = "SELECT ValueIndex, EnterpriseIndex, GroupIndex, PolicyValue FROM GroupPolicy WHERE PolicyIndex = @PolicyIndex AND EnterpriseIndex = @EnterpriseIndex and GroupIndex IS NULL";
+                getPolicyValueSql = "SELECT ValueIndex, EnterpriseIndex, GroupIndex, PolicyValue FROM GroupPolicy WHERE PolicyIndex = @PolicyIndex AND EnterpriseIndex = @EnterpriseIndex and GroupIndex IS NULL";
             }
 
-            var updateGPOTable = _primaryDatabase.SelectQuery(updateGPO, selectParameters);
-
-            return updateGPOTable;
+            return _primaryDatabase.SelectQuery(getPolicyValueSql, selectParameters);
         }
 
         private void UpdatePolicyValue(PolicyIntegrityDataProcessor policyIntegrityDataProcessor, int enterpriseIndex, int? groupIndex, PolicyIndex policyIndex, int? complexParentIndex )
         {
-            var updateGPOTable = GetPolicyValue(enterpriseIndex, groupIndex, policyIndex);
+            var policyValueData = GetPolicyValue(enterpriseIndex, groupIndex, policyIndex);
 
-            if (Util.NotEmpty(updateGPOTable))
+            if (Util.NotEmpty(policyValueData))
             {
-                var row = updateGPOTable.Tables[0].Rows[0];
+                var row = policyValueData.Tables[0].Rows[0];
 
                 var newhmac = policyIntegrityDataProcessor.GetPolicyValueHmac(row["PolicyValue"].ToString(), (int)policyIndex, enterpriseIndex, groupIndex);
 
