@@ -130,7 +130,7 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
                     enterpriseIndex = (int)row["EnterpriseIndex"];
                     policyDataType = row["PolicyDataTypeTemp"].ToString();
 
-                    PolicyDataType dataType = ConvertChangedFields(policyDataType, row["PolicySubType"].ToString(), ref policyValue, ref policyRange);
+                    ConvertChangedFields(policyDataType, row["PolicySubType"].ToString(), ref policyValue, ref policyRange);
                 }
                 catch (Exception e)
                 {
@@ -229,13 +229,13 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
                     lastPolicyIndex = policyIndex;
                     lastComplexParentIndex = complexParentIndex;
                     isMultipleValue = (bool)row["PolicyMultipleValue"];
-                    int tempIndex = (int)row["ComplexParentIndex"];
+                    int oldComplexParentIndex = (int)row["ComplexParentIndex"];
                     oldValueIndex = (int)row["ValueIndex"];
 
                     //this allows us to look up the new complex parent index for parents being assigned policies
-                    if (_policyValueMap.ContainsKey(tempIndex))
+                    if (_policyValueMap.ContainsKey(oldComplexParentIndex))
                     {
-                        valueIndex = _policyValueMap[tempIndex];
+                        valueIndex = _policyValueMap[oldComplexParentIndex];
                     }
                     else
                     {
@@ -253,7 +253,7 @@ namespace CydaNia.PS.Database.Upgrade._3_1_3
                     arrayIndex = (int)row["ArrayIndex"];
                     policyDataType = row["PolicyDataTypeTemp"].ToString();
 
-                    PolicyDataType dataType = ConvertChangedFields(row["PolicyDataTypeTemp"].ToString(), row["PolicySubType"].ToString(), ref policyValue, ref policyRange);
+                    ConvertChangedFields(row["PolicyDataTypeTemp"].ToString(), row["PolicySubType"].ToString(), ref policyValue, ref policyRange);
                 }
                 catch (Exception e)
                 {
