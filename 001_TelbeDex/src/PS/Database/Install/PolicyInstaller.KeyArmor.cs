@@ -14,12 +14,12 @@ namespace CydaNia.PS.Database.Install
             CydaNiaApplication keyarmorApp = CydaNiaApplication.KeyArmor;
             PolicyDataType booleanPolicy = PolicyDataType.Boolean;
             PolicyEnforcer userplusadminPolicy = PolicyEnforcer.UserPlusAdmin;
-            string scanfrequencyrestriction = _serializationHelper.SerializeToXml(
+            string antivirusRestriction = _serializationHelper.SerializeToXml(
                 new List<bool>
                 {
                     true
                 });
-            InsertPolicy(antivirusIndex, antivirusStr, keyarmorApp, booleanPolicy, userplusadminPolicy, scanfrequencyrestriction, true.ToString(), null, false);
+            InsertPolicy(antivirusIndex, antivirusStr, keyarmorApp, booleanPolicy, userplusadminPolicy, antivirusRestriction, true.ToString(), null, false);
 
             PolicyIndex infectedfileactionIndex = PolicyIndex.InfectedFileAction;
             string infectedfileactionStr = "InfectedFileAction";
