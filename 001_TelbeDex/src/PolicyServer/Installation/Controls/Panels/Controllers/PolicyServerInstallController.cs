@@ -831,11 +831,11 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
         {
             var userName = CreateDatabaseController.UserName;
             var password = CreateDatabaseController.Password;
-            var logDbAdminLogon =
+            var dbLogon =
                 new SqlServerLogon(_primaryDatabaseProduct.AdminLogon.Server, userName, password);
             var logLogon =
                 new SqlServerLogon(_logDatabaseProduct.AdminLogon.Server, userName, password);
-            SetDatabaseLogons(logDbAdminLogon, logLogon);
+            SetDatabaseLogons(dbLogon, logLogon);
 
             TmeeServiceControllerGoForward();
         }
@@ -1220,12 +1220,12 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
                 return false;
             }
 
-            var SqlDatabase =
+            var database =
                 new SQLDatabase((_dbLogon ?? _primaryDatabaseProduct.AdminLogon).GetConnectionString("CydaNiaDB"));
-            SqlDatabase.ConnectToDatabase();
+            database.ConnectToDatabase();
             try
             {
-                var ds = SqlDatabase.SelectQuery("Select Certificate FROM Enterprise");
+                var ds = database.SelectQuery("Select Certificate FROM Enterprise");
                 foreach (DataRow row in ds.Tables[0].Rows)
                 {
                     if (String.IsNullOrEmpty((String)row["Certificate"]))
@@ -1242,7 +1242,7 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
             }
             finally
             {
-                SqlDatabase.DisconnectFromDatabase();
+                database.DisconnectFromDatabase();
             }
         }
 
@@ -1251,8 +1251,8 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
             int port = -1;
             try
             {
-                string strvalue = "SOFTWARE\\AlmeZo, Inc.\\TMEEService";
-                port = int.Parse(Registry.LocalMachine.OpenSubKey(strvalue).GetValue("port").ToString());
+                string tmeeServiceKey = "SOFTWARE\\AlmeZo, Inc.\\TMEEService";
+                port = int.Parse(Registry.LocalMachine.OpenSubKey(tmeeServiceKey).GetValue("port").ToString());
             }
             catch (Exception)
             {
