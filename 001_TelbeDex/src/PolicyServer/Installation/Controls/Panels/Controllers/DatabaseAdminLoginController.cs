@@ -305,8 +305,7 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
             catch( Exception ex )
             {
                 retValue = false;
-                string errMsg = ex.Message;
-                MessageBox.Show(parentControl.Owner, errMsg, BrandedResources.PolicyServerError, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(parentControl.Owner, ex.Message, BrandedResources.PolicyServerError, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
             return retValue;
