@@ -37,10 +37,10 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
 
         protected override void panel_Continue(object sender, EventArgs args)
         {
-            if(ValidateDatabaseLogon()) { RaiseContinue(args); }
+            if(ValidateEnterpriseAdmin()) { RaiseContinue(args); }
         }
 
-        private bool ValidateDatabaseLogon()
+        private bool ValidateEnterpriseAdmin()
         {
             bool returnVal = false;
 
