@@ -11,14 +11,14 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
     /// </summary>
     public sealed class CreateWebSiteController : BasePanelController
     {
-        private readonly CreateWebSitePanel _CreateWebSitePanel;
+        private readonly CreateWebSitePanel _createWebSitePanel;
         private string webSiteCreateLocationTitle;
         
         public CreateWebSiteController(Control.ControlCollection parentControl, string name, string instructionText = null)
             : base(parentControl)
         {
-            _CreateWebSitePanel = new CreateWebSitePanel(instructionText);
-            SetupPanel(_CreateWebSitePanel, name, null);
+            _createWebSitePanel = new CreateWebSitePanel(instructionText);
+            SetupPanel(_createWebSitePanel, name, null);
         }
 
         ///<summary>
@@ -37,18 +37,18 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
 
         public void DisablePort()
         {
-            _CreateWebSitePanel.DisablePort();
+            _createWebSitePanel.DisablePort();
         }
 
         public override void GoForward()
         {
-            _CreateWebSitePanel.DisplayPanel();
-            _CreateWebSitePanel.WebSiteCreateLocation = webSiteCreateLocationTitle;
+            _createWebSitePanel.DisplayPanel();
+            _createWebSitePanel.WebSiteCreateLocation = webSiteCreateLocationTitle;
         }
 
         public override void GoBack()
         {
-            _CreateWebSitePanel.DisplayPanel();
+            _createWebSitePanel.DisplayPanel();
         }
 
         protected override void panel_Continue(object sender, EventArgs args)
@@ -60,9 +60,9 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
         {
             var returnVal = false;
 
-            if (_CreateWebSitePanel.ValidateWebSiteData())
+            if (_createWebSitePanel.ValidateWebSiteData())
             {
-                WebSiteInfo = _CreateWebSitePanel.CreateWebSite;
+                WebSiteInfo = _createWebSitePanel.CreateWebSite;
                 returnVal = true;
             }
 
@@ -75,7 +75,7 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
         /// <param name="num">port number</param>
         public void SetPort(int num)
         {
-            _CreateWebSitePanel.SetPort(num);
+            _createWebSitePanel.SetPort(num);
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace CydaNia.PolicyServer.Installation.Controls.Panels.Controllers
         /// <param name="num">port number to ignore</param>
         public void SetIgnorePort(int num)
         {
-            _CreateWebSitePanel.SetIgnorePort(num);
+            _createWebSitePanel.SetIgnorePort(num);
         }
     }
 }
