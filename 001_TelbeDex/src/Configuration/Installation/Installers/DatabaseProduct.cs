@@ -50,11 +50,11 @@ namespace CydaNia.Configuration.Installation.Installers
             return GetInstallProcess(databaseName, type, adminLogon, logon, logAdmin, logUser, installedVersionText, policyServerInstallController);
         }
 
-        void SetInstallationComponents(string newVersionText)
+        void SetInstallationComponents(string installedVersionText)
         {
             try
             {
-                installedVersion = new Version(newVersionText);
+                installedVersion = new Version(installedVersionText);
             }
             catch{}
             
