@@ -298,18 +298,18 @@ namespace CydaNia.Configuration.Installation.Installers.Processes
             if ((currentOs == PolicyServerSupportedOperatingSystems.Win2008) || (currentOs == PolicyServerSupportedOperatingSystems.Win2008R2))
             {
                 var serverFeatures = EnvironmentChecker.GetServerFeatures();
-                foreach (ManagementObject OS in serverFeatures)
+                foreach (ManagementObject feature in serverFeatures)
                 {
                     // http://msdn.microsoft.com/en-us/library/cc233278.aspx
-                    if ((uint)OS["ID"] == (uint)152)
+                    if ((uint)feature["ID"] == 152)
                     {
                         isapiExtFlag = true;
                     }
-                    else if ((uint)OS["ID"] == (uint)153)
+                    else if ((uint)feature["ID"] == 153)
                     {
                         isapiFilterFlag = true;
                     }
-                    else if ((uint)OS["ID"] == (uint)179)
+                    else if ((uint)feature["ID"] == 179)
                     {
                         iis6MetabaseCompatibilityFlag = true;
                     }
