@@ -89,31 +89,31 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
 
         private bool IsDatabaseAccumulatively(DataSet dsVersion, IDatabaseClass databaseClass, string dbName){
             bool dbResult = true;     
-            Version strVer = null;
-            Version strPrev = null;
+            Version version = null;
+            Version previousVersion = null;
             foreach ( DataRow dr in dsVersion.Tables[0].Rows)
             {
-                strVer = new Version( dr["DatabaseVersion"].ToString() );
-                if( strPrev != null && strPrev > strVer)
+                version = new Version( dr["DatabaseVersion"].ToString() );
+                if( previousVersion != null && previousVersion > version)
                 {
-                    Logging.Post(TraceCategory.InstallPs, ActivityLogLevel.Warning, TraceMessage.GenericMessage, new object[] { String.Format("Database is messed up, previous version [{0}] is larger than version [{1}]", strPrev, strVer) } );
+                    Logging.Post(TraceCategory.InstallPs, ActivityLogLevel.Warning, TraceMessage.GenericMessage, new object[] { String.Format("Database is messed up, previous version [{0}] is larger than version [{1}]", previousVersion, version) } );
                     dbResult = false;
                     break;
                 }           
-                strPrev = strVer;
+                previousVersion = version;
             }
             return dbResult;
         }
 
         private bool IsDatabaseLower(DataSet dsVersion, IDatabaseClass databaseClass, string dbName){
             bool dbResult = true;             
-            Version strVer = null;
+            Version version = null;
             foreach ( DataRow dr in dsVersion.Tables[0].Rows)
             {
-                strVer = new Version( dr["DatabaseVersion"].ToString() );
-                if(strVer > DatabaseUpgradeFactory.CURRENT_VERSION)
+                version = new Version( dr["DatabaseVersion"].ToString() );
+                if(version > DatabaseUpgradeFactory.CURRENT_VERSION)
                 {
-                    Logging.Post(TraceCategory.InstallPs, ActivityLogLevel.Warning, TraceMessage.GenericMessage, new object[] { String.Format("Original database version [{0}] is newer than currents [{1}]", strVer, DatabaseUpgradeFactory.CURRENT_VERSION.ToString()) } );
+                    Logging.Post(TraceCategory.InstallPs, ActivityLogLevel.Warning, TraceMessage.GenericMessage, new object[] { String.Format("Original database version [{0}] is newer than currents [{1}]", version, DatabaseUpgradeFactory.CURRENT_VERSION.ToString()) } );
                     dbResult = false;
                     break;
                 }                        
