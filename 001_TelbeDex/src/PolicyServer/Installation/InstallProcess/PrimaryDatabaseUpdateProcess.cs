@@ -148,10 +148,10 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
                 var migrationSupportedRelVersion = new Version(5, 0, 0, 3700);
                 var migrationSupportedDevVersion = new Version(5, 0, 1, 5085);//for continuous development v5.0.1
 
-                int year = currentPolicyServerVersionObj.Major;
-                int ver2ndPart = currentPolicyServerVersionObj.Build;
+                int major = currentPolicyServerVersionObj.Major;
+                int build = currentPolicyServerVersionObj.Build;
 
-                if (year == 5 && ver2ndPart == 1)
+                if (major == 5 && build == 1)
                 {
                     if (currentPolicyServerVersionObj < migrationSupportedDevVersion)
                     {
@@ -163,7 +163,7 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
                         migrationSupportedDevVersion.ToString(),
                         doMigration));
                 }
-                else if (year == 5 && ver2ndPart == 0)
+                else if (major == 5 && build == 0)
                 {
 
                     if (currentPolicyServerVersionObj < migrationSupportedRelVersion)
@@ -176,7 +176,7 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
                         migrationSupportedRelVersion.ToString(),
                         doMigration));
                 }
-                else if (year == 3)
+                else if (major == 3)
                 {
                     doMigration = true;
 
