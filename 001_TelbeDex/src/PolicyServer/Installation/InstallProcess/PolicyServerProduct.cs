@@ -28,16 +28,16 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
         {
             List<InstalledProduct> installedProducts = new List<InstalledProduct>();
 
-            var mafipsl2CommonSetup64 = GetInstalledProduct("MAFIPSL2CommonSetup");
-            if (mafipsl2CommonSetup64 != null)
-            {
-                installedProducts.Add(mafipsl2CommonSetup64);
-            }
-
-            var mafipsl2CommonSetup86 = GetInstalledProduct("MAFIPSL2CommonSetup (x64)");
+            var mafipsl2CommonSetup86 = GetInstalledProduct("MAFIPSL2CommonSetup");
             if (mafipsl2CommonSetup86 != null)
             {
                 installedProducts.Add(mafipsl2CommonSetup86);
+            }
+
+            var mafipsl2CommonSetup64 = GetInstalledProduct("MAFIPSL2CommonSetup (x64)");
+            if (mafipsl2CommonSetup64 != null)
+            {
+                installedProducts.Add(mafipsl2CommonSetup64);
             }
 
             return installedProducts;
@@ -46,16 +46,16 @@ namespace CydaNia.PolicyServer.Installation.InstallProcess
         {
             List<InstalledProduct> installedProducts = new List<InstalledProduct>();
 
-            var tmFips64 = GetInstalledProduct("TMFIPSSetup");
-            if (tmFips64 != null)
-            {
-                installedProducts.Add(tmFips64);
-            }
-
-            var tmFips86 = GetInstalledProduct("TMFIPSSetup (x64)");
+            var tmFips86 = GetInstalledProduct("TMFIPSSetup");
             if (tmFips86 != null)
             {
                 installedProducts.Add(tmFips86);
+            }
+
+            var tmFips64 = GetInstalledProduct("TMFIPSSetup (x64)");
+            if (tmFips64 != null)
+            {
+                installedProducts.Add(tmFips64);
             }
 
             return installedProducts;
