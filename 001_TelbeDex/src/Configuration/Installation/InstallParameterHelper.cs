@@ -389,8 +389,8 @@ namespace CydaNia.Configuration.Installation
         static string DecryptParameter(string parameter)
         {
             var crypto = CryptoProvider.Aes;
-            var encryptedString = crypto.Decrypt(Convert.FromBase64String(parameter.Substring(1)), parameterCryptoKey);
-            return Encoding.Unicode.GetString(encryptedString);
+            var decryptedBytes = crypto.Decrypt(Convert.FromBase64String(parameter.Substring(1)), parameterCryptoKey);
+            return Encoding.Unicode.GetString(decryptedBytes);
         }
 
     }
