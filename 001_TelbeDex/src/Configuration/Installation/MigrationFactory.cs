@@ -212,9 +212,9 @@ namespace CydaNia.Configuration.Installation
             int noCount = 0;
             int yesCount = 0;
 
-            foreach (var policyRange in policyValues)
+            foreach (var policyValue in policyValues)
             {
-                if (policyRange == "No")
+                if (policyValue == "No")
                 {
                     noCount++;
                 }
