@@ -137,11 +137,11 @@ namespace CydaNia.Configuration.Installation
             createSiteParams[0] = siteName;
             createSiteParams[1] = new object[] { ipAddressPort };
             createSiteParams[2] = homeFolder;
-            int serverName = (int)root.Invoke("CreateNewSite", createSiteParams);
+            int siteId = (int)root.Invoke("CreateNewSite", createSiteParams);
             root.CommitChanges();
 
             // Turn on the site for ASP.Net execution. This will allow the site to function properly.
-            using DirectoryEntry newSite = new DirectoryEntry("IIS://localhost/W3SVC/" + serverName + "/Root");
+            using DirectoryEntry newSite = new DirectoryEntry("IIS://localhost/W3SVC/" + siteId + "/Root");
             if (newSite.SchemaClassName.EndsWith("VirtualDir"))
             {
                 newSite.Properties["AuthNTLM"][0] = true;
@@ -156,7 +156,7 @@ namespace CydaNia.Configuration.Installation
                 objArr[2] = true;
                 newSite.Invoke("AppCreate3", objArr);
             }
-            using DirectoryEntry newSiteService = new DirectoryEntry("IIS://localhost/W3SVC/" + serverName);
+            using DirectoryEntry newSiteService = new DirectoryEntry("IIS://localhost/W3SVC/" + siteId);
             try
             {
                 Thread.Sleep(3000);
@@ -174,7 +174,7 @@ namespace CydaNia.Configuration.Installation
                     throw;
                 }
             }
-            return serverName;
+            return siteId;
         }
 
         /// <summary>
@@ -405,13 +405,13 @@ namespace CydaNia.Configuration.Installation
         /// <param name="siteDE">siteDE The DirectoryEntry object pointing to the desired website to adjust ScriptMaps property.</param>
         public static void SetAspNetVersion40(DirectoryEntry siteDE)
         {
-            string str = "4.0.30319";
+            string aspNet40Version = "4.0.30319";
             for (int i = 0; i < siteDE.Properties["ScriptMaps"].Count; i++)
             {
                 Logging.Debug(siteDE.Properties["ScriptMaps"][i].ToString());
-                siteDE.Properties["ScriptMaps"][i] = siteDE.Properties["ScriptMaps"][i].ToString().Replace("1.0.3705", str);
-                siteDE.Properties["ScriptMaps"][i] = siteDE.Properties["ScriptMaps"][i].ToString().Replace("1.1.4322", str);
-                siteDE.Properties["ScriptMaps"][i] = siteDE.Properties["ScriptMaps"][i].ToString().Replace("2.0.50727", str);
+                siteDE.Properties["ScriptMaps"][i] = siteDE.Properties["ScriptMaps"][i].ToString().Replace("1.0.3705", aspNet40Version);
+                siteDE.Properties["ScriptMaps"][i] = siteDE.Properties["ScriptMaps"][i].ToString().Replace("1.1.4322", aspNet40Version);
+                siteDE.Properties["ScriptMaps"][i] = siteDE.Properties["ScriptMaps"][i].ToString().Replace("2.0.50727", aspNet40Version);
             }
 
             siteDE.CommitChanges();
