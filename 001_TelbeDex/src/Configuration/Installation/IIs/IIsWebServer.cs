@@ -25,17 +25,17 @@ namespace CydaNia.Configuration.Installation.IIs
 
 				// Can't really give a conclusive IP address, so let's assume localhost if nothing is given...
                 string retStr = string.Empty;
-				string[] strArray = ((string) this.DirectoryEntry.Properties["ServerBindings"][0]).Split(':');
-                retStr = !string.IsNullOrEmpty(strArray[0]) ? strArray[0] : "localhost";
+				string[] serverBindings = ((string) this.DirectoryEntry.Properties["ServerBindings"][0]).Split(':');
+                retStr = !string.IsNullOrEmpty(serverBindings[0]) ? serverBindings[0] : "localhost";
 
-			    if( strArray[ 1 ] != "80" )
+			    if( serverBindings[ 1 ] != "80" )
 				{
-					retStr += String.Format( ":{0}", strArray[ 1 ] );
+					retStr += String.Format( ":{0}", serverBindings[ 1 ] );
 				}
 				
-				if (!string.IsNullOrEmpty(strArray[2]))
+				if (!string.IsNullOrEmpty(serverBindings[2]))
 				{
-					retStr = strArray[ 2 ] + ( strArray[ 1 ] != "80" ? String.Format( ":{0}", strArray[ 1 ] ) : String.Empty );
+					retStr = serverBindings[ 2 ] + ( serverBindings[ 1 ] != "80" ? String.Format( ":{0}", serverBindings[ 1 ] ) : String.Empty );
 				}
 
 				return retStr;
@@ -54,12 +54,12 @@ namespace CydaNia.Configuration.Installation.IIs
 				string[] serverBindings = ((string) this.DirectoryEntry.Properties["ServerBindings"][0]).Split(':');
 				serverBindings[1] = value.ToString();
 
-                string temp = String.Format("{0}:{1}:{2}",
+                string serverBinding = String.Format("{0}:{1}:{2}",
                   string.IsNullOrEmpty(serverBindings[0]) ? "" : serverBindings[0],
                   serverBindings[1],
                   string.IsNullOrEmpty(serverBindings[2]) ? "" : serverBindings[2]);
 
-				this.DirectoryEntry.Properties["ServerBindings"][0] = temp;
+				this.DirectoryEntry.Properties["ServerBindings"][0] = serverBinding;
 				this.DirectoryEntry.CommitChanges();	// Save the changes
 			}
 		}
