@@ -134,14 +134,14 @@ namespace CydaNia.Configuration.Installation.IIs
                 throw new PolicyServerException(PSException.TaskCancelOrParameterError);
             }
 
-            var obj = appPoolList.Invoke("Create", "IIsApplicationPool", appPoolName) as DirectoryEntry;
+            var appPoolEntry = appPoolList.Invoke("Create", "IIsApplicationPool", appPoolName) as DirectoryEntry;
             
-            if (obj == null)
+            if (appPoolEntry == null)
             {
                 throw new PolicyServerException(PSException.CreateIISVirtualDirectoryFailed);
             }
 
-            return new IIsApplicationPool(obj);
+            return new IIsApplicationPool(appPoolEntry);
         }
     }
 }
